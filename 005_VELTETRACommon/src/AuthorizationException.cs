@@ -1,0 +1,9 @@
+using System;
+
+namespace VELTETRA.Common
+{
+    public class AuthorizationException : Exception
+    {
+        public AuthorizationException() { }
+    }
+}

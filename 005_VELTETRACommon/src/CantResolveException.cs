@@ -1,0 +1,9 @@
+using System;
+
+namespace VELTETRA.Common
+{
+    public class CantResolveException : Exception
+    {
+        public CantResolveException() { }
+    }
+}

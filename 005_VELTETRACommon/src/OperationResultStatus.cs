@@ -1,0 +1,11 @@
+namespace VELTETRA.Common
+{
+    /// <summary>
+    /// Operation status enumeration
+    /// </summary>
+    public enum OperationResultStatus
+    {
+        Success,
+        Failure
+    }
+}

@@ -1,0 +1,12 @@
+using System.Reflection;
+using Autofac;
+
+namespace VELTETRA.Knowledge.OperatingSystems.Linux.DI;
+
+public class KnowledgeOperatingSystemsLinuxModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        builder.RegisterAssemblyTypes(Assembly.GetExecutingAssembly()).AsImplementedInterfaces();
+    }
+}

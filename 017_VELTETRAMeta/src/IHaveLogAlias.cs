@@ -1,0 +1,6 @@
+namespace VELTETRA.Meta;
+
+public interface IHaveLogAlias
+{
+    public string LogAlias { get; }
+}

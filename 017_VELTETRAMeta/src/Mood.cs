@@ -1,0 +1,8 @@
+namespace VELTETRA.Meta;
+
+public enum Mood
+{
+    Normal,
+    Disappointed,
+    Screaming
+}

@@ -1,0 +1,9 @@
+namespace VELTETRA.Networking.State.DTOs
+{
+    public class LANState : NetworkState
+    {
+        public LANState(bool isConnected) : base(isConnected)
+        {
+        }
+    }
+}

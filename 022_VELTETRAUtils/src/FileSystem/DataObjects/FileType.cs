@@ -1,0 +1,14 @@
+namespace VELTETRA.Utils.FileSystem.DataObjects;
+
+public enum FileType
+{
+    RegularFile,
+    Directory,
+    CharacterDeviceFile,
+    BlockDeviceFile,
+    LocalSocketFile,
+    NamedPipe,
+    SymbolicLink,
+    Archive,
+    Any
+}

@@ -1,0 +1,9 @@
+namespace VELTETRA.Utils.Platform.DataObjects;
+
+public enum OS
+{
+    Windows,
+    Linux,
+    macOS,
+    Undefined
+}

@@ -1,0 +1,7 @@
+namespace VELTETRA.Utils.Random;
+
+public interface IRandomStringsGenerator
+{
+    public string RandomAlphanumericString(int length);
+    public string NewFileName(IEnumerable<string> existingFiles);
+}

@@ -1,0 +1,7 @@
+namespace VELTETRA.Utils.Random;
+
+public enum RandomIntegerType
+{
+    Default,
+    PortNumber
+}
