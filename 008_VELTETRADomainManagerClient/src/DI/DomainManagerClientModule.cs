@@ -9,10 +9,14 @@ namespace VELTETRA.DomainManager.Client.DI;
 public class DomainManagerClientModule : Module
 {
     private readonly string _baseUrl;
+    private readonly Func<string> _instanceIdentityProvider;
 
-    public DomainManagerClientModule(string baseUrl = "https://veltetra.me/")
+    /// <param name="baseUrl">Base address of the Domain Manager service.</param>
+    /// <param name="instanceIdentityProvider">Returns the instance identity string (TYPE;Version;UniqueId) for the state monitor.</param>
+    public DomainManagerClientModule(string baseUrl = "https://veltetra.me/", Func<string>? instanceIdentityProvider = null)
     {
         _baseUrl = baseUrl;
+        _instanceIdentityProvider = instanceIdentityProvider ?? (() => string.Empty);
     }
 
     protected override void Load(ContainerBuilder builder)
@@ -31,6 +35,10 @@ public class DomainManagerClientModule : Module
 
         builder.RegisterType<DomainManagerStateService>()
             .As<IDomainManagerStateService>()
+            .SingleInstance();
+
+        builder.RegisterType<DomainManagerStateMonitor>()
+            .WithParameter(TypedParameter.From(_instanceIdentityProvider))
             .SingleInstance();
     }
 }
