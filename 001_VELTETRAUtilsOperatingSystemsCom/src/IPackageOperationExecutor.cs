@@ -15,3 +15,9 @@ public interface IPackageOperationExecutor
     /// <inheritdoc cref="IExecutor{T1, TResult}.Execute(T1[], CancellationToken)"/>
     Task<PackageOperationResult> Execute(string parameter, CancellationToken ct = default);
 }
+
+public interface IEnsurePackagesInstalledExecutor : IPackageOperationExecutor { }
+
+public interface IInstallPackageExecutor : IPackageOperationExecutor { }
+
+public interface IRemovePackageExecutor : IPackageOperationExecutor { }

@@ -8,6 +8,7 @@ namespace VELTETRA.Networking.Capabilities.DTOs
     public enum NetworkMode
     {
         Wifi = 0,
-        Ethernet = 1
+        Ethernet = 1,
+        WPAN = 2
     }
 }

@@ -6,6 +6,8 @@ namespace VELTETRA.Common
     public enum OperationResultStatus
     {
         Success,
-        Failure
+        Failure,
+        Completed = Success,
+        FailedUnexpectedly
     }
 }

@@ -12,7 +12,7 @@ using VELTETRA.Utils.SoftwarePackages.AnswerProviders;
 
 namespace VELTETRA.HotspotManager;
 
-public class HotspotModule : Module
+public class HotspotModule : Autofac.Module
 {
 	protected override void Load(ContainerBuilder builder)
 	{

@@ -48,7 +48,7 @@ public class NmcliWifiScanStrategy : IWifiNetworkScanStrategy
         {
             // Step 1: Trigger WiFi rescan to get fresh results
             var rescanCommand = $"device wifi rescan ifname {interfaceName}";
-            var rescanResult = await _virtualCli.ExecuteCommand("nmcli", rescanCommand, onExceptionReject: false, redirectErrorToStandard: true);
+            var rescanResult = await _virtualCli.ExecuteCommand("nmcli", rescanCommand);
 
             if (rescanResult.ExitCode != 0)
             {
@@ -60,7 +60,7 @@ public class NmcliWifiScanStrategy : IWifiNetworkScanStrategy
 
             // Step 2: List WiFi networks with detailed information including MODE
             var listCommand = $"--terse --fields SSID,BSSID,MODE,CHAN,RATE,SIGNAL,SECURITY device wifi list ifname {interfaceName}";
-            var listResult = await _virtualCli.ExecuteCommand("nmcli", listCommand, onExceptionReject: false, redirectErrorToStandard: false);
+            var listResult = await _virtualCli.ExecuteCommand("nmcli", listCommand);
 
             if (listResult.ExitCode != 0)
             {
@@ -154,7 +154,7 @@ public class NmcliWifiScanStrategy : IWifiNetworkScanStrategy
             var wifiNetwork = new WifiNetworkInformation(
                 bssid: bssid,
                 ssid: ssid,
-                isHidden: isHidden,
+                isOpen: isHidden,
                 signalStrength1to5: signalStrength1to5,
                 encryptionType: encryptionType
             )

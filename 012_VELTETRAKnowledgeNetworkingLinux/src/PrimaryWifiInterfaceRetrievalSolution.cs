@@ -54,7 +54,7 @@ public class PrimaryWifiInterfaceRetrievalSolution : ComplexStateRetrievalSoluti
             try
             {
                 // Execute 'iw dev' to list wireless devices
-                var result = await _virtualCli.ExecuteCommand("iw", "dev", onExceptionReject: false, redirectErrorToStandard: false);
+                var result = await _virtualCli.ExecuteCommand("iw", "dev");
 
                 if (result.ExitCode != 0)
                 {

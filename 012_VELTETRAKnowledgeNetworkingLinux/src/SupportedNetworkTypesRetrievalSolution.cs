@@ -63,7 +63,7 @@ public class SupportedNetworkTypesRetrievalSolution : ComplexStateRetrievalSolut
     private async Task<bool> CheckWirelessCapabilitiesViaProcNet(CancellationToken ct)
     {
         var command         = "cat /proc/net/wireless";
-        var operationResult = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var operationResult = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         if (operationResult.Status != OperationResultStatus.Success)
             throw new Exception("Failed to execute 'cat /proc/net/wireless' command.");
@@ -80,7 +80,7 @@ public class SupportedNetworkTypesRetrievalSolution : ComplexStateRetrievalSolut
     private async Task<bool> CheckWirelessCapabilities(CancellationToken ct)
     {
         var  command         = "iw dev";
-        var  operationResult = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var  operationResult = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         if ( operationResult.Status == OperationResultStatus.Success )
         {
@@ -106,7 +106,7 @@ public class SupportedNetworkTypesRetrievalSolution : ComplexStateRetrievalSolut
     private async Task<bool> CheckEthernetCapabilities(CancellationToken ct)
     {
         var command         = "nmcli device status";
-        var operationResult = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var operationResult = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         if (operationResult.Status != OperationResultStatus.Success)
             throw new Exception("Failed to execute 'nmcli device status' command.");

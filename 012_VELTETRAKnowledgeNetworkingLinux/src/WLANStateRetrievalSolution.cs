@@ -39,7 +39,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     {
         var interfaces = new List<string>();
         var command    = "iw dev";
-        var result     = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result     = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         if (result.Status != OperationResultStatus.Success)
             return interfaces;
@@ -65,7 +65,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
         foreach (var interfaceName in interfaces)
         {
             var command    = $"iw dev {interfaceName} link";
-            var result     = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+            var result     = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
             if (result.Status != OperationResultStatus.Success || string.IsNullOrWhiteSpace(result.StandardOutput) || result.StandardOutput.Contains("Not connected"))
                 continue;
@@ -97,7 +97,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     private async Task<bool> IsDHCPEnabled(string interfaceName)
     {
         var command     = $"nmcli device show {interfaceName}";
-        var result      = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result      = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         return result.StandardOutput.Contains("IP4.ADDRESS[1]:") && !result.StandardOutput.Contains("method:static");
     }
@@ -105,7 +105,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     private async Task<string> GetIPVersion(string interfaceName)
     {
         var command = $"ip addr show {interfaceName}";
-        var result  = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result  = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         return result.StandardOutput.Contains("inet ") ? "IPv4" : result.StandardOutput.Contains("inet6 ") ? "IPv6" : "";
     }
@@ -113,7 +113,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     private async Task<string> GetIPAddress(string interfaceName)
     {
         var command = $"ip addr show {interfaceName}";
-        var result  = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result  = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
         var match   = Regex.Match(result.StandardOutput, @"inet\s+(\d+\.\d+\.\d+\.\d+)");
 
         return match.Success ? match.Groups[1].Value : string.Empty;
@@ -122,7 +122,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     private async Task<string> GetSubnetMask(string interfaceName)
     {
         var command = $"ip addr show {interfaceName}";
-        var result  = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result  = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
         var match   = Regex.Match(result.StandardOutput, @"inet\s+\d+\.\d+\.\d+\.\d+/(\d+)");
 
         if (!match.Success)
@@ -136,7 +136,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     private async Task<string> GetGateway(string interfaceName)
     {
         var command = "ip route show default";
-        var result  = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result  = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
         var match   = Regex.Match(result.StandardOutput, @"default via (\d+\.\d+\.\d+\.\d+)");
 
         return match.Success ? match.Groups[1].Value : string.Empty;
@@ -145,7 +145,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     private async Task<string> GetNameServer(string interfaceName)
     {
         var command     = "resolvectl status";
-        var result      = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result      = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         if ( result.Status != OperationResultStatus.Success )
             return string.Empty;
@@ -177,7 +177,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
             return false;
 
         var command = $"ping -c 1 -W 1 {gateway}";
-        var result  = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result  = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         return result.Status == OperationResultStatus.Success;
     }
@@ -185,7 +185,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
     private async Task<bool> CheckInternetAccess()
     {
         var command = "ping -c 1 -W 1 8.8.8.8"; // Пинг к Google DNS
-        var result  = await _virtualCli.ExecuteCommand(command, "", runAsSudo: true, makeGetTextRequests: false);
+        var result  = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
         return result.Status == OperationResultStatus.Success;
     }

@@ -184,8 +184,8 @@ do {
                 bssid: bssid,
                 ssid: ssid,
                 isOpen: isOpen,
-                signalStrength: signalStrength,
-                securityType: isOpen ? string.Empty : security));
+                signalStrength1to5: signalStrength,
+                encryptionType: isOpen ? string.Empty : security));
         }
 
         return results;

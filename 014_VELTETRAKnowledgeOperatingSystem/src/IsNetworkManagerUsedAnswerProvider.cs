@@ -17,18 +17,15 @@ public class IsNetworkManagerUsedAnswerProvider : IIsTrueAnswerProvider
     {
         // Check if NetworkManager daemon is active via systemctl
         var isUnitActive = await _virtualCli.ExecuteCommand("systemctl",
-            "is-active NetworkManager.service",
-            checkIfCommandExists: false, ignoreExitCode: false);
+            "is-active NetworkManager.service");
         var isActive = isUnitActive.Status == OperationResultStatus.Success &&
                        isUnitActive.StandardOutput.Trim() == "active";
 
         // Check if nmcli is available and NetworkManager is actively managing connections
-        var nmcliCheck = await _virtualCli.ExecuteCommand("which", "nmcli", checkIfCommandExists: false,
-            ignoreExitCode: false);
+        var nmcliCheck = await _virtualCli.ExecuteCommand("which", "nmcli");
         if (nmcliCheck.Status == OperationResultStatus.Success)
         {
-            var nmcliStatus = await _virtualCli.ExecuteCommand("nmcli", "-t -f STATE general",
-                checkIfCommandExists: false, ignoreExitCode: false);
+            var nmcliStatus = await _virtualCli.ExecuteCommand("nmcli", "-t -f STATE general");
             var isManaging = nmcliStatus.Status == OperationResultStatus.Success &&
                              (nmcliStatus.StandardOutput.Contains("connected") ||
                               nmcliStatus.StandardOutput.Contains("asleep"));

@@ -15,8 +15,7 @@ public class IsSystemdUnitPresentAnswerProvider : IIsTrueAnswerProvider
 
     private async Task<bool> IsUnitFound(string unitName)
     {
-        var systemctlResponse = await _virtualCli.ExecuteCommand("systemctl", $"status {unitName}",
-            checkIfCommandExists: true, ignoreExitCode: false);
+        var systemctlResponse = await _virtualCli.ExecuteCommand("systemctl", $"status {unitName}");
 
         return systemctlResponse.StandardOutput != $"Unit {unitName} could not be found.";
     }

@@ -15,8 +15,7 @@ public class IsSystemdUsedAnswerProvider : IIsTrueAnswerProvider
 
     public async Task<bool> IsTrueAsync()
     {
-        var result = await _virtualCli.ExecuteCommand("ps", "--no-headers -o comm 1",
-            checkIfCommandExists: false, ignoreExitCode: false);
+        var result = await _virtualCli.ExecuteCommand("ps", "--no-headers -o comm 1");
         return result.StandardOutput == "systemd";
     }
 

@@ -38,7 +38,7 @@ public class HostHardwareCapabilitiesRetrievalSolution : ComplexStateRetrievalSo
         };
 
         // 1. Total RAM via sysctl hw.memsize (bytes)
-        var memResult = await _virtualCli.ExecuteCommand("sysctl", "-n hw.memsize", throwOnNonZeroExit: false, logOutput: false);
+        var memResult = await _virtualCli.ExecuteCommand("sysctl", "-n hw.memsize");
         if (memResult.ExitCode == 0 && long.TryParse(memResult.StandardOutput.Trim(), out var memBytes))
         {
             caps.TotalRamMB = memBytes / (1024 * 1024);
@@ -46,14 +46,14 @@ public class HostHardwareCapabilitiesRetrievalSolution : ComplexStateRetrievalSo
         }
 
         // 2. CPU cores via sysctl hw.ncpu
-        var coreResult = await _virtualCli.ExecuteCommand("sysctl", "-n hw.ncpu", throwOnNonZeroExit: false, logOutput: false);
+        var coreResult = await _virtualCli.ExecuteCommand("sysctl", "-n hw.ncpu");
         if (coreResult.ExitCode == 0 && int.TryParse(coreResult.StandardOutput.Trim(), out var cores))
         {
             caps.CpuCores = cores;
         }
 
         // 3. CPU model via machdep.cpu.brand_string
-        var modelResult = await _virtualCli.ExecuteCommand("sysctl", "-n machdep.cpu.brand_string", throwOnNonZeroExit: false, logOutput: false);
+        var modelResult = await _virtualCli.ExecuteCommand("sysctl", "-n machdep.cpu.brand_string");
         if (modelResult.ExitCode == 0)
         {
             caps.CpuModel = modelResult.StandardOutput.Trim();

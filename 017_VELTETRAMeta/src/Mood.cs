@@ -4,5 +4,8 @@ public enum Mood
 {
     Normal,
     Disappointed,
-    Screaming
+    Screaming,
+    Happy = Normal,
+    Sad = Disappointed,
+    Mad = Screaming
 }

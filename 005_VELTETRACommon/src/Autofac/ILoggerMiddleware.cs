@@ -14,6 +14,12 @@ namespace VELTETRA.Common.Autofac
 
         public PipelinePhase Phase => PipelinePhase.ParameterSelection;
 
+        public void Execute(ResolveRequestContext context, Action<ResolveRequestContext> next)
+        {
+            context.ChangeParameters(context.Parameters.Union(new global::Autofac.Core.Parameter[] { new global::Autofac.Core.ResolvedParameter((p, i) => p.ParameterType == typeof(Microsoft.Extensions.Logging.ILogger), GetInstance) }));
+            next(context);
+        }
+
         private object GetInstance(ParameterInfo p, global::Autofac.IComponentContext i)
         {
             return _logger;

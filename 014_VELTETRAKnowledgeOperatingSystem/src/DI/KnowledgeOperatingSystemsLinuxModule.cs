@@ -3,7 +3,7 @@ using Autofac;
 
 namespace VELTETRA.Knowledge.OperatingSystems.Linux.DI;
 
-public class KnowledgeOperatingSystemsLinuxModule : Module
+public class KnowledgeOperatingSystemsLinuxModule : Autofac.Module
 {
     protected override void Load(ContainerBuilder builder)
     {

@@ -80,10 +80,10 @@ namespace VELTETRA.Logging.Providers {
                 };
 
             _operationLogger.LogOperationAsync(
-                category: operation,
+                operation: operation,
                 message: message,
                 level: logLevel,
-                data: logData,
+                details: logData,
                 operationId: operationId,
                 capabilityId: capabilityId
             );

@@ -23,7 +23,7 @@ public interface IOperationLogger
     /// <param name="operationId">Specific operation ID for operation-level correlation</param>
     /// <param name="correlationId">Correlation ID for related operations</param>
     Task LogOperationAsync(string operation, string message, LogLevel level = LogLevel.Information, 
-        object? details = null, string? operationId = null, string? correlationId = null);
+        object? details = null, string? operationId = null, string? correlationId = null, string? capabilityId = null);
 
     /// <summary>
     /// Ingest a log entry received from another local component (e.g., Manager) to persist locally and apply retention.

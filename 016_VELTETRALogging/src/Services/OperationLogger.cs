@@ -95,7 +95,8 @@ public class OperationLogger : IOperationLogger
         LogLevel level = LogLevel.Information,
         object? details = null,
         string? operationId = null,
-        string? correlationId = null)
+        string? correlationId = null,
+        string? capabilityId = null)
     {
         try
         {
@@ -110,6 +111,7 @@ public class OperationLogger : IOperationLogger
                 Details = details is null ? null : JsonSerializer.Serialize(details),
                 OperationId = operationId ?? Guid.NewGuid().ToString("N")[..8],
                 CorrelationId = correlationId,
+                CapabilityId = capabilityId,
                 ProcessId = Environment.ProcessId,
                 MachineName = Environment.MachineName,
                 Source = "core",

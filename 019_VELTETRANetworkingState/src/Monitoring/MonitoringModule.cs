@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace VELTETRA.Networking.State.Monitoring;
 
-public class MonitoringModule : Module
+public class MonitoringModule : Autofac.Module
 {
     protected override void Load(ContainerBuilder builder)
     {

@@ -7,6 +7,7 @@ namespace VELTETRA.Utils.FileSystem.Resolvers;
 using System.Threading.Tasks;
 using VELTETRA.Utils.Random;
 using Path = System.IO.Path;
+using DirectoryInfo = VELTETRA.Utils.FileSystem.DataObjects.DirectoryInfo;
 
 
 public class CurrentDirectoryResolver : IArtifactResolver<DirectoryInfo>

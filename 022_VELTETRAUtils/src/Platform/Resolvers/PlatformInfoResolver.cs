@@ -86,7 +86,7 @@ namespace VELTETRA.Utils.Platform.Resolvers
             bool result = IsMac();
             if(!IsWin() && IsLinux())
             {
-                var xServerSessionsResult = await _virtualCli.ExecuteCommand("ls", "/usr/share/xsessions/", redirectStandardError: false, redirectStandardOutput: false);
+                var xServerSessionsResult = await _virtualCli.ExecuteCommand("ls", "/usr/share/xsessions/");
                 if (!String.IsNullOrEmpty(xServerSessionsResult.StandardOutput))
                 {
                     result = true;

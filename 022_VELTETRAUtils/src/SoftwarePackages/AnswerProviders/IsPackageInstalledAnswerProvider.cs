@@ -75,7 +75,7 @@ public class IsPackageInstalledAnswerProvider
     {
         var managerCommand = "brew";
         var listArgs = @"list "+ packageToCheck;
-        var listResult = await _virtualCli.ExecuteCommand(managerCommand, listArgs, redirectStandardError: false, redirectStandardOutput: false);
+        var listResult = await _virtualCli.ExecuteCommand(managerCommand, listArgs);
         if(String.IsNullOrEmpty(listResult.StandardOutput))
         {
             return false;
@@ -92,7 +92,7 @@ public class IsPackageInstalledAnswerProvider
     private async Task<bool> IsChocoPackageInstalled(string packageToCheck)
     {
         var args = "list "+packageToCheck+" --localonly --exact";
-        var result = await _virtualCli.ExecuteCommand("choco", args, redirectStandardError: false, redirectStandardOutput: false);
+        var result = await _virtualCli.ExecuteCommand("choco", args);
         var processedResult = result.StandardOutput.Split("\n", StringSplitOptions.RemoveEmptyEntries).Length > 2;
         return processedResult;
     }
@@ -131,7 +131,7 @@ public class IsPackageInstalledAnswerProvider
             var escapedPackage = (packageToCheck ?? string.Empty).Replace("'", "''");
             var powershellScript = @"(Get-Package -Provider Programs -IncludeWindowsInstaller -Name '" + escapedPackage + "') | ConvertTo-Json";
             var requestOptions = "-Command \" & {" + powershellScript + "}\"";
-            var packageSearchResult = await _virtualCli.ExecuteCommand("powershell", requestOptions, redirectStandardError: false, redirectStandardOutput: false);
+            var packageSearchResult = await _virtualCli.ExecuteCommand("powershell", requestOptions);
             var resultString = packageSearchResult.StandardOutput;
             if (_logger.IsEnabled(LogLevel.Debug)) _logger.LogDebug("Get-Package response is: " + resultString);
             if (string.IsNullOrWhiteSpace(resultString))

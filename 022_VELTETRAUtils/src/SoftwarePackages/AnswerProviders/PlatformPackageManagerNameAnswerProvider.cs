@@ -75,7 +75,7 @@ public class PlatformPackageManagerNameAnswerProvider(IArtifactResolver<Platform
 
         var checkIfPowershellContainsPackageManagerPackageScript = @"[bool](Get-Command -Name Install-Package -ErrorAction SilentlyContinue)";
         var checkIfPowershellContainsPackageManagerPackageOptions = "-Command \"" + checkIfPowershellContainsPackageManagerPackageScript + "\"";
-        var checkIfPowershellContainsPackageManagerPackageResult = await _virtualCli.ExecuteCommand("powershell", checkIfPowershellContainsPackageManagerPackageOptions, redirectStandardError: false, redirectStandardOutput: false);
+        var checkIfPowershellContainsPackageManagerPackageResult = await _virtualCli.ExecuteCommand("powershell", checkIfPowershellContainsPackageManagerPackageOptions);
 
         if (bool.Parse(checkIfPowershellContainsPackageManagerPackageResult.StandardOutput))
         {
