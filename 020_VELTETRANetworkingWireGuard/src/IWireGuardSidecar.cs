@@ -1,0 +1,8 @@
+namespace VELTETRA.Networking.WireGuard;
+
+/// <summary>
+///     WireGuard sidecar, registered by WireGuardModule.
+/// </summary>
+public interface IWireGuardSidecar
+{
+}

@@ -1,0 +1,5 @@
+namespace VELTETRA.Networking.WireGuard;
+
+public class WireGuardSidecar : IWireGuardSidecar
+{
+}
