@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -27,6 +28,14 @@ public class EncryptedDatabaseConnectionManager
     private readonly Action<SQLiteConnection> _schemaInitializer;
     private readonly string _name;
     private readonly string? _defaultPath;
+
+    static EncryptedDatabaseConnectionManager()
+    {
+        // sqlite-net's static constructor installs the plain e_sqlite3 provider, which ignores
+        // "pragma key"; replace it with SQLite3 Multiple Ciphers so the databases are encrypted.
+        RuntimeHelpers.RunClassConstructor(typeof(SQLiteConnection).TypeHandle);
+        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
+    }
 
     /// <param name="schemaInitializer">Creates this manager's tables.</param>
     /// <param name="name">Manager name for logging/diagnostics.</param>

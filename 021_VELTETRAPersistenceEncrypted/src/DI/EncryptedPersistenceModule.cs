@@ -1,3 +1,6 @@
+using Autofac;
+using Microsoft.Extensions.Logging;
+using VELTETRA.Persistence.Encrypted.Host.Repositories;
 using VELTETRA.Persistence.Encrypted.Repositories;
 
 namespace VELTETRA.Persistence.Encrypted.DI;
@@ -15,6 +18,7 @@ namespace VELTETRA.Persistence.Encrypted.DI;
 /// <item>ISecretRepository（密钥仓库，每次使用仓库的作用域）</item>
 /// <item>IWorkloadHostRepository（主机仓库，每次使用仓库的作用域）</item>
 /// <item>IPairedDeviceRepository（已配对设备仓库，每次使用仓库的作用域）</item>
+/// <item>IWorkloadInstanceRepository（本地 host 数据库中的实例仓库，每次使用仓库的作用域）</item>
 /// </list>
 /// <para>使用方式：</para>
 /// <code>
@@ -52,6 +56,18 @@ public class EncryptedPersistenceModule : Autofac.Module {
 
         builder.RegisterType<PairedDeviceRepository>()
             .As<IPairedDeviceRepository>()
+            .InstancePerLifetimeScope();
+
+        builder.Register(c => c.Resolve<EncryptedDatabaseConnectionManagerFactory>().CreateForLocalHostDb())
+            .Named<EncryptedDatabaseConnectionManager>("local-host")
+            .SingleInstance();
+
+        builder.Register(c => new WorkloadInstanceRepository(
+                c.ResolveNamed<EncryptedDatabaseConnectionManager>("local-host"),
+                c.Resolve<EncryptedDatabaseConnectionManager>(),
+                c.Resolve<IWorkloadHostRepository>(),
+                c.Resolve<ILogger<WorkloadInstanceRepository>>()))
+            .As<IWorkloadInstanceRepository>()
             .InstancePerLifetimeScope();
     }
 }

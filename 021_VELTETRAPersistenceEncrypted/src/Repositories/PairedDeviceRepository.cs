@@ -15,7 +15,7 @@ public class PairedDeviceRepository : EncryptedRepositoryBase<PairedDeviceEntity
     {
     }
 
-    public async Task<PairedDeviceEntity> GetByDeviceIdAsync(string deviceId)
+    public async Task<PairedDeviceEntity?> GetByDeviceIdAsync(string deviceId)
     {
         var connection = _connectionManager.CreateAsyncConnection();
         var devices = await connection.Table<PairedDeviceEntity>()
