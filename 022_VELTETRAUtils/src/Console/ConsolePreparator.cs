@@ -93,7 +93,7 @@ public class ConsolePreparator
                 if (ctx.IsRegistered<VELTETRA.Logging.Services.IOperationLogger>())
                 {
                     var opLogger = ctx.Resolve<VELTETRA.Logging.Services.IOperationLogger>();
-                    var sqliteProvider = new VELTETRA.Logging.Providers.SqliteLoggerProvider(opLogger, LogLevel.Debug);
+                    var sqliteProvider = new VELTETRA.Logging.Providers.SqliteLoggerProvider(opLogger, ctx.Resolve<VELTETRA.Logging.Services.ILogPersistenceLevel>());
                     factory.AddProvider(sqliteProvider);
                 }
             }
