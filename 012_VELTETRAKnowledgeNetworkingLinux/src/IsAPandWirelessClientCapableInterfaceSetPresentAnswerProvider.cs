@@ -26,7 +26,7 @@ namespace VELTETRA.Knowledge.Networking.Linux
                 return false;
             }
             var command = @"iw dev | grep Interface | awk '{print $2}'";
-            var response = await _virtualCli.ProcessCommandWithAPipe(command).ConfigureAwait(false);
+            var response = await _virtualCli.ExecuteCommand(command, "", useShell: true).ConfigureAwait(false);
             string[] ifaces = response.StandardOutput.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries);
             if (ifaces.Length < 2)
             {
@@ -38,10 +38,10 @@ namespace VELTETRA.Knowledge.Networking.Linux
             {
                 var quotedIface = QuoteForShell(iface);
                 var ifaceCommand = @"iw dev " + quotedIface + " info";
-                var ifaceResponse = await _virtualCli.ProcessCommandWithAPipe(ifaceCommand).ConfigureAwait(false);
+                var ifaceResponse = await _virtualCli.ExecuteCommand(ifaceCommand, "", useShell: true).ConfigureAwait(false);
                 string ifaceresponse = ifaceResponse.StandardOutput;
-                var apCheckCommand = @"iw phy $(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* AP'";
-                var apResult = await _virtualCli.ProcessCommandWithAPipe(apCheckCommand).ConfigureAwait(false);
+                var apCheckCommand = @"iw phy phy#$(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* AP'";
+                var apResult = await _virtualCli.ExecuteCommand(apCheckCommand, "", useShell: true).ConfigureAwait(false);
                 if (apResult.Status == OperationResultStatus.Success)
                 {
                     apInterfaces.Add(iface);
@@ -60,8 +60,8 @@ namespace VELTETRA.Knowledge.Networking.Linux
                 }
                 else
                 {
-                    var managedCheckCommand = @"iw phy $(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* managed'";
-                    var managedResult = await _virtualCli.ProcessCommandWithAPipe(managedCheckCommand).ConfigureAwait(false);
+                    var managedCheckCommand = @"iw phy phy#$(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* managed'";
+                    var managedResult = await _virtualCli.ExecuteCommand(managedCheckCommand, "", useShell: true).ConfigureAwait(false);
                     if (managedResult.Status == OperationResultStatus.Success)
                     {
                         managedInterfaces.Add(iface);

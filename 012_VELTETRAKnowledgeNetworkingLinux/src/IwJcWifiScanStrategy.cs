@@ -224,7 +224,7 @@ public class IwJcWifiScanStrategy : IWifiNetworkScanStrategy
         var normalized = encryptionString.ToUpper();
 
         // Check for specific patterns in priority order
-        if (normalized.Contains("WPA3") && normalized.Contains("SAE"))
+        if (normalized.Contains("WPA3") || normalized.Contains("SAE"))
             return "WPA3";
 
         if (normalized.Contains("WPA2") || normalized.Contains("PSK"))

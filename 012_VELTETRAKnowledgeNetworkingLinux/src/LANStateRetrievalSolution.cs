@@ -35,7 +35,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
         List<string> interfaces = new();
         string cmd = "nmcli device status";
         
-        var result = await _virtualCli.ExecuteCommand(cmd, String.Empty);
+        var result = await _virtualCli.ExecuteCommand(cmd, String.Empty, useShell: true);
 
         if (result.Status != VELTETRA.Common.OperationResultStatus.Success)
             return interfaces;
@@ -60,7 +60,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
         {
             var stateResult = await _virtualCli.ExecuteCommand(
                 $"ip link show {interfaceName}",
-                String.Empty);
+                String.Empty, useShell: true);
 
             if (stateResult.Status == VELTETRA.Common.OperationResultStatus.Success 
                 && stateResult.StandardOutput.Contains("state UP"))
@@ -76,7 +76,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
     {
         var result = await _virtualCli.ExecuteCommand(
             $"nmcli device show {interfaceName}",
-            String.Empty);
+            String.Empty, useShell: true);
         return result.StandardOutput.Contains("IP4.ADDRESS[1]:") && !result.StandardOutput.Contains("method:static");
     }
 
@@ -84,7 +84,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
     {
         var result = await _virtualCli.ExecuteCommand(
             $"ip addr show {interfaceName}",
-            String.Empty);
+            String.Empty, useShell: true);
         return result.StandardOutput.Contains("inet ") ? "IPv4" : 
                result.StandardOutput.Contains("inet6 ") ? "IPv6" : "";
     }
@@ -93,7 +93,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
     {
         var result = await _virtualCli.ExecuteCommand(
             $"ip addr show {interfaceName}",
-            String.Empty);
+            String.Empty, useShell: true);
         var match = Regex.Match(result.StandardOutput, @"inet\s+(\d+\.\d+\.\d+\.\d+)");
         return match.Success ? match.Groups[1].Value : String.Empty;
     }
@@ -102,7 +102,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
     {
         var result = await _virtualCli.ExecuteCommand(
             $"ip addr show {interfaceName}",
-            String.Empty);
+            String.Empty, useShell: true);
         var match = Regex.Match(result.StandardOutput, @"inet\s+\d+\.\d+\.\d+\.\d+/(\d+)");
         if (!match.Success)
             return String.Empty;
@@ -116,7 +116,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
     {
         var result = await _virtualCli.ExecuteCommand(
             $"ip route show default",
-            String.Empty);
+            String.Empty, useShell: true);
         var match = Regex.Match(result.StandardOutput, @"default via (\d+\.\d+\.\d+\.\d+)");
         return match.Success ? match.Groups[1].Value : String.Empty;
     }
@@ -125,7 +125,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
     {
         var result = await _virtualCli.ExecuteCommand(
             $"resolvectl status",
-            String.Empty);
+            String.Empty, useShell: true);
         if (result.Status != VELTETRA.Common.OperationResultStatus.Success)
             return String.Empty;
 
@@ -157,7 +157,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
             return false;
         var result = await _virtualCli.ExecuteCommand(
             $"ping -c 1 -W 1 {gateway}",
-            String.Empty);
+            String.Empty, useShell: true);
         return result.Status == VELTETRA.Common.OperationResultStatus.Success;
 	}
 
@@ -165,7 +165,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
 	{
 		var result = await _virtualCli.ExecuteCommand(
 			$"ping -c 1 -W 1 8.8.8.8",
-			String.Empty);
+			String.Empty, useShell: true);
 		return result.Status == VELTETRA.Common.OperationResultStatus.Success;
 	}
 

@@ -97,7 +97,7 @@ public class HostHardwareCapabilitiesRetrievalSolution : ComplexStateRetrievalSo
                     line.Contains("3D controller", StringComparison.OrdinalIgnoreCase))
                 {
                     caps.HasGpu = true;
-                    var colonIdx = line.IndexOf(':');
+                    var colonIdx = line.IndexOf(": ");
                     if (colonIdx >= 0)
                     {
                         caps.GpuModel = line.Substring(colonIdx + 1).Trim();

@@ -17,7 +17,7 @@ public class IsSystemdUnitPresentAnswerProvider : IIsTrueAnswerProvider
     {
         var systemctlResponse = await _virtualCli.ExecuteCommand("systemctl", $"status {unitName}");
 
-        return systemctlResponse.StandardOutput != $"Unit {unitName} could not be found.";
+        return !systemctlResponse.ErrorOutput.Contains("could not be found.");
     }
 
     public Task<bool> IsTrueAsync()

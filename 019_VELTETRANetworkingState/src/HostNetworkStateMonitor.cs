@@ -1,4 +1,5 @@
 using VELTETRA.Logging.Operations;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using VELTETRA.Meta;
 using VELTETRA.Knowledge.Networking.Common;

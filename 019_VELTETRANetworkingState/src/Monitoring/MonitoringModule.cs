@@ -10,12 +10,22 @@ namespace VELTETRA.Networking.State.Monitoring;
 
 public class MonitoringModule : Autofac.Module
 {
+    /// <summary>
+    /// How often HostNetworkStateMonitor polls the network state solutions.
+    /// </summary>
+    public TimeSpan PollInterval { get; set; } = TimeSpan.FromSeconds(10);
+
     protected override void Load(ContainerBuilder builder)
     {
         var assembly = Assembly.GetExecutingAssembly();
 
         builder.RegisterAssemblyTypes(assembly)
             .AsSelf();
+
+        builder.RegisterType<HostNetworkStateMonitor>()
+            .WithParameter(TypedParameter.From(PollInterval))
+            .AsSelf()
+            .SingleInstance();
 
         builder.RegisterType<HostNetworkStateService>()
             .As<IHostNetworkStateService>()
