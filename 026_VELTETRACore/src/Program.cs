@@ -31,7 +31,7 @@ if (string.IsNullOrEmpty(masterPassword))
 container.Resolve<EncryptedDatabaseConnectionManager>().Initialize(masterPassword);
 
 var stopping = prep.TaskCancellationTokenSource.Token;
-var networkMonitor = container.Resolve<HostNetworkStateMonitor>(TypedParameter.From(TimeSpan.FromSeconds(30)));
+var networkMonitor = container.Resolve<HostNetworkStateMonitor>();
 var domainMonitor = container.Resolve<DomainManagerStateMonitor>();
 networkMonitor.SetInternetStateChangedCallback(available => { if (available) domainMonitor.Start(); else domainMonitor.Stop(); });
 var logRotation = container.Resolve<ILogRotationConfigStore>();

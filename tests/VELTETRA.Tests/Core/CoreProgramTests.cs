@@ -1,0 +1,235 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace VELTETRA.Tests.Core;
+
+/// <summary>
+/// Starts VELTETRA.Core as a process with the stand-ins (stubs/bin first on PATH, the stub device,
+/// the Domain Manager stand-in), temp data folders and a free port, and calls it over HTTP.
+/// </summary>
+public sealed class CoreFixture : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    public readonly string Dir = Directory.CreateTempSubdirectory("veltetra-core-").FullName;
+    public readonly JsonNode Device;
+    public readonly string InstanceId;
+    public readonly HttpClient Http;
+    public readonly string Url;
+    private readonly Process _domainManager;
+    private readonly Process _core;
+    private readonly StringBuilder _coreOutput = new();
+
+    public CoreFixture()
+    {
+        File.Copy(Path.Combine(Root, "stubs", "device.json"), Path.Combine(Dir, "device.json"));
+        Device = JsonNode.Parse(File.ReadAllText(Path.Combine(Dir, "device.json")))!;
+
+        _domainManager = Start("python3", [Path.Combine(Root, "stubs", "domain-manager", "domain_manager.py"), "--port", "0"], Dir, new());
+        var line = _domainManager.StandardOutput.ReadLine()!;
+        var domainManagerUrl = line[line.IndexOf("http", StringComparison.Ordinal)..];
+        using var dm = new HttpClient { BaseAddress = new Uri(domainManagerUrl) };
+        InstanceId = dm.PostAsJsonAsync("api/instances", new { instanceType = "SOFTWARE", version = "1.0" }).Result
+            .Content.ReadFromJsonAsync<JsonNode>().Result!["instanceId"]!.GetValue<string>();
+        File.WriteAllText(Path.Combine(Dir, "identity"), $"SOFTWARE;1.0;{InstanceId}");
+        dm.PostAsJsonAsync("api/subdomains", new { instanceId = InstanceId, subdomain = "home", externalIp = "127.0.0.1" }).Result.EnsureSuccessStatusCode();
+
+        Url = $"http://127.0.0.1:{FreePort()}";
+        _core = StartCore(Dir, Environment(domainManagerUrl, Url), _coreOutput);
+        Http = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(30) };
+        var deadline = DateTime.UtcNow.AddSeconds(90);
+        while (true)
+        {
+            if (_core.HasExited) throw new Exception($"The Core exited ({_core.ExitCode}):\n{_coreOutput}");
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"The Core did not answer:\n{_coreOutput}");
+            try
+            {
+                if (Http.GetAsync("/device/info").Result.IsSuccessStatusCode) break;
+            }
+            catch (AggregateException) { }
+            Thread.Sleep(300);
+        }
+    }
+
+    public Dictionary<string, string> Environment(string domainManagerUrl, string url) => new()
+    {
+        ["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + System.Environment.GetEnvironmentVariable("PATH"),
+        ["VELTETRA_STUB_DEVICE"] = Path.Combine(Dir, "device.json"),
+        ["HOME"] = Dir,
+        ["Logging__DatabasePath"] = Path.Combine(Dir, "logs"),
+        ["Logging__ConfigPath"] = Dir,
+        ["Persistence__DatabasePath"] = Path.Combine(Dir, "db"),
+        ["Persistence__MasterPassword"] = "correct horse battery staple",
+        ["MAIN_OS_SHARED_SECRET"] = "core-test-secret",
+        ["DomainManager__BaseUrl"] = domainManagerUrl,
+        ["ASPNETCORE_URLS"] = url,
+    };
+
+    public static string CoreDirectory
+    {
+        get
+        {
+            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+            return Path.Combine(Root, "026_VELTETRACore", "bin", output.Parent!.Name, output.Name);
+        }
+    }
+
+    public static Process StartCore(string dir, Dictionary<string, string> env, StringBuilder output)
+    {
+        var core = Start(Path.Combine(CoreDirectory, "VELTETRA.Core"), [], dir, env);
+        core.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        core.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        core.BeginOutputReadLine();
+        core.BeginErrorReadLine();
+        return core;
+    }
+
+    public static Process Start(string file, string[] args, string dir, Dictionary<string, string> env)
+    {
+        var psi = new ProcessStartInfo(file) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (k, v) in env) psi.Environment[k] = v;
+        return Process.Start(psi)!;
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "VELTETRA.sln"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+
+    public void Dispose()
+    {
+        // Ctrl+C: the Core stops its monitors and workloads and exits by itself.
+        Process.Start("kill", ["-INT", _core.Id.ToString()])!.WaitForExit();
+        if (!_core.WaitForExit(15000)) _core.Kill(true);
+        _domainManager.Kill(true);
+        Http.Dispose();
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+}
+
+public class CoreProgramTests(CoreFixture core) : IClassFixture<CoreFixture>
+{
+    private async Task<JsonNode> Get(string path) =>
+        (await core.Http.GetFromJsonAsync<JsonNode>(path))!;
+
+    [Fact]
+    public async Task DeviceInfoAndCapabilitiesComeFromIdentityAndStubDevice()
+    {
+        var info = await Get("/device/info");
+        Assert.Equal("SOFTWARE", (string?)info["name"]);
+        Assert.Equal(core.InstanceId, (string?)info["instanceId"]);
+        Assert.Equal(new Uri(core.Url).Port, (int?)info["httpPort"]);
+        Assert.Equal(((string)core.Device["ethernet"]!["address"]!).Split('/')[0], (string?)info["lanIp"]);
+
+        var capabilities = await Get("/device/capabilities");
+        Assert.True((bool?)capabilities["network"]!["wifi"]);
+        Assert.True((bool?)capabilities["network"]!["ethernet"]);
+        Assert.Equal("WPAN", (string?)(await Get("/device/setup-defaults"))["networkMode"]);
+    }
+
+    [Fact]
+    public async Task WlanAndLanStateComeFromTheStubDevice()
+    {
+        var wlan = await Get("/wlan/state");
+        Assert.True((bool?)wlan["isConnected"]);
+        Assert.Equal((string?)core.Device["wifi"]!["connected"], (string?)wlan["ssid"]);
+        Assert.Equal(((string)core.Device["wifi"]!["address"]!).Split('/')[0], (string?)wlan["ipAddress"]);
+
+        var lan = await Get("/lan/state");
+        Assert.True((bool?)lan["isConnected"]);
+        Assert.Equal((string?)core.Device["ethernet"]!["gateway"], (string?)lan["gateway"]);
+    }
+
+    [Fact]
+    public async Task DomainManagerEligibilityAndIpComeFromTheStandIn()
+    {
+        var eligibility = await Get("/domain-manager/eligibility");
+        Assert.Equal(core.InstanceId, (string?)eligibility["instanceId"]);
+        Assert.Equal("home.veltetra.me", (string?)eligibility["existingFullDomain"]);
+        Assert.Equal("127.0.0.1", (string?)(await Get("/domain-manager/my-ip"))["ipAddress"]);
+    }
+
+    [Fact]
+    public async Task PersistenceLevelGoesToTraceWithRevertWindowAndBack()
+    {
+        var trace = await (await core.Http.PutAsJsonAsync("/config/logs/persistence-level", new { level = "Trace", revertAfterMinutes = 15 }))
+            .Content.ReadFromJsonAsync<JsonNode>();
+        Assert.Equal("Trace", (string?)trace!["current"]);
+        Assert.NotNull((string?)(await Get("/config/logs/persistence-level"))["revertsAtUtc"]);
+
+        var back = await (await core.Http.PutAsJsonAsync("/config/logs/persistence-level", new { level = "Debug" }))
+            .Content.ReadFromJsonAsync<JsonNode>();
+        Assert.Equal("Debug", (string?)back!["current"]);
+        Assert.Null(back["revertsAtUtc"]);
+    }
+
+    [Fact]
+    public async Task RaisedPersistenceLevelKeepsLowerEntriesOutOfRecentLogs()
+    {
+        await core.Http.PutAsJsonAsync("/config/logs/persistence-level", new { level = "Warning" });
+        await core.Http.GetAsync("/device/setup-defaults?probe=hidden");
+        await core.Http.PutAsJsonAsync("/config/logs/persistence-level", new { level = "Debug" });
+        await core.Http.GetAsync("/device/setup-defaults?probe=kept");
+
+        JsonArray logs = [];
+        for (var i = 0; i < 50 && !logs.ToJsonString().Contains("probe=kept"); i++)
+        {
+            await Task.Delay(200);
+            logs = (await core.Http.GetFromJsonAsync<JsonArray>("/logs/recent?level=Information&limit=500"))!;
+        }
+        // "Request starting" is written before the answer goes out, so before the level is lowered again.
+        var started = logs.Select(e => (string?)e!["message"] ?? "").Where(m => m.StartsWith("Request starting")).ToList();
+        Assert.Contains(started, m => m.Contains("probe=kept"));
+        Assert.DoesNotContain(started, m => m.Contains("probe=hidden"));
+        Assert.All(logs, e => Assert.NotEqual("Debug", (string?)e!["level"]));
+    }
+}
+
+public class CoreStartTests
+{
+    [Fact]
+    public void MissingMasterPasswordStopsTheStart()
+    {
+        var dir = Directory.CreateTempSubdirectory("veltetra-core-").FullName;
+        try
+        {
+            var output = new StringBuilder();
+            var env = new Dictionary<string, string>
+            {
+                ["HOME"] = dir,
+                ["Logging__DatabasePath"] = Path.Combine(dir, "logs"),
+                ["Logging__ConfigPath"] = dir,
+                ["Persistence__DatabasePath"] = Path.Combine(dir, "db"),
+                ["Persistence__MasterPassword"] = "",
+                ["PATH"] = Path.Combine(CoreFixture.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"),
+                ["ASPNETCORE_URLS"] = $"http://127.0.0.1:{CoreFixture.FreePort()}",
+            };
+            using var core = CoreFixture.StartCore(dir, env, output);
+            Assert.True(core.WaitForExit(60000), "the Core kept running");
+            core.WaitForExit();
+            Assert.NotEqual(0, core.ExitCode);
+            Assert.Contains("Persistence__MasterPassword", output.ToString());
+            Assert.False(Directory.Exists(Path.Combine(dir, "db")));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+}
