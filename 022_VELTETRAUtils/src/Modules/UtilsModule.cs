@@ -37,5 +37,6 @@ public class UtilsModule : Autofac.Module
         builder.RegisterType<IsPortAvailableAnswerProvider>().AsSelf();
         builder.RegisterType<ClosestAvailablePortNumberAnswerProvider>().AsSelf();
         builder.RegisterType<PlatformPackageManagerNameAnswerProvider>().AsSelf();
+        builder.RegisterType<IsPackageInstalledAnswerProvider>().AsSelf();
     }
 }

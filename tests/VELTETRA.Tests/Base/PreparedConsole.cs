@@ -1,0 +1,26 @@
+using Autofac;
+using VELTETRA.Knowledge.OperatingSystems.Linux.DI;
+using VELTETRA.Utils.Console;
+
+namespace VELTETRA.Tests.Base;
+
+/// <summary>
+/// The container as a console program builds it (ConsolePreparator), with its data in a temp folder.
+/// </summary>
+public sealed class PreparedConsole
+{
+    public string DataDirectory { get; } = Directory.CreateTempSubdirectory("veltetra-base-").FullName;
+
+    public IContainer Container { get; }
+
+    public PreparedConsole()
+    {
+        Environment.SetEnvironmentVariable("Logging__DatabasePath", Path.Combine(DataDirectory, "logs"));
+        Environment.SetEnvironmentVariable("Logging__ConfigPath", DataDirectory);
+        Container = ConsolePreparator.Prepare("SKBX", typeof(PreparedConsole).Assembly,
+            [typeof(KnowledgeOperatingSystemsLinuxModule).Assembly]).Container;
+    }
+}
+
+[CollectionDefinition("Process state", DisableParallelization = true)]
+public class ProcessStateCollection : ICollectionFixture<PreparedConsole>;

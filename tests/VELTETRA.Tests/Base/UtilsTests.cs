@@ -1,0 +1,58 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using Autofac;
+using VELTETRA.Meta;
+using VELTETRA.Utils.Network.AnswerProviders;
+using VELTETRA.Utils.Platform.DataObjects;
+using VELTETRA.Utils.SoftwarePackages.AnswerProviders;
+
+namespace VELTETRA.Tests.Base;
+
+[Collection("Process state")]
+public class UtilsTests(PreparedConsole console)
+{
+    [Fact]
+    public async Task PlatformInfoDescribesThisDebian()
+    {
+        var platform = await console.Container.Resolve<IArtifactResolver<PlatformInfo>>().ResolveAsync();
+        var extended = await console.Container.Resolve<IArtifactResolver<ExtendedPlatformInfo>>().ResolveAsync();
+        var osRelease = File.ReadAllText("/etc/os-release");
+
+        Assert.Equal(OS.Linux, platform.OperatingSystem);
+        Assert.Contains($"NAME=\"{extended.ExtendedAttributes.OperatingSystemSelfIdentifiedName}\"", osRelease);
+        Assert.Contains($"VERSION_ID=\"{extended.ExtendedAttributes.OperatingSystemSelfIdentifiedVersion}\"", osRelease);
+        Assert.Equal(RuntimeInformation.OSArchitecture == Architecture.X64 ? "x86_64" : "aarch64", extended.ExtendedAttributes.OperatingSystemSelfIdentifiedArchitecture);
+        Assert.Equal("apt", extended.ExtendedAttributes.PackageManager);
+    }
+
+    [Theory]
+    [InlineData("bash", true)]
+    [InlineData("veltetra-no-such-package", false)]
+    public async Task PackageInstalledAnswerFollowsApt(string package, bool installed)
+    {
+        var provider = console.Container.Resolve<IsPackageInstalledAnswerProvider>();
+
+        Assert.Equal(installed, await provider.IsTrueAsync(package));
+    }
+
+    [Fact]
+    public async Task ClosestAvailablePortSkipsATakenPort()
+    {
+        var listener = new TcpListener(IPAddress.Any, 0);
+        listener.Start();
+        try
+        {
+            var taken = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+            Assert.False(await console.Container.Resolve<IsPortAvailableAnswerProvider>().IsTrueAsync(taken.ToString()));
+            var closest = await console.Container.Resolve<ClosestAvailablePortNumberAnswerProvider>().AnswerAsync(taken.ToString());
+            Assert.True(closest > taken);
+            Assert.True(IsPortAvailableAnswerProvider.IsPortAvailable(closest));
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+}
