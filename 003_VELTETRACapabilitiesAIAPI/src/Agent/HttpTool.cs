@@ -26,19 +26,19 @@ public sealed class HttpTool : IAgentTool
         ToolCategory category,
         ToolSchema schema,
         HttpMethod method,
-        string pathTemplate,
+        string relativePath,
         string coreBase,
         HttpClient http,
-        Func<JsonElement, string>? buildJsonBody = null)
+        Func<JsonElement, string>? bodyFromArguments = null)
     {
         Name = name;
         Category = category;
         Schema = schema;
         _method = method;
-        _pathTemplate = pathTemplate;
+        _pathTemplate = relativePath;
         _coreBase = coreBase;
         _http = http;
-        _buildJsonBody = buildJsonBody;
+        _buildJsonBody = bodyFromArguments;
     }
 
     public async Task<ToolExecutionResult> ExecuteAsync(JsonElement args, string? userBearerToken, CancellationToken ct)

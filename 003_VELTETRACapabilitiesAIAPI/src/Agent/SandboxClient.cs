@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 
 namespace VELTETRA.Capabilities.AI.API.Agent;
 
@@ -18,6 +19,8 @@ public sealed class SandboxClient
         _logger = logger;
         // 120s default
         _http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
+        // The sandbox answers 401 without the secret both sides read from MAIN_OS_SHARED_SECRET.
+        _http.DefaultRequestHeaders.Add("X-Sandbox-Auth", Environment.GetEnvironmentVariable("MAIN_OS_SHARED_SECRET") ?? "");
     }
 
     public string BaseUrl => _baseUrl;

@@ -100,6 +100,11 @@ public sealed class HarmonyParser
         if (this._state == State.InMessage && this._buffer.Length > 0) {
             events.Add(new ContentChunk(this._currentChannel, this._buffer.ToString()));
         }
+        else if (this._state == State.Initial && this._buffer.Length > 0) {
+            // No Harmony marker at all: the bare text is the answer.
+            events.Add(new HeaderStart("assistant", HarmonyChannel.Final, null, null));
+            events.Add(new ContentChunk(HarmonyChannel.Final, this._buffer.ToString()));
+        }
         else if (this._state == State.InHeader) {
             // Header never reached `<|message|>`; the model may have
             // closed with the LeniencyD malformation
@@ -320,15 +325,8 @@ public sealed class HarmonyParser
             tokenStart = chanIdx;
         }
         else {
-            // Neither token present — drop any non-token prefix and wait.
-            int tail = HarmonyParser.PossiblePartialTokenStart(buf);
-            if (tail > 0) {
-                this._buffer.Remove(0, tail);
-            }
-            else if (buf.Length > HarmonyParser.MaxTokenLen) {
-                this._buffer.Remove(0, buf.Length - HarmonyParser.MaxTokenLen);
-            }
-
+            // Neither token present — hold the text and wait: it is dropped
+            // when an opening token follows, and is the answer if none does.
             return false;
         }
 
