@@ -29,9 +29,11 @@ public sealed class CoreFixture : IDisposable
         File.Copy(Path.Combine(Root, "stubs", "device.json"), Path.Combine(Dir, "device.json"));
         Device = JsonNode.Parse(File.ReadAllText(Path.Combine(Dir, "device.json")))!;
 
-        _domainManager = Start("python3", [Path.Combine(Root, "stubs", "domain-manager", "domain_manager.py"), "--port", "0"], Dir, new());
-        var line = _domainManager.StandardOutput.ReadLine()!;
-        var domainManagerUrl = line[line.IndexOf("http", StringComparison.Ordinal)..];
+        var dmOutput = new StringBuilder();
+        _domainManager = Start("python3", [Path.Combine(Root, "stubs", "domain-manager", "domain_manager.py"), "--port", "0"], Dir, new(), dmOutput);
+        WaitUntil(() => { lock (dmOutput) return dmOutput.ToString().Contains("listening on"); }, _domainManager, dmOutput);
+        var line = dmOutput.ToString().Split('\n').First(l => l.Contains("listening on"));
+        var domainManagerUrl = line[line.IndexOf("http", StringComparison.Ordinal)..].Trim();
         using var dm = new HttpClient { BaseAddress = new Uri(domainManagerUrl) };
         InstanceId = dm.PostAsJsonAsync("api/instances", new { instanceType = "SOFTWARE", version = "1.0" }).Result
             .Content.ReadFromJsonAsync<JsonNode>().Result!["instanceId"]!.GetValue<string>();
@@ -41,16 +43,24 @@ public sealed class CoreFixture : IDisposable
         Url = $"http://127.0.0.1:{FreePort()}";
         _core = StartCore(Dir, Environment(domainManagerUrl, Url), _coreOutput);
         Http = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(30) };
+        // Ready once the network monitor's first poll has filled the state.
+        WaitUntil(() => Answers(Http, "/lan/state") && Http.GetStringAsync("/lan/state").Result.Contains("isConnected"), _core, _coreOutput);
+    }
+
+    public static bool Answers(HttpClient http, string path)
+    {
+        try { return http.GetAsync(path).Result.IsSuccessStatusCode; }
+        catch (AggregateException) { return false; }
+    }
+
+    /// <summary>Waits up to 90 s for the condition while the process runs; fails with its output otherwise.</summary>
+    public static void WaitUntil(Func<bool> condition, Process process, StringBuilder output)
+    {
         var deadline = DateTime.UtcNow.AddSeconds(90);
-        while (true)
+        while (!condition())
         {
-            if (_core.HasExited) throw new Exception($"The Core exited ({_core.ExitCode}):\n{_coreOutput}");
-            if (DateTime.UtcNow > deadline) throw new TimeoutException($"The Core did not answer:\n{_coreOutput}");
-            try
-            {
-                if (Http.GetAsync("/device/info").Result.IsSuccessStatusCode) break;
-            }
-            catch (AggregateException) { }
+            if (process.HasExited) throw new Exception($"{process.StartInfo.FileName} exited ({process.ExitCode}):\n{output}");
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"{process.StartInfo.FileName} did not answer:\n{output}");
             Thread.Sleep(300);
         }
     }
@@ -78,22 +88,20 @@ public sealed class CoreFixture : IDisposable
         }
     }
 
-    public static Process StartCore(string dir, Dictionary<string, string> env, StringBuilder output)
-    {
-        var core = Start(Path.Combine(CoreDirectory, "VELTETRA.Core"), [], dir, env);
-        core.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        core.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        core.BeginOutputReadLine();
-        core.BeginErrorReadLine();
-        return core;
-    }
+    public static Process StartCore(string dir, Dictionary<string, string> env, StringBuilder output) =>
+        Start(Path.Combine(CoreDirectory, "VELTETRA.Core"), [], dir, env, output);
 
-    public static Process Start(string file, string[] args, string dir, Dictionary<string, string> env)
+    public static Process Start(string file, string[] args, string dir, Dictionary<string, string> env, StringBuilder output)
     {
         var psi = new ProcessStartInfo(file) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
         foreach (var (k, v) in env) psi.Environment[k] = v;
-        return Process.Start(psi)!;
+        var process = Process.Start(psi)!;
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
     }
 
     public static int FreePort()
@@ -198,6 +206,36 @@ public class CoreProgramTests(CoreFixture core) : IClassFixture<CoreFixture>
         Assert.Contains(started, m => m.Contains("probe=kept"));
         Assert.DoesNotContain(started, m => m.Contains("probe=hidden"));
         Assert.All(logs, e => Assert.NotEqual("Debug", (string?)e!["level"]));
+    }
+
+    [Fact]
+    public async Task AIApiAnswersAnAdministratorQuestionWithTheCoresLanState()
+    {
+        int inferencePort = CoreFixture.FreePort(), apiPort = CoreFixture.FreePort();
+        var env = new Dictionary<string, string>
+        {
+            ["HOME"] = core.Dir,
+            ["VELTETRA_INFERENCE_PORT"] = inferencePort.ToString(),
+            ["VELTETRA_CORE_URL"] = core.Url,
+        };
+        var output = new StringBuilder();
+        using var inference = CoreFixture.Start("python3", [Path.Combine(CoreFixture.Root, "stubs", "inference", "server.py"), inferencePort.ToString()], core.Dir, env, output);
+        using var api = CoreFixture.Start(Path.Combine(CoreFixture.CoreDirectory, "capabilities", "ai-api", "VELTETRA.Capabilities.AI.API"), [apiPort.ToString()], core.Dir, env, output);
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{apiPort}") };
+            CoreFixture.WaitUntil(() => CoreFixture.Answers(http, "/health"), api, output);
+
+            var turn = await (await http.PostAsJsonAsync("/agents/administrator/chat", new { message = "Please check get_lan_state" }))
+                .Content.ReadAsStringAsync();
+
+            Assert.Contains($"ipAddress is {((string)core.Device["ethernet"]!["address"]!).Split('/')[0]}", turn);
+        }
+        finally
+        {
+            inference.Kill(true);
+            api.Kill(true);
+        }
     }
 }
 
