@@ -39,6 +39,11 @@ public interface IWorkloadHost
     Task<bool> IsReachableAsync(CancellationToken ct = default);
 
     /// <summary>
+    /// Check the definition's prerequisites against this host.
+    /// </summary>
+    Task<HostPrerequisiteCheckResult> CheckPrerequisitesAsync(IWorkloadDefinition definition, CancellationToken ct = default);
+
+    /// <summary>
     /// Install a workload to this host.
     /// If specStages is supplied, those typed stages are used instead of the
     /// stages hardcoded in the definition (#205 Step 3 — KnowledgeSpec stages

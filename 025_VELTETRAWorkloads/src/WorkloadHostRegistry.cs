@@ -6,17 +6,6 @@ using Microsoft.Extensions.Logging;
 
 namespace VELTETRA.Workloads;
 
-/// <summary>Registry for all IWorkloadHost implementations.</summary>
-public interface IWorkloadHostRegistry
-{
-    void Register(IWorkloadHost host);
-    void Unregister(string hostId);
-    IWorkloadHost? GetHost(string hostId);
-    IReadOnlyList<IWorkloadHost> GetHosts();
-    event Action<IWorkloadHost> HostRegistered;
-    event Action<string> HostUnregistered;
-}
-
 public class WorkloadHostRegistry : IWorkloadHostRegistry
 {
     private readonly ConcurrentDictionary<string, IWorkloadHost> _hosts = new();

@@ -5,6 +5,7 @@ using VELTETRA.Persistence.Encrypted.Host.Entities;
 using VELTETRA.Persistence.Encrypted.Host.Repositories;
 using Microsoft.Extensions.Logging;
 using VELTETRA.Workloads.Capabilities;
+using VELTETRA.Workloads.Paths;
 
 namespace VELTETRA.Workloads;
 
@@ -116,7 +117,7 @@ public class WorkloadManager : IWorkloadManager
                 }
             }
 
-            var result = await host.InstallAsync(definition, instance.Config, OnProgress, installStages, ct);
+            var result = await host.InstallAsync(definition, instance.Config, installStages, OnProgress, ct);
             instance.State = result.Success ? WorkloadLifecycleState.Installed : WorkloadLifecycleState.Error;
             instance.StatusMessage = result.Success ? "Installed" : "Installation failed";
             instance.Error = result.Error;
@@ -257,7 +258,7 @@ public class WorkloadManager : IWorkloadManager
                 _progressNotifier?.NotifyStateChangedAsync(instance.WorkloadId, "error", result.Error!);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             instance.State = WorkloadLifecycleState.Error;
             instance.Error = ex.Message;

@@ -1,4 +1,4 @@
-namespace VELTETRA.Workloads;
+namespace VELTETRA.Workloads.Paths;
 
 /// <summary>
 /// Single source of truth for where workloads live on disk.

@@ -68,3 +68,54 @@ public class WorkloadHealthResult
     public int? ExitCode { get; set; }
     public IReadOnlyList<string> RecentStderr { get; set; } = [];
 }
+
+public class HostInfo
+{
+    public string Hostname { get; set; } = string.Empty;
+    public string OS { get; set; } = string.Empty;
+    public string Architecture { get; set; } = string.Empty;
+    public long AvailableRamMB { get; set; }
+    public bool HasGpu { get; set; }
+    public string? GpuDescription { get; set; }
+}
+
+public class WorkloadInstanceConfig
+{
+    public Dictionary<string, string> Values { get; set; } = new();
+}
+
+public class StartCommand
+{
+    public string Executable { get; set; } = string.Empty;
+    public string[] Arguments { get; set; } = [];
+    public Dictionary<string, string> EnvironmentVariables { get; set; } = new();
+}
+
+public class InstallStep
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
+    public string Command { get; set; } = string.Empty;
+    public string? Arguments { get; set; }
+    public bool StreamOutput { get; set; }
+    public int EstimatedDurationSeconds { get; set; }
+    public string? ComponentId { get; set; }
+    public string? TargetPath { get; set; }
+    public Dictionary<string, string>? DownloadHints { get; set; }
+}
+
+public class HostPrerequisiteCheckResult
+{
+    public bool AllMet { get; set; }
+    public List<MissingPrerequisite> Missing { get; set; } = [];
+}
+
+public class MissingPrerequisite
+{
+    public string Name { get; set; } = string.Empty;
+    /// <summary>True when VELTETRA can install it itself (`install-prerequisites`).</summary>
+    public bool BuiltIn { get; set; }
+    public string? BuiltInTool { get; set; }
+}

@@ -25,6 +25,10 @@ namespace VELTETRA.Workloads.Hosts
         public Task<bool> IsReachableAsync(CancellationToken ct = default)
             => throw new NotImplementedException("Remote host support is not yet implemented.");
 
+        public Task<HostPrerequisiteCheckResult> CheckPrerequisitesAsync(IWorkloadDefinition definition,
+            CancellationToken ct = default)
+            => throw new NotImplementedException("Remote host support is not yet implemented.");
+
         public Task<InstallResult> InstallAsync(IWorkloadDefinition definition,
             WorkloadInstanceConfig config, List<InstallStageSpec>? specStages = null,
             Action<InstallProgress>? onProgress = null,
