@@ -93,7 +93,7 @@ public static class CoreEndpoints
     private static async Task<IResult> Answer<T>(Func<Task<T>> call)
     {
         try { return Results.Ok(await call()); }
-        catch (Exception ex) { return Results.Problem(ex.Message, statusCode: StatusCodes.Status502BadGateway); }
+        catch (Exception ex) { return Results.Problem(ex.Message); }
     }
 
     private static readonly HttpClient Http = new();

@@ -35,10 +35,13 @@ public sealed class CoreFixture : IDisposable
         var line = dmOutput.ToString().Split('\n').First(l => l.Contains("listening on"));
         var domainManagerUrl = line[line.IndexOf("http", StringComparison.Ordinal)..].Trim();
         using var dm = new HttpClient { BaseAddress = new Uri(domainManagerUrl) };
-        InstanceId = dm.PostAsJsonAsync("api/instances", new { instanceType = "SOFTWARE", version = "1.0" }).Result
+        // The stand-in reads bodies by Content-Length, so no chunked JSON content.
+        HttpResponseMessage Post(string path, object body) =>
+            dm.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        InstanceId = Post("api/instances", new { instanceType = "SOFTWARE", version = "1.0" })
             .Content.ReadFromJsonAsync<JsonNode>().Result!["instanceId"]!.GetValue<string>();
         File.WriteAllText(Path.Combine(Dir, "identity"), $"SOFTWARE;1.0;{InstanceId}");
-        dm.PostAsJsonAsync("api/subdomains", new { instanceId = InstanceId, subdomain = "home", externalIp = "127.0.0.1" }).Result.EnsureSuccessStatusCode();
+        Post("api/subdomains", new { instanceId = InstanceId, subdomain = "home", externalIp = "127.0.0.1" });
 
         Url = $"http://127.0.0.1:{FreePort()}";
         _core = StartCore(Dir, Environment(domainManagerUrl, Url), _coreOutput);
@@ -206,6 +209,43 @@ public class CoreProgramTests(CoreFixture core) : IClassFixture<CoreFixture>
         Assert.Contains(started, m => m.Contains("probe=kept"));
         Assert.DoesNotContain(started, m => m.Contains("probe=hidden"));
         Assert.All(logs, e => Assert.NotEqual("Debug", (string?)e!["level"]));
+    }
+
+    [Fact]
+    public async Task WorkloadsAndHostsListDefinitionsAndTheLocalHost()
+    {
+        var workloads = (await core.Http.GetFromJsonAsync<JsonArray>("/workloads"))!;
+        Assert.Equal(["ai-api", "ai-inference", "ai-sandbox"], workloads.Select(w => (string)w!["id"]!).Order());
+        Assert.Contains(workloads, w => w!["requirements"]!["supportedOS"]!.ToJsonString() == "[\"macOS\"]");
+
+        var host = Assert.Single((await core.Http.GetFromJsonAsync<JsonArray>("/hosts"))!)!;
+        Assert.Equal("local", (string?)host["id"]);
+        Assert.Equal("Linux", (string?)host["info"]!["os"]);
+        Assert.Empty(host["instances"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task AIAssistantInstallIsRefusedOnLinuxForAIInferencePrerequisites()
+    {
+        Assert.Equal(HttpStatusCode.Accepted, (await core.Http.PostAsync("/capabilities/ai-assistant/install", null)).StatusCode);
+
+        JsonNode? capability = null;
+        for (var i = 0; i < 100 && (string?)capability?["status"] != "error"; i++)
+        {
+            await Task.Delay(100);
+            capability = await core.Http.GetFromJsonAsync<JsonNode>("/capabilities/ai-assistant");
+        }
+        Assert.Equal("error", (string?)capability!["status"]);
+        Assert.StartsWith("ai-inference: Requires macOS", (string?)capability["error"]);
+        Assert.Empty((await core.Http.GetFromJsonAsync<JsonArray>("/hosts"))![0]!["instances"]!.AsArray());
+    }
+
+    [Theory]
+    [InlineData("/capabilities/no-such-capability")]
+    [InlineData("/capabilities/ai-assistant/api/health")] // not running: no port to pass the call on to
+    public async Task CapabilityRoutesAnswerNotFoundWithoutACapabilityOrItsPort(string path)
+    {
+        Assert.Equal(HttpStatusCode.NotFound, (await core.Http.GetAsync(path)).StatusCode);
     }
 
     [Fact]
