@@ -125,8 +125,8 @@ public sealed class CoreFixture : IDisposable
 
     public void Dispose()
     {
-        // Ctrl+C: the Core stops its monitors and workloads and exits by itself.
-        Process.Start("kill", ["-INT", _core.Id.ToString()])!.WaitForExit();
+        // SIGTERM: the Core stops its monitors and workloads and exits by itself.
+        Process.Start("kill", ["-TERM", _core.Id.ToString()])!.WaitForExit();
         if (!_core.WaitForExit(15000)) _core.Kill(true);
         _domainManager.Kill(true);
         Http.Dispose();
