@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 using VELTETRA.DomainManager.Client.DTOs;
 
 namespace VELTETRA.DomainManager.Client;
@@ -69,7 +71,10 @@ public class DomainManagerApiClient : IDomainManagerApiClient
 
     private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(method, path) { Content = body == null ? null : JsonContent.Create(body) };
+        using var request = new HttpRequestMessage(method, path) 
+        {
+            Content = body == null ? null : new StringContent(JsonSerializer.Serialize(body, JsonSerializerOptions.Web), Encoding.UTF8, "application/json")
+        };
         using HttpResponseMessage response = await _httpClient.SendAsync(request, ct);
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<T>(ct))!;
