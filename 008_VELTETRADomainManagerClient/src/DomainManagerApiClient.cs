@@ -71,7 +71,7 @@ public class DomainManagerApiClient : IDomainManagerApiClient
 
     private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(method, path) 
+        using var request = new HttpRequestMessage(method, path)
         {
             Content = body == null ? null : new StringContent(JsonSerializer.Serialize(body, JsonSerializerOptions.Web), Encoding.UTF8, "application/json")
         };
