@@ -103,14 +103,11 @@ public class HotspotManager : ISupportsInteractions
 		TaskCompletionSource<bool> dependencyTcs = null
 	)
 	{
-		if (
-			string.IsNullOrEmpty(
-				parameters
-					.SkipWhile(p => p != "webInterfacePort")
-					.Skip(1)
-					.FirstOrDefault()
-			)
-		)
+		string webInterfacePort = parameters
+			.SkipWhile(p => p != "webInterfacePort")
+			.Skip(1)
+			.FirstOrDefault();
+		if (string.IsNullOrEmpty(webInterfacePort))
 		{
 			throw new ArgumentException(
 				"Web interface port must be specified when starting the hotspot."
@@ -120,7 +117,7 @@ public class HotspotManager : ISupportsInteractions
 		await Check(parameters, ct);
 		await EnsureDependenciesInstalled(ct);
 
-		await EnsurePlatformConfigured(ct);
+		await EnsurePlatformConfigured(int.Parse(webInterfacePort), ct);
 
 		if (dependencyTcs is not null)
 		{
@@ -138,9 +135,10 @@ public class HotspotManager : ISupportsInteractions
 		isInitialized = true;
 	}
 
-	private Task DoActualAPStart(CancellationToken ct)
+	private async Task DoActualAPStart(CancellationToken ct)
 	{
-		return Task.CompletedTask;
+		await _platformConfigurator.EnableRadioWifi();
+		await _platformConfigurator.EnsureAPAdded();
 	}
 
 	private async Task CheckIfHardwareSupported(bool apAndClientMode, CancellationToken ct)
@@ -164,7 +162,15 @@ public class HotspotManager : ISupportsInteractions
 			);
 	}
 
-	private Task EnsurePlatformConfigured(CancellationToken ct) => Task.CompletedTask;
+	private async Task EnsurePlatformConfigured(int webInterfacePort, CancellationToken ct)
+	{
+		await _platformConfigurator.SetNftablesConfiguration();
+		await _platformConfigurator.ReloadNftables();
+		await _platformConfigurator.AddDnsmasqConfiguration();
+		await _platformConfigurator.EnsureNginxIsDisabled();
+		await _platformConfigurator.SetupNginxSites(webInterfacePort);
+		await _platformConfigurator.RestartNetworkManager();
+	}
 
 	private async Task EnsureDependenciesInstalled(CancellationToken ct)
 	{

@@ -34,6 +34,8 @@ public class HotspotModule : Autofac.Module
 		builder.RegisterType<IsSystemdUnitPresentAnswerProvider>().AsSelf();
 		builder.RegisterType<IsNetworkManagerUsedAnswerProvider>().AsSelf();
 		builder.RegisterType<IsAPandWirelessClientCapableInterfacePresentAnswerProvider>().AsSelf();
+		builder.RegisterType<IsAPandWirelessClientCapableInterfaceSetPresentAnswerProvider>().AsSelf();
+		builder.RegisterType<IsAPandWirelessClientCapabilityPresentAnswerProvider>().AsSelf();
 		builder.RegisterType<IsAPmodeCapableInterfacePresentAnswerProvider>().AsSelf();
 		builder.RegisterType<IsPackageInstalledAnswerProvider>().AsSelf();
 		builder.RegisterType<ListOfAvailableWifiNetworksRetrievalSolution>().AsSelf();
