@@ -125,7 +125,8 @@ public sealed class EncryptedPersistenceTests : IDisposable
         await repo.UpsertAsync(new WorkloadInstanceEntity { InstanceId = "i2", WorkloadId = "ai-sandbox", HostId = "other", State = "Stopped" });
         await repo.UpsertAsync(new WorkloadInstanceEntity { InstanceId = "i1", WorkloadId = "ai-api", HostId = "local", State = "Running", Port = 8881, ShouldBeRunning = true });
 
-        Assert.Equal(("Running", 8881), ((await repo.GetByInstanceIdAsync("i1"))!.State, (await repo.GetByInstanceIdAsync("i1"))!.Port));
+        var instance = await repo.GetByInstanceIdAsync("i1");
+        Assert.Equal(("Running", 8881, true), (instance!.State, instance.Port, instance.ShouldBeRunning));
         Assert.Equal(new[] { "i1" }, (await repo.ListByHostIdAsync("local")).Select(i => i.InstanceId));
         Assert.True(await repo.DeleteByInstanceIdAsync("i2"));
         Assert.False(await repo.DeleteByInstanceIdAsync("i2"));
