@@ -4,6 +4,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SQLite;
+using VELTETRA.Logging.DI;
+using VELTETRA.Logging.Services;
 using VELTETRA.Persistence.Encrypted;
 using VELTETRA.Persistence.Encrypted.DI;
 using VELTETRA.Persistence.Encrypted.Entities;
@@ -26,10 +28,16 @@ public sealed class EncryptedPersistenceTests : IDisposable
     {
         var builder = new ContainerBuilder();
         builder.RegisterInstance<IConfiguration>(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["Persistence:DatabasePath"] = _dir }).Build());
+            .AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Persistence:DatabasePath"] = _dir,
+                ["Logging:DatabasePath"] = Path.Combine(_dir, "logs"),
+                ["Logging:ConfigPath"] = _dir,
+            }).Build());
         builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
         builder.RegisterGeneric(typeof(NullLogger<>)).As(typeof(ILogger<>));
         builder.RegisterModule(new EncryptedPersistenceModule());
+        builder.RegisterModule(new LoggingModule());
         var container = builder.Build();
         _containers.Add(container);
         if (password != null)
@@ -150,6 +158,20 @@ public sealed class EncryptedPersistenceTests : IDisposable
         var locked = Build(password: null);
         await Assert.ThrowsAsync<DatabaseNotInitializedException>(() => locked.Resolve<ISecretRepository>().GetByKeyAsync("k"));
         await Assert.ThrowsAsync<DatabaseNotInitializedException>(() => locked.Resolve<IWorkloadInstanceRepository>().GetAllAsync());
+    }
+
+    [Fact]
+    public async Task OperationLogs_StayPlainSqliteBesideTheEncryptedDatabases()
+    {
+        var container = Build(password: null);
+        var logger = container.Resolve<IOperationLogger>();
+        container.Resolve<EncryptedDatabaseConnectionManager>().Initialize(Password);
+        await container.Resolve<ISecretRepository>().SaveSecretAsync("k", "v");
+        await logger.LogOperationAsync("SecretSaved", "after the encrypted write");
+
+        Assert.Equal(2, await logger.GetLogCountAsync());
+        Assert.True(IsPlainSqlite(Directory.GetFiles(Path.Combine(_dir, "logs"), "operations.*.db").Single()));
+        Assert.False(IsPlainSqlite(Path.Combine(_dir, "config.db")));
     }
 
     private static bool IsPlainSqlite(string path) =>
