@@ -64,7 +64,7 @@ def harmony(messages):
 
 def summary(messages):
     prompt = messages[-1].get("content", "") if messages else ""
-    lines = [l for l in prompt.splitlines() if l.startswith("[")]
+    lines = [l for l in prompt.partition("New messages: ")[2].splitlines() if l.startswith("[")]
     short = "; ".join(l if len(l) <= 60 else l[:57] + "..." for l in lines)
     return (f"<|channel|>analysis<|message|>Summarise {len(lines)} messages.<|end|>"
             f"<|start|>assistant<|channel|>final<|message|>Earlier: {short}<|return|>")

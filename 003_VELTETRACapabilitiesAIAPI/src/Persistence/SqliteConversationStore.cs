@@ -33,7 +33,7 @@ public sealed class SqliteConversationStore : IConversationStore
 
     public long AppendMessage(string role, string channel, string? recipient, string content) =>
         (long)Scalar("INSERT INTO messages(role, channel, recipient, content, token_count, created_at) VALUES($r, $c, $to, $t, $n, $at); SELECT last_insert_rowid();",
-            ("$r", role), ("$c", channel), ("$to", recipient), ("$t", content), ("$n", _tokens.Count(content)), ("$at", Now()))!;
+            ("$r", role), ("$c", channel.Length == 0 ? null : channel), ("$to", recipient), ("$t", content), ("$n", _tokens.Count(content)), ("$at", Now()))!;
 
     public IReadOnlyList<StoredMessage> LoadLiveMessages() =>
         Query("SELECT id, role, channel, recipient, content, token_count, created_at FROM messages WHERE archived = 0 ORDER BY id",

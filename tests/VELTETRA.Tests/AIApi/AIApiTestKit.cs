@@ -6,7 +6,7 @@ using System.Net.Sockets;
 namespace VELTETRA.Tests.AIApi;
 
 /// <summary>A tiny HTTP server on a free 127.0.0.1 port; records "METHOD path?query|bearer|body" per request.</summary>
-internal sealed class LocalServer : IDisposable
+public sealed class LocalServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     public ConcurrentQueue<string> Seen { get; } = new();
@@ -50,15 +50,16 @@ internal static class AIApiTestKit
         return port;
     }
 
-    /// <summary>Starts a program (a .dll next to the tests, or a script) and waits until its /health answers.</summary>
-    public static async Task<Process> StartAsync(string program, int port, IDictionary<string, string>? env = null)
+    /// <summary>Starts a program (an executable under the test output, or a Python script) with HOME
+    /// in <paramref name="home"/> and waits until its /health answers.</summary>
+    public static async Task<Process> StartAsync(string program, int port, string home, IDictionary<string, string>? env = null)
     {
         var psi = program.EndsWith(".py")
             ? new ProcessStartInfo("python3") { ArgumentList = { program, port.ToString() } }
-            : new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, program), port.ToString() } };
+            : new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, program)) { ArgumentList = { port.ToString() } };
         psi.RedirectStandardOutput = psi.RedirectStandardError = true;
         psi.Environment["MAIN_OS_SHARED_SECRET"] = Secret;
-        psi.Environment["HOME"] = Directory.CreateTempSubdirectory("aiapi-home").FullName;
+        psi.Environment["HOME"] = home;
         foreach (var (k, v) in env ?? new Dictionary<string, string>()) psi.Environment[k] = v;
         var p = Process.Start(psi)!;
         p.OutputDataReceived += (_, _) => { };
