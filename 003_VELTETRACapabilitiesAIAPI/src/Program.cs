@@ -18,8 +18,9 @@ builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 var app = builder.Build();
 var loggers = app.Services.GetRequiredService<ILoggerFactory>();
 
-// One client for inference (streams may run long) and the Core.
-var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+// One client for inference and the Core. Streamed inference is read past the headers, which
+// the timeout does not cover; a long prompt may take minutes to its first token.
+var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
 var tokens = new HeuristicTokenCounter();
 IConversationStore StoreOf(string agentId) => new SqliteConversationStore(SqliteConversationStore.DefaultPath(agentId), tokens);
 IAgent[] agents =
