@@ -1,7 +1,7 @@
 namespace VELTETRA.Workloads.Capabilities;
 
 /// <summary>
-/// A capability as its spec file (capabilities/{id}.json beside the program) describes it:
+/// A capability as its spec file (knowledge/{id}.json beside the program) describes it:
 /// the workloads it is made of, in install and start order.
 /// </summary>
 public class CapabilitySpec
