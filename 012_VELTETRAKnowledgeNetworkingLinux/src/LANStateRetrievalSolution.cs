@@ -115,7 +115,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
     private async Task<string> GetGateway(string interfaceName)
     {
         var result = await _virtualCli.ExecuteCommand(
-            $"ip route show default",
+            $"ip route show default dev {interfaceName}",
             String.Empty, useShell: true);
         var match = Regex.Match(result.StandardOutput, @"default via (\d+\.\d+\.\d+\.\d+)");
         return match.Success ? match.Groups[1].Value : String.Empty;

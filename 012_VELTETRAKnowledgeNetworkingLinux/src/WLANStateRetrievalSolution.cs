@@ -135,7 +135,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
 
     private async Task<string> GetGateway(string interfaceName)
     {
-        var command = "ip route show default";
+        var command = $"ip route show default dev {interfaceName}";
         var result  = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
         var match   = Regex.Match(result.StandardOutput, @"default via (\d+\.\d+\.\d+\.\d+)");
 
