@@ -135,8 +135,8 @@ public sealed class SummaryManager
             stream = false,
             max_tokens = 4000,
             temperature = 0.3,
-            top_p = 1.15,
-            repeat_last_n = 256,
+            repetition_penalty = 1.15,
+            repetition_context_size = 256,
         });
 
         using var req = new HttpRequestMessage(HttpMethod.Post, _inferenceBase + "/v1/chat/completions")
