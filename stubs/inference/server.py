@@ -99,6 +99,8 @@ class Handler(BaseHTTPRequestHandler):
         req = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
         model, messages = req.get("model", "gpt-oss-20b"), req.get("messages", [])
         models.add(model)
+        if not 0 < req.get("top_p", 1) <= 1:
+            return self.reply(400, {"error": "top_p must be at most 1"})
         made = int(time.time())
         if not req.get("stream"):
             content = cut(summary(messages), req.get("stop"))
