@@ -64,7 +64,7 @@ def harmony(messages):
 
 def summary(messages):
     prompt = messages[-1].get("content", "") if messages else ""
-    lines = [l for l in prompt.splitlines() if l.startswith("[")]
+    lines = [l for l in prompt.partition("New messages: ")[2].splitlines() if l.startswith("[")]
     short = "; ".join(l if len(l) <= 60 else l[:57] + "..." for l in lines)
     return (f"<|channel|>analysis<|message|>Summarise {len(lines)} messages.<|end|>"
             f"<|start|>assistant<|channel|>final<|message|>Earlier: {short}<|return|>")
@@ -99,6 +99,8 @@ class Handler(BaseHTTPRequestHandler):
         req = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
         model, messages = req.get("model", "gpt-oss-20b"), req.get("messages", [])
         models.add(model)
+        if not 0 < req.get("top_p", 1) <= 1:
+            return self.reply(400, {"error": "top_p must be at most 1"})
         made = int(time.time())
         if not req.get("stream"):
             content = cut(summary(messages), req.get("stop"))
