@@ -1,6 +1,5 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
-using Microsoft.Extensions.Configuration;
 using VELTETRA.Core;
 using VELTETRA.DomainManager.Client;
 using VELTETRA.Logging.Services;
@@ -36,7 +35,7 @@ var domainMonitor = container.Resolve<DomainManagerStateMonitor>();
 networkMonitor.SetInternetStateChangedCallback(available => { if (available) domainMonitor.Start(); else domainMonitor.Stop(); });
 var logRotation = container.Resolve<ILogRotationConfigStore>();
 var logRetention = new LogRetentionService(container.Resolve<IOperationLogger>(),
-    container.Resolve<Microsoft.Extensions.Logging.ILogger<LogRetentionService>>(), () => logRotation.Get().ClampedRetentionDays);
+    container.Resolve<ILogger<LogRetentionService>>(), () => logRotation.Get().ClampedRetentionDays);
 await networkMonitor.StartAsync(stopping);
 await logRetention.StartAsync(stopping);
 
