@@ -19,8 +19,9 @@ models = {"gpt-oss-20b"}  # grows with the model names requests use
 
 
 def tools_of(messages):
-    """{name: [param, ...]} from the TypeScript-style declarations in the developer message."""
-    dev = "\n".join(m.get("content") or "" for m in messages if m.get("role") == "developer")
+    """{name: [param, ...]} from the TypeScript-style declarations in the developer message, which the
+    gpt-oss chat template reads from the first message only."""
+    dev = messages[0].get("content") or "" if messages and messages[0].get("role") in ("developer", "system") else ""
     tools = {}
     for name, params in re.findall(r"type (\w+) = (?:\(\) => any;|\(_: \{\n(.*?)\n    \}\) => any;)", dev, re.S):
         tools[name] = re.findall(r"^\s+(\w+)\??: ", params, re.M)

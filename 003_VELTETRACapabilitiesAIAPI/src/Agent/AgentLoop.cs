@@ -167,6 +167,7 @@ public sealed class AgentLoop
         {
             model = _modelId,
             messages = RenderMessages(agent),
+            chat_template_kwargs = new { model_identity = agent.PromptConfig.Identity, reasoning_effort = agent.PromptConfig.ReasoningLevel },
             stream = true,
             stop = _dialect.StopSequences,
             max_tokens = 4096,
@@ -187,20 +188,21 @@ public sealed class AgentLoop
         }
     }
 
-    /// <summary>System and developer messages (with the latest summary), then the live messages.</summary>
+    /// <summary>
+    /// The developer message (with the latest summary) first, then the live messages. The server's gpt-oss chat
+    /// template renders the system message (identity, knowledge cutoff, date, reasoning level) from
+    /// chat_template_kwargs and reads the developer text from the first message only.
+    /// </summary>
     private static List<object> RenderMessages(IAgent agent)
     {
         var p = agent.PromptConfig;
-        var system = $"{p.Identity}\nKnowledge cutoff: {p.KnowledgeCutoff}\nCurrent date: {DateTime.Now:yyyy-MM-dd}\n\n" +
-                     $"Reasoning: {p.ReasoningLevel}\n\n" +
-                     "# Valid channels: analysis, commentary, final. Channel must be included for every message.\n" +
-                     "Calls to these tools must go to the commentary channel: 'functions'.";
         var developer = HarmonyPromptBuilder.BuildDeveloperMessage(p.Instructions, agent.Tools.Schemas);
         if (agent.Store.LatestSummary() is { } summary)
             developer += "\n\n# Summary of the earlier conversation\n\n" + summary.Content;
 
-        var messages = new List<object> { new { role = "system", content = system }, new { role = "developer", content = developer } };
-        foreach (var m in agent.Store.LoadLiveMessages())
+        var messages = new List<object> { new { role = "developer", content = developer } };
+        // A fold can archive a tool call and leave its result: the template refuses a result without its call.
+        foreach (var m in agent.Store.LoadLiveMessages().SkipWhile(m => m.Role.StartsWith(FunctionsPrefix)))
         {
             messages.Add(m switch
             {

@@ -88,6 +88,10 @@ public static class SandboxTools
             {
                 return new ToolExecutionResult(false, "{}", 0, $"Sandbox unreachable: {ex.Message}");
             }
+            catch (TaskCanceledException)
+            {
+                return new ToolExecutionResult(false, "{}", 0, "Tool call cancelled.");
+            }
         }
     }
 }

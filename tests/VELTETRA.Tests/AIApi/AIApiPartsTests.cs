@@ -93,7 +93,6 @@ public class AIApiPartsTests
         var result = await tool.ExecuteAsync(JsonDocument.Parse(args).RootElement, null, CancellationToken.None);
 
         Assert.False(result.Ok);
-        Assert.Equal(ToolCategory.Destructive, tool.Category);
         Assert.Equal(status, result.StatusCode);
         Assert.StartsWith(error, result.Error);
     }

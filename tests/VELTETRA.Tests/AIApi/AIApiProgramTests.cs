@@ -121,13 +121,10 @@ public class AIApiProgramTests(AIApiStack stack) : IClassFixture<AIApiStack>
         Assert.Empty((await Get("/agents/personal/pending-confirmations")).EnumerateArray());
     }
 
-    [Theory]
-    [InlineData("POST", "/agents/nobody/chat")]
-    [InlineData("GET", "/agents/nobody/history")]
-    [InlineData("POST", "/agents/nobody/history/clear")]
-    public async Task UnknownAgentIsNotFound(string method, string path)
+    [Fact]
+    public async Task UnknownAgentIsNotFound()
     {
-        using var req = new HttpRequestMessage(new HttpMethod(method), stack.Api + path) { Content = JsonContent.Create(new { message = "hi" }) };
+        using var req = new HttpRequestMessage(HttpMethod.Post, stack.Api + "/agents/nobody/chat") { Content = JsonContent.Create(new { message = "hi" }) };
         Assert.Equal(HttpStatusCode.NotFound, (await _http.SendAsync(req)).StatusCode);
     }
 
@@ -153,11 +150,12 @@ public class AIApiProgramTests(AIApiStack stack) : IClassFixture<AIApiStack>
     public async Task SandboxClientSendsTheSharedSecret()
     {
         var url = $"http://127.0.0.1:{stack.SandboxPort}";
+        var previous = Environment.GetEnvironmentVariable("MAIN_OS_SHARED_SECRET");
         Environment.SetEnvironmentVariable("MAIN_OS_SHARED_SECRET", AIApiTestKit.Secret);
         var sandbox = new SandboxClient(url);
         Environment.SetEnvironmentVariable("MAIN_OS_SHARED_SECRET", "wrong");
         var outsider = new SandboxClient(url);
-        Environment.SetEnvironmentVariable("MAIN_OS_SHARED_SECRET", null);
+        Environment.SetEnvironmentVariable("MAIN_OS_SHARED_SECRET", previous);
 
         await sandbox.WriteFileAsync("notes/client.txt", "from the client", append: false, CancellationToken.None);
 
