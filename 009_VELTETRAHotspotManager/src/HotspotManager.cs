@@ -107,7 +107,7 @@ public class HotspotManager : ISupportsInteractions
 			.SkipWhile(p => p != "webInterfacePort")
 			.Skip(1)
 			.FirstOrDefault();
-		if (string.IsNullOrEmpty(webInterfacePort))
+		if (!int.TryParse(webInterfacePort, out int webInterfacePortNumber))
 		{
 			throw new ArgumentException(
 				"Web interface port must be specified when starting the hotspot."
@@ -117,7 +117,7 @@ public class HotspotManager : ISupportsInteractions
 		await Check(parameters, ct);
 		await EnsureDependenciesInstalled(ct);
 
-		await EnsurePlatformConfigured(int.Parse(webInterfacePort), ct);
+		await EnsurePlatformConfigured(webInterfacePortNumber, ct);
 
 		if (dependencyTcs is not null)
 		{

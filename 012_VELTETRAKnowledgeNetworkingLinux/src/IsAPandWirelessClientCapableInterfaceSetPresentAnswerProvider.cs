@@ -40,7 +40,7 @@ namespace VELTETRA.Knowledge.Networking.Linux
                 var ifaceCommand = @"iw dev " + quotedIface + " info";
                 var ifaceResponse = await _virtualCli.ExecuteCommand(ifaceCommand, "", useShell: true).ConfigureAwait(false);
                 string ifaceresponse = ifaceResponse.StandardOutput;
-                var apCheckCommand = @"iw phy phy#$(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* AP'";
+                var apCheckCommand = @"iw phy#$(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* AP'";
                 var apResult = await _virtualCli.ExecuteCommand(apCheckCommand, "", useShell: true).ConfigureAwait(false);
                 if (apResult.Status == OperationResultStatus.Success)
                 {
@@ -60,7 +60,7 @@ namespace VELTETRA.Knowledge.Networking.Linux
                 }
                 else
                 {
-                    var managedCheckCommand = @"iw phy phy#$(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* managed'";
+                    var managedCheckCommand = @"iw phy#$(iw dev " + quotedIface + " info | grep wiphy | awk '{print $2}') info | grep -A10 'Supported interface modes:' | grep -q '\\* managed'";
                     var managedResult = await _virtualCli.ExecuteCommand(managedCheckCommand, "", useShell: true).ConfigureAwait(false);
                     if (managedResult.Status == OperationResultStatus.Success)
                     {

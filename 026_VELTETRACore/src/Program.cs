@@ -54,8 +54,8 @@ await app.StartAsync(stopping);
 await container.Resolve<ICapabilityManager>().AutoResumeAsync(stopping);
 await app.WaitForShutdownAsync(stopping);
 
-domainMonitor.Stop();
 await networkMonitor.StopAsync(CancellationToken.None);
+domainMonitor.Stop();
 await logRetention.StopAsync(CancellationToken.None);
 await workloads.ShutdownAllAsync();
 return 0;

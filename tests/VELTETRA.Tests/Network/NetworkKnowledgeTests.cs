@@ -70,8 +70,6 @@ public class NetworkKnowledgeTests(NetworkContainer network) : IClassFixture<Net
         Assert.Equal("wlan0", wifi.Name);
     }
 
-    public static TheoryData<Type> ScanStrategies => new() { typeof(NmcliWifiScanStrategy), typeof(IwJcWifiScanStrategy) };
-
     [Fact]
     public async Task VisibleNetworksAreListedOncePerSsid()
     {
@@ -81,17 +79,17 @@ public class NetworkKnowledgeTests(NetworkContainer network) : IClassFixture<Net
 
         Assert.Equal(["Home Net", "Office", "Cafe Guest"], networks.Select(n => n.SSID));
         Assert.Equal([5, 4, 3], networks.Select(n => n.SignalStrength1to5));
+        Assert.Equal([("Home Net", false, "WPA2"), ("Office", false, "WPA3"), ("Cafe Guest", true, "")],
+            networks.Select(n => (n.SSID, n.IsOpen, n.EncryptionType)));
     }
 
-    [Theory]
-    [MemberData(nameof(ScanStrategies))]
-    public async Task ScanStrategiesTellOpenWpa2AndWpa3AndDropHiddenNetworks(Type strategyType)
+    [Fact]
+    public async Task IwJcScanTellsOpenWpa2AndWpa3AndDropsHiddenNetworks()
     {
         AddScanResults();
-        using var scope = _container.BeginLifetimeScope(b => b.RegisterType(strategyType));
-        var strategy = (IWifiNetworkScanStrategy)scope.Resolve(strategyType);
+        using var scope = _container.BeginLifetimeScope(b => b.RegisterType<IwJcWifiScanStrategy>());
 
-        var networks = (await strategy.RetrieveAsync("wlan0")).OrderBy(n => n.SSID).ToList();
+        var networks = (await scope.Resolve<IwJcWifiScanStrategy>().RetrieveAsync("wlan0")).OrderBy(n => n.SSID).ToList();
 
         Assert.Equal([("Cafe Guest", true, ""), ("Home Net", false, "WPA2"), ("Office", false, "WPA3")],
             networks.Select(n => (n.SSID, n.IsOpen, n.EncryptionType)));
