@@ -218,6 +218,7 @@ public class WorkloadManager : IWorkloadManager
                     instance.Error = "Start cancelled during health check";
                     instance.ProcessId = null;
                     instance.Port = null;
+                    await PersistAsync(instance);
                     throw;
                 }
 

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Autofac;
 using VELTETRA.Workloads;
 using VELTETRA.Workloads.Capabilities;
+using VELTETRA.Workloads.Paths;
 
 namespace VELTETRA.Tests.Workloads;
 
@@ -63,7 +64,7 @@ public class CapabilityManagerTests : WorkloadTestKit
         Assert.StartsWith("ai-inference: Requires macOS, found Linux", result.Error);
         Assert.Equal(result.Error, capabilities.GetCapability("ai-assistant")!.Error);
         Assert.Empty(container.Resolve<IWorkloadManager>().GetInstances());
-        Assert.False(Directory.Exists(Path.Combine(Temp, "home", ".veltetra", "workloads")));
+        Assert.False(Directory.Exists(WorkloadPaths.ForWorkload("ai-inference")));
     }
 
     [Fact]

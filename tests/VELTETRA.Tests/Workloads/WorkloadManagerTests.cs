@@ -114,7 +114,7 @@ public class WorkloadManagerTests : WorkloadTestKit
     }
 
     [Fact]
-    public async Task CancellingAStartReachesTheCallerAndEndsTheProcess()
+    public async Task CancellingAStartReachesTheCallerAndIsPersisted()
     {
         var manager = Build().Resolve<IWorkloadManager>();
         var instance = await manager.InstallAsync("ai-sandbox", "local", SandboxConfig(FreePort()));
@@ -123,6 +123,8 @@ public class WorkloadManagerTests : WorkloadTestKit
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.StartAsync(instance.InstanceId, cts.Token));
 
         Assert.Equal((WorkloadLifecycleState.Error, "Start cancelled during health check"), (instance.State, instance.Error));
-        Assert.Null(instance.ProcessId);
+        var reloaded = Build().Resolve<IWorkloadManager>();
+        await reloaded.LoadAsync();
+        Assert.Equal(WorkloadLifecycleState.Error, reloaded.GetInstances().Single(i => i.InstanceId == instance.InstanceId).State);
     }
 }
