@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using Autofac;
 using VELTETRA.Workloads;
+using VELTETRA.Workloads.Capabilities;
 using VELTETRA.Workloads.Downloads;
 
 namespace VELTETRA.Tests.Workloads;
@@ -23,24 +24,31 @@ public class DownloadStrategyTests : WorkloadTestKit
     };
 
     [Fact]
-    public async Task HfCliCopiesTheRepositoryIntoTheTargetWithOverallProgress()
+    public async Task LocalHostSendsADownloadStageToHfCliWithOverallProgress()
     {
         var repo = Path.Combine(Temp, "hub", "org", "model");
         Directory.CreateDirectory(repo);
         var weights = RandomNumberGenerator.GetBytes(1_500_000);
         File.WriteAllBytes(Path.Combine(repo, "weights.bin"), weights);
         File.WriteAllText(Path.Combine(repo, "config.json"), "{}");
-        var strategy = Build().Resolve<IWorkloadComponentDownloadStrategyFactory>().Create();
-        Assert.Equal("hf-cli", strategy.Id);
+        var container = Build();
+        var stage = new InstallStageSpec
+        {
+            Id = "download-model", Name = "Download AI model", Type = "download", ComponentId = "model-weights",
+            TargetPath = "model", DownloadHints = new() { ["hfRepo"] = "org/model" }
+        };
+        var config = new WorkloadInstanceConfig { Values = { ["basePath"] = Path.Combine(Temp, "target") } };
 
-        var result = await strategy.DownloadAsync(Request("hfRepo", "org/model"), Record);
+        var result = await container.Resolve<IWorkloadHost>().InstallAsync(
+            container.Resolve<IEnumerable<IWorkloadDefinition>>().Single(d => d.Id == "ai-inference"), config, [stage], Record);
 
         Assert.True(result.Success, result.Error);
-        Assert.Equal(weights, File.ReadAllBytes(Path.Combine(Temp, "target", "weights.bin")));
-        Assert.True(File.Exists(Path.Combine(Temp, "target", "config.json")));
-        Assert.True(_progress.Count > 2);
-        Assert.Equal((100, "weights.bin"), (_progress[^1].PercentComplete, _progress[^1].Message));
-        Assert.True(_progress.Zip(_progress.Skip(1)).All(p => p.First.BytesDownloaded <= p.Second.BytesDownloaded));
+        Assert.Equal(weights, File.ReadAllBytes(Path.Combine(Temp, "target", "model", "weights.bin")));
+        Assert.True(File.Exists(Path.Combine(Temp, "target", "model", "config.json")));
+        var bytes = _progress.Skip(1).ToList(); // after the host's own report of the stage's start
+        Assert.True(bytes.Count > 2);
+        Assert.Equal((100, "weights.bin"), (bytes[^1].PercentComplete, bytes[^1].Message));
+        Assert.True(bytes.Zip(bytes.Skip(1)).All(p => p.First.BytesDownloaded <= p.Second.BytesDownloaded));
     }
 
     [Fact]
