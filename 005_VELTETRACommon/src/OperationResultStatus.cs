@@ -7,7 +7,7 @@ namespace VELTETRA.Common
     {
         Success,
         Failure,
-        Completed = Success,
-        FailedUnexpectedly
+        FailedUnexpectedly,
+        Completed = Success
     }
 }

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Numerics;
 using Autofac;
 using VELTETRA.Device;
 using VELTETRA.Knowledge.Common;
@@ -12,7 +14,7 @@ public class DeviceAndHardwareTests(PreparedConsole console)
     {
         var caps = (await console.Container.Resolve<IHostHardwareCapabilitiesRetrievalSolution>().Apply()).Result;
 
-        Assert.Equal(Environment.ProcessorCount, caps.CpuCores);
+        Assert.Equal(BitOperations.PopCount((ulong)Process.GetCurrentProcess().ProcessorAffinity), caps.CpuCores);
         var memTotalKb = long.Parse(File.ReadLines("/proc/meminfo").First().Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]);
         Assert.Equal(memTotalKb / 1024, caps.TotalRamMB);
         Assert.False(string.IsNullOrEmpty(caps.CpuModel));
