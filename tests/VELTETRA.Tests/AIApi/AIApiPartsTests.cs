@@ -88,7 +88,7 @@ public class AIApiPartsTests
     [InlineData("{\"id\":\"x\"}", 0, "Core unreachable")]
     public async Task HttpToolReportsFailuresWithoutThrowing(string args, int status, string error)
     {
-        var tool = new ToolRegistry(BuiltInTools.All($"http://127.0.0.1:{AIApiTestKit.FreePort()}", new HttpClient())).FindByName("stop_capability")!;
+        var tool = new ToolRegistry(BuiltInTools.All($"http://127.0.0.1:{TestSupport.FreePort()}", new HttpClient())).FindByName("stop_capability")!;
 
         var result = await tool.ExecuteAsync(JsonDocument.Parse(args).RootElement, null, CancellationToken.None);
 

@@ -15,9 +15,9 @@ public sealed class AIApiStack : IAsyncLifetime
 
     public string Home { get; } = Directory.CreateTempSubdirectory("veltetra-aiapi-").FullName;
     public string Workspace => Path.Combine(Home, ".veltetra", "agents", "personal", "workspace");
-    public int InferencePort { get; } = AIApiTestKit.FreePort();
-    public int SandboxPort { get; } = AIApiTestKit.FreePort();
-    public string Api { get; } = $"http://127.0.0.1:{AIApiTestKit.FreePort()}";
+    public int InferencePort { get; } = TestSupport.FreePort();
+    public int SandboxPort { get; } = TestSupport.FreePort();
+    public string Api { get; } = $"http://127.0.0.1:{TestSupport.FreePort()}";
     public LocalServer Core { get; } = new((path, _) =>
         path == "/wlan/state" ? (200, "{\"ssid\":\"veltetra-home\",\"signal\":71}") : (404, "{\"error\":\"no route\"}"));
 

@@ -14,7 +14,7 @@ public sealed class LocalServer : IDisposable
 
     public LocalServer(Func<string, string, (int Status, string Body)> handle)
     {
-        Url = $"http://127.0.0.1:{AIApiTestKit.FreePort()}";
+        Url = $"http://127.0.0.1:{TestSupport.FreePort()}";
         _listener.Prefixes.Add(Url + "/");
         _listener.Start();
         _ = Task.Run(async () =>
@@ -41,14 +41,6 @@ internal static class AIApiTestKit
 {
     public const string Secret = "test-shared-secret";
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     /// <summary>Starts a program (an executable under the test output, or a Python script) with HOME
     /// in <paramref name="home"/> and waits until its /health answers.</summary>
@@ -77,10 +69,5 @@ internal static class AIApiTestKit
         throw new InvalidOperationException($"{program} did not start on {port}");
     }
 
-    public static string RepoFile(string relative)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "VELTETRA.sln"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, relative);
-    }
+    public static string RepoFile(string relative) => Path.Combine(TestSupport.RepositoryRoot, relative);
 }

@@ -14,7 +14,7 @@ namespace VELTETRA.Tests.Core;
 /// </summary>
 public sealed class CoreFixture : IDisposable
 {
-    public static readonly string Root = FindRoot();
+    public static readonly string Root = TestSupport.RepositoryRoot;
     public readonly string Dir = Directory.CreateTempSubdirectory("veltetra-core-").FullName;
     public readonly JsonNode Device;
     public readonly string InstanceId;
@@ -43,7 +43,7 @@ public sealed class CoreFixture : IDisposable
         File.WriteAllText(Path.Combine(Dir, "identity"), $"SOFTWARE;1.0;{InstanceId}");
         Post("api/subdomains", new { instanceId = InstanceId, subdomain = "home", externalIp = "127.0.0.1" });
 
-        Url = $"http://127.0.0.1:{FreePort()}";
+        Url = $"http://127.0.0.1:{TestSupport.FreePort()}";
         _core = StartCore(Dir, Environment(domainManagerUrl, Url), _coreOutput);
         Http = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(30) };
         // Ready once the network monitor's first poll has filled the state.
@@ -107,21 +107,7 @@ public sealed class CoreFixture : IDisposable
         return process;
     }
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
-    private static string FindRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "VELTETRA.sln"))) dir = dir.Parent!;
-        return dir.FullName;
-    }
 
     public void Dispose()
     {
@@ -251,7 +237,7 @@ public class CoreProgramTests(CoreFixture core) : IClassFixture<CoreFixture>
     [Fact]
     public async Task AIApiAnswersAnAdministratorQuestionWithTheCoresLanState()
     {
-        int inferencePort = CoreFixture.FreePort(), apiPort = CoreFixture.FreePort();
+        int inferencePort = TestSupport.FreePort(), apiPort = TestSupport.FreePort();
         var env = new Dictionary<string, string>
         {
             ["HOME"] = core.Dir,
@@ -296,7 +282,7 @@ public class CoreStartTests
                 ["Persistence__DatabasePath"] = Path.Combine(dir, "db"),
                 ["Persistence__MasterPassword"] = "",
                 ["PATH"] = Path.Combine(CoreFixture.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"),
-                ["ASPNETCORE_URLS"] = $"http://127.0.0.1:{CoreFixture.FreePort()}",
+                ["ASPNETCORE_URLS"] = $"http://127.0.0.1:{TestSupport.FreePort()}",
             };
             using var core = CoreFixture.StartCore(dir, env, output);
             Assert.True(core.WaitForExit(60000), "the Core kept running");

@@ -164,14 +164,8 @@ public class DomainManagerClientTests
 
         public StandIn()
         {
-            var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "VELTETRA.sln")))
-            {
-                root = root.Parent!;
-            }
-
             var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(root.FullName, "stubs", "domain-manager", "domain_manager.py"));
+            psi.ArgumentList.Add(Path.Combine(TestSupport.RepositoryRoot, "stubs", "domain-manager", "domain_manager.py"));
             psi.ArgumentList.Add("--port");
             psi.ArgumentList.Add("0");
             _process = Process.Start(psi)!;

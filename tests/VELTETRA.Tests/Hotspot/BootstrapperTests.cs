@@ -8,14 +8,7 @@ namespace VELTETRA.Tests.Hotspot;
 /// </summary>
 public class BootstrapperTests
 {
-    private static readonly string Stubs = Path.Combine(FindRepositoryRoot(), "stubs");
-
-    private static string FindRepositoryRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "VELTETRA.sln"))) dir = dir.Parent!;
-        return dir.FullName;
-    }
+    private static readonly string Stubs = Path.Combine(TestSupport.RepositoryRoot, "stubs");
 
     private static string FakeDevice(Action<JsonNode>? change = null)
     {

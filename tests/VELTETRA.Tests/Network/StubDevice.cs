@@ -36,7 +36,7 @@ public sealed class NetworkContainer
 /// </summary>
 public sealed class StubDevice : IDisposable
 {
-    private static readonly string Stubs = Path.Combine(FindRoot(AppContext.BaseDirectory), "stubs");
+    private static readonly string Stubs = Path.Combine(TestSupport.RepositoryRoot, "stubs");
     private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
     private readonly string _folder = Directory.CreateTempSubdirectory("veltetra-device-").FullName;
 
@@ -57,7 +57,4 @@ public sealed class StubDevice : IDisposable
         Environment.SetEnvironmentVariable("VELTETRA_STUB_DEVICE", null);
         Directory.Delete(_folder, true);
     }
-
-    private static string FindRoot(string dir) =>
-        File.Exists(Path.Combine(dir, "VELTETRA.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/'))!);
 }

@@ -20,17 +20,9 @@ public sealed class SandboxProcess : IAsyncLifetime
     public string Home { get; } = Directory.CreateTempSubdirectory("veltetra-sandbox-").FullName;
     public string AgentDir => Path.Combine(Home, ".veltetra", "agents", "personal");
     public string Workspace => Path.Combine(AgentDir, "workspace");
-    public int Port { get; } = FreePort();
+    public int Port { get; } = TestSupport.FreePort();
     public HttpClient Http { get; } = new();
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     public static Process Start(string home, int port)
     {
@@ -163,7 +155,7 @@ public sealed class SandboxProgramTests(SandboxProcess sandbox) : IClassFixture<
     [Fact]
     public async Task Http_ForwardsMethodHeadersAndBodyToALocalServer()
     {
-        var port = SandboxProcess.FreePort();
+        var port = TestSupport.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

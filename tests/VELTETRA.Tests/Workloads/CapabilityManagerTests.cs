@@ -70,7 +70,7 @@ public class CapabilityManagerTests : WorkloadTestKit
     [Fact]
     public async Task SandboxCapabilityInstallsStartsResumesAfterRestartStopsAndUninstalls()
     {
-        var port = FreePort();
+        var port = TestSupport.FreePort();
         var spec = SandboxCapability(port);
         var first = BuildWith(spec);
         var capabilities = first.Resolve<ICapabilityManager>();
@@ -96,7 +96,7 @@ public class CapabilityManagerTests : WorkloadTestKit
     [Fact]
     public async Task CancellingAnInstallEndsItsRunningStepAndRemovesWhatItMade()
     {
-        var spec = SandboxCapability(FreePort(),
+        var spec = SandboxCapability(TestSupport.FreePort(),
             new InstallStageSpec { Id = "prepare", Name = "Prepare", Type = "process", Command = "sh", Arguments = "-c \"touch prepared\"" },
             new InstallStageSpec { Id = "fetch", Name = "Fetch", Type = "process", Command = "sh", Arguments = "-c \"sleep 60\"" });
         var container = BuildWith(spec);

@@ -65,7 +65,7 @@ public class DownloadStrategyTests : WorkloadTestKit
     [Fact]
     public async Task HttpDownloadsTheHintedFileWithByteProgress()
     {
-        var port = FreePort();
+        var port = TestSupport.FreePort();
         var body = RandomNumberGenerator.GetBytes(1_000_000);
         using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         listener.Start();

@@ -19,7 +19,7 @@ public class WorkloadManagerTests : WorkloadTestKit
     [Fact]
     public async Task SandboxInstallsStartsHealthyStopsReloadsAndUninstalls()
     {
-        var port = FreePort();
+        var port = TestSupport.FreePort();
         var config = SandboxConfig(port);
         var manager = Build().Resolve<IWorkloadManager>();
 
@@ -78,7 +78,7 @@ public class WorkloadManagerTests : WorkloadTestKit
             new() { Id = "never", Name = "Never", Type = "process", Command = "sh", Arguments = "-c \"touch never\"" }
         };
         var progress = new List<(string? Stage, int? Percent)>();
-        var config = SandboxConfig(FreePort());
+        var config = SandboxConfig(TestSupport.FreePort());
         var manager = Build().Resolve<IWorkloadManager>();
 
         var instance = await manager.InstallAsync("ai-sandbox", "local", config, stages, p => progress.Add((p.StageId, p.PercentComplete)));
@@ -117,7 +117,7 @@ public class WorkloadManagerTests : WorkloadTestKit
     public async Task CancellingAStartReachesTheCallerAndIsPersisted()
     {
         var manager = Build().Resolve<IWorkloadManager>();
-        var instance = await manager.InstallAsync("ai-sandbox", "local", SandboxConfig(FreePort()));
+        var instance = await manager.InstallAsync("ai-sandbox", "local", SandboxConfig(TestSupport.FreePort()));
         using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.StartAsync(instance.InstanceId, cts.Token));
