@@ -85,6 +85,10 @@ public class HotspotManager : ISupportsInteractions
 			case "start":
 				await Initialize(parameters, ct, dependencyTcs);
 				break;
+			case "stop":
+				await _platformConfigurator.EnsureAPRemoved();
+				isInitialized = false;
+				break;
 		}
 	}
 

@@ -27,7 +27,7 @@ public class HotspotModule : Autofac.Module
 
 		builder.RegisterType<PlatformInfoResolver>().As<IArtifactResolver<PlatformInfo>>().SingleInstance();
 
-		builder.RegisterType<InstallPackageExecutor>().As<IInstallPackageExecutor>();
+		builder.RegisterType<InstallPackageExecutor>().As<IInstallPackageExecutor>().AsSelf();
 		builder.RegisterType<RemovePackageExecutor>().As<IRemovePackageExecutor>();
 
 		builder.RegisterType<IsSystemdUsedAnswerProvider>().AsSelf();

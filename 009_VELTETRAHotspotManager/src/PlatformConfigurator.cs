@@ -435,4 +435,45 @@ location / {
 			throw;
 		}
 	}
+
+	public async Task EnsureAPRemoved()
+	{
+		try
+		{
+			var checkResult = await _virtualCli.ExecuteCommand("ip", "link show uap0", false, false);
+
+			if (checkResult.Status != OperationResultStatus.Success)
+			{
+				Console.WriteLine("Access point interface uap0 doesn't exist.");
+				return;
+			}
+
+			Console.WriteLine("Removing virtual AP interface uap0...");
+			var deleteApIfaceResult = await _virtualCli.ExecuteCommand("iw", "dev uap0 del", false, true);
+
+			if (deleteApIfaceResult.Status == OperationResultStatus.Success)
+			{
+				Console.WriteLine("Successfully removed virtual AP interface uap0.");
+			}
+			else
+			{
+				Console.WriteLine("Failed to remove virtual AP interface: " + deleteApIfaceResult.ErrorOutput);
+				Console.WriteLine($"Exit code: {deleteApIfaceResult.ExitCode}");
+				throw new Exception("Failed to remove virtual AP interface uap0");
+			}
+
+			// Verify the interface is gone
+			checkResult = await _virtualCli.ExecuteCommand("ip", "link show uap0", false, false);
+			if (checkResult.Status == OperationResultStatus.Success)
+			{
+				Console.WriteLine("Interface removal command appeared to succeed but interface is still present.");
+				throw new Exception("Failed to verify virtual AP interface uap0 was removed");
+			}
+		}
+		catch (Exception ex)
+		{
+			Console.WriteLine("Error ensuring AP interface is removed: " + ex.Message);
+			throw;
+		}
+	}
 }

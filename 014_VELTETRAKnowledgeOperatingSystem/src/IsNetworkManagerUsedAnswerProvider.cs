@@ -27,7 +27,7 @@ public class IsNetworkManagerUsedAnswerProvider : IIsTrueAnswerProvider
         {
             var nmcliStatus = await _virtualCli.ExecuteCommand("nmcli", "-t -f STATE general");
             var isManaging = nmcliStatus.Status == OperationResultStatus.Success &&
-                             (nmcliStatus.StandardOutput.Trim().StartsWith("connected") ||
+                             (nmcliStatus.StandardOutput.Contains("connected") ||
                               nmcliStatus.StandardOutput.Contains("asleep"));
             return isActive && isManaging;
         }

@@ -1,11 +1,12 @@
 using Autofac;
+using VELTETRA.HotspotManager;
 using VELTETRA.Knowledge.OperatingSystems.Linux.DI;
 using VELTETRA.Utils.Console;
 
 namespace VELTETRA.Tests.Base;
 
 /// <summary>
-/// The container as a console program builds it (ConsolePreparator), with its data in a temp folder.
+/// The container as a console program builds it (ConsolePreparator, with the Core's OS knowledge and hotspot modules), with its data in a temp folder.
 /// </summary>
 public sealed class PreparedConsole
 {
@@ -18,7 +19,7 @@ public sealed class PreparedConsole
         Environment.SetEnvironmentVariable("Logging__DatabasePath", Path.Combine(DataDirectory, "logs"));
         Environment.SetEnvironmentVariable("Logging__ConfigPath", DataDirectory);
         Container = ConsolePreparator.Prepare("SKBX", typeof(PreparedConsole).Assembly,
-            [typeof(KnowledgeOperatingSystemsLinuxModule).Assembly]).Container;
+            [typeof(KnowledgeOperatingSystemsLinuxModule).Assembly, typeof(HotspotModule).Assembly]).Container;
     }
 }
 

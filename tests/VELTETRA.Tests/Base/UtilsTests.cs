@@ -2,8 +2,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Autofac;
+using VELTETRA.Common;
 using VELTETRA.Meta;
 using VELTETRA.Utils.Network.AnswerProviders;
+using VELTETRA.Utils.OperatingSystems.Common;
 using VELTETRA.Utils.Platform.DataObjects;
 using VELTETRA.Utils.SoftwarePackages.AnswerProviders;
 
@@ -34,6 +36,14 @@ public class UtilsTests(PreparedConsole console)
         var provider = console.Container.Resolve<IsPackageInstalledAnswerProvider>();
 
         Assert.Equal(installed, await provider.IsTrueAsync(package));
+    }
+
+    [Fact]
+    public async Task InstallingAPackageThatDoesNotExistFails()
+    {
+        var result = await console.Container.Resolve<IInstallPackageExecutor>().Execute("veltetra-no-such-package");
+
+        Assert.Equal(OperationResultStatus.Failure, result.Status);
     }
 
     [Fact]

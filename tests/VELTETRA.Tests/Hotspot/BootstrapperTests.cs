@@ -95,4 +95,22 @@ public class BootstrapperTests
         Assert.Equal("disabled", (string?)state["units"]!["nginx.service"]!["enabled"]);
         Assert.Equal(2, state["nft_tables"]!.AsArray().Count);
     }
+
+    [Fact]
+    public async Task StopRemovesTheAccessPointAndSucceedsWithoutOne()
+    {
+        var device = FakeDevice();
+        await Bootstrapper(device, "Start", "webInterfacePort", "5123");
+
+        var (exitCode, output) = await Bootstrapper(device, "Stop");
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Successfully removed virtual AP interface uap0", output);
+        Assert.Null(JsonNode.Parse(File.ReadAllText(device + ".state.json"))!["interfaces"]!["uap0"]);
+
+        (exitCode, output) = await Bootstrapper(device, "Stop");
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Access point interface uap0 doesn't exist", output);
+    }
 }

@@ -132,14 +132,17 @@ public class NetworkKnowledgeTests(NetworkContainer network) : IClassFixture<Net
         Assert.False(await _container.Resolve<IsSystemdUnitPresentAnswerProvider>().IsTrueAsync("no-such-unit"));
     }
 
-    [Fact]
-    public async Task NetworkManagerWithEveryLinkDownIsNotManaging()
+    [Theory]
+    [InlineData("active", true)]
+    [InlineData("inactive", false)]
+    public async Task NetworkManagerWithEveryLinkDownIsStillUsedWhileActive(string unitState, bool used)
     {
         _device.Description["wifi"]!["connected"] = "";
         _device.Description["ethernet"]!["up"] = false;
+        _device.Description["units"]!["NetworkManager.service"]!["active"] = unitState;
         _device.Save();
 
-        Assert.False(await _container.Resolve<IsNetworkManagerUsedAnswerProvider>().IsTrueAsync());
+        Assert.Equal(used, await _container.Resolve<IsNetworkManagerUsedAnswerProvider>().IsTrueAsync());
     }
 
     private void AddScanResults()
