@@ -38,14 +38,18 @@ public static class CoreEndpoints
         app.MapGet("/hosts", (IWorkloadHostRegistry r, IWorkloadManager w) => r.GetHosts().Select(h =>
             new { h.Id, h.DisplayName, h.State, h.Info, Instances = w.GetInstances().Where(i => i.HostId == h.Id) }));
 
-        app.MapGet("/device/info", (HttpContext ctx, Identity identity, IHostNetworkStateService network) => new DeviceInfoResponseDTO
+        app.MapGet("/device/info", Info);
+        app.MapGet("/device/overview", (HttpContext ctx, Identity identity, IHostNetworkStateService network, IDomainManagerStateService domain, ICapabilityManager m) => new
         {
-            Name = identity.InstanceType,
-            Version = identity.Version,
-            InstanceId = identity.UniqueId,
-            HttpPort = ctx.Connection.LocalPort,
-            LanIp = network.CurrentState.LANState is { IsConnected: true } lan ? lan.IPAddress
-                : network.CurrentState.WLANState is { IsConnected: true } wlan ? wlan.IPAddress : null,
+            Identity = Info(ctx, identity, network),
+            Network = new { Wlan = network.CurrentState.WLANState, Lan = network.CurrentState.LANState },
+            Domain = new { domain.CurrentState.Eligibility, domain.CurrentState.ExternalIp, domain.CurrentState.LastError },
+            Capabilities = new
+            {
+                Available = m.GetAvailableCapabilities().Count,
+                Installed = m.GetInstalledCapabilities().Count,
+                Running = m.GetInstalledCapabilities().Count(c => c.Status == "running"),
+            },
         });
         app.MapGet("/device/capabilities", async (IDeviceCapabilitiesService s) =>
         {
@@ -86,6 +90,16 @@ public static class CoreEndpoints
                 .Take(Math.Clamp(limit ?? 50, 1, 500));
         });
     }
+
+    private static DeviceInfoResponseDTO Info(HttpContext ctx, Identity identity, IHostNetworkStateService network) => new()
+    {
+        Name = identity.InstanceType,
+        Version = identity.Version,
+        InstanceId = identity.UniqueId,
+        HttpPort = ctx.Connection.LocalPort,
+        LanIp = network.CurrentState.LANState is { IsConnected: true } lan ? lan.IPAddress
+            : network.CurrentState.WLANState is { IsConnected: true } wlan ? wlan.IPAddress : null,
+    };
 
     private static object Level(ILogPersistenceLevel l) => new { l.Current, l.Baseline, l.RevertsAtUtc };
 

@@ -9,7 +9,7 @@ using VELTETRA.Utils.Console;
 using VELTETRA.Workloads;
 using VELTETRA.Workloads.Capabilities;
 
-var prep = ConsolePreparator.Prepare("SKBX", typeof(Program).Assembly,
+var prep = ConsolePreparator.Prepare("Core", typeof(Program).Assembly,
 [
     typeof(VELTETRA.Knowledge.Networking.Linux.DI.KnowledgeNetworkingLinuxModule).Assembly,
     typeof(VELTETRA.Knowledge.OperatingSystems.Linux.DI.KnowledgeOperatingSystemsLinuxModule).Assembly,
@@ -27,7 +27,12 @@ if (string.IsNullOrEmpty(masterPassword))
     prep.SystemSays("Persistence__MasterPassword is not set: the encrypted databases cannot be unlocked. Set it and start again.");
     return 1;
 }
-container.Resolve<EncryptedDatabaseConnectionManager>().Initialize(masterPassword);
+try { container.Resolve<EncryptedDatabaseConnectionManager>().Initialize(masterPassword); }
+catch (SQLite.SQLiteException)
+{
+    prep.SystemSays("Persistence__MasterPassword does not unlock the encrypted databases. Start again with the password they were created with.");
+    return 1;
+}
 
 var stopping = prep.TaskCancellationTokenSource.Token;
 var networkMonitor = container.Resolve<HostNetworkStateMonitor>();

@@ -21,4 +21,12 @@ public class Constants
                                          /_/   /_/                 
 
 ";
+
+    public static string ASCIICoreText => @"  _________  ________ 
+ / ___/ __ \/ ___/ _ \
+/ /__/ /_/ / /  /  __/
+\___/\____/_/   \___/ 
+                      
+
+";
 }

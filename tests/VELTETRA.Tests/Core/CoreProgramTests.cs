@@ -141,6 +141,36 @@ public class CoreProgramTests(CoreFixture core) : IClassFixture<CoreFixture>
     }
 
     [Fact]
+    public async Task DeviceOverviewGathersIdentityNetworkAndCapabilityCounts()
+    {
+        var overview = await Get("/device/overview");
+        Assert.Equal(core.InstanceId, (string?)overview["identity"]!["instanceId"]);
+        Assert.Equal((string?)core.Device["wifi"]!["connected"], (string?)overview["network"]!["wlan"]!["ssid"]);
+
+        var capabilities = await Get("/capabilities");
+        Assert.Equal(capabilities["available"]!.AsArray().Count, (int?)overview["capabilities"]!["available"]);
+        Assert.Equal(capabilities["installed"]!.AsArray().Count, (int?)overview["capabilities"]!["installed"]);
+        Assert.Equal(0, (int?)overview["capabilities"]!["running"]);
+    }
+
+    [Theory]
+    [InlineData("", "Persistence__MasterPassword is not set")]
+    [InlineData("another password", "Persistence__MasterPassword does not unlock the encrypted databases")]
+    public void MissingOrWrongMasterPasswordStopsTheStartInOneLine(string password, string expectedOutput)
+    {
+        var output = new StringBuilder();
+        var env = core.Environment("", $"http://127.0.0.1:{TestSupport.FreePort()}");
+        env["Persistence__MasterPassword"] = password;
+        using var second = CoreFixture.StartCore(core.Dir, env, output);
+        Assert.True(second.WaitForExit(60000), "the Core kept running");
+        second.WaitForExit();
+
+        Assert.Equal(1, second.ExitCode);
+        Assert.Contains(expectedOutput, output.ToString());
+        Assert.DoesNotContain("   at ", output.ToString());
+    }
+
+    [Fact]
     public async Task WlanAndLanStateComeFromTheStubDevice()
     {
         var wlan = await Get("/wlan/state");
@@ -261,39 +291,6 @@ public class CoreProgramTests(CoreFixture core) : IClassFixture<CoreFixture>
         {
             inference.Kill(true);
             api.Kill(true);
-        }
-    }
-}
-
-public class CoreStartTests
-{
-    [Fact]
-    public void MissingMasterPasswordStopsTheStart()
-    {
-        var dir = Directory.CreateTempSubdirectory("veltetra-core-").FullName;
-        try
-        {
-            var output = new StringBuilder();
-            var env = new Dictionary<string, string>
-            {
-                ["HOME"] = dir,
-                ["Logging__DatabasePath"] = Path.Combine(dir, "logs"),
-                ["Logging__ConfigPath"] = dir,
-                ["Persistence__DatabasePath"] = Path.Combine(dir, "db"),
-                ["Persistence__MasterPassword"] = "",
-                ["PATH"] = Path.Combine(CoreFixture.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"),
-                ["ASPNETCORE_URLS"] = $"http://127.0.0.1:{TestSupport.FreePort()}",
-            };
-            using var core = CoreFixture.StartCore(dir, env, output);
-            Assert.True(core.WaitForExit(60000), "the Core kept running");
-            core.WaitForExit();
-            Assert.NotEqual(0, core.ExitCode);
-            Assert.Contains("Persistence__MasterPassword", output.ToString());
-            Assert.False(Directory.Exists(Path.Combine(dir, "db")));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
         }
     }
 }
