@@ -46,7 +46,10 @@ public class AISandboxWorkloadDefinition : IWorkloadDefinition
                     Command = stage.Command,
                     Arguments = stage.Arguments,
                     StreamOutput = stage.StreamProgress,
-                    EstimatedDurationSeconds = stage.EstimatedSeconds
+                    EstimatedDurationSeconds = stage.EstimatedSeconds,
+                    ComponentId = stage.ComponentId,
+                    TargetPath = stage.TargetPath,
+                    DownloadHints = stage.DownloadHints
                 }).ToList()
             };
         }

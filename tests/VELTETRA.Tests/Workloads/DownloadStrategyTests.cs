@@ -23,8 +23,11 @@ public class DownloadStrategyTests : WorkloadTestKit
         TargetDirectory = Path.Combine(Temp, "target"), StrategyHints = { [key] = value }
     };
 
-    [Fact]
-    public async Task LocalHostSendsADownloadStageToHfCliWithOverallProgress()
+    [Theory]
+    [InlineData("ai-inference")]
+    [InlineData("ai-api")]
+    [InlineData("ai-sandbox")]
+    public async Task LocalHostSendsADownloadStageToHfCliWithOverallProgress(string definitionId)
     {
         var repo = Path.Combine(Temp, "hub", "org", "model");
         Directory.CreateDirectory(repo);
@@ -40,7 +43,7 @@ public class DownloadStrategyTests : WorkloadTestKit
         var config = new WorkloadInstanceConfig { Values = { ["basePath"] = Path.Combine(Temp, "target") } };
 
         var result = await container.Resolve<IWorkloadHost>().InstallAsync(
-            container.Resolve<IEnumerable<IWorkloadDefinition>>().Single(d => d.Id == "ai-inference"), config, [stage], Record);
+            container.Resolve<IEnumerable<IWorkloadDefinition>>().Single(d => d.Id == definitionId), config, [stage], Record);
 
         Assert.True(result.Success, result.Error);
         Assert.Equal(weights, File.ReadAllBytes(Path.Combine(Temp, "target", "model", "weights.bin")));
