@@ -62,23 +62,27 @@ public class WorkloadManager : IWorkloadManager
         var host = _hostRegistry.GetHost(hostId)
             ?? throw new ArgumentException($"Unknown host: {hostId}");
 
-        var existing = _instances.Values.FirstOrDefault(i =>
-            i.WorkloadId == workloadId && i.HostId == hostId &&
-            i.State is not (WorkloadLifecycleState.Error or WorkloadLifecycleState.NotInstalled));
-        if (existing is not null)
-            throw new InvalidOperationException($"{workloadId} is already installed on {hostId}");
-
-        _logger.LogInformation("[Workloads] Installing {Workload} on {Host}", workloadId, hostId);
-
-        var instance = new WorkloadInstance
+        WorkloadInstance instance;
+        lock (_instances)
         {
-            WorkloadId = workloadId,
-            HostId = hostId,
-            State = WorkloadLifecycleState.Installing,
-            StatusMessage = "Checking prerequisites...",
-            Config = new WorkloadInstanceConfig { Values = configOverrides ?? [] }
-        };
-        _instances[instance.InstanceId] = instance;
+            var existing = _instances.Values.FirstOrDefault(i =>
+                i.WorkloadId == workloadId && i.HostId == hostId &&
+                i.State is not (WorkloadLifecycleState.Error or WorkloadLifecycleState.NotInstalled));
+            if (existing is not null)
+                throw new InvalidOperationException($"{workloadId} is already installed on {hostId}");
+
+            _logger.LogInformation("[Workloads] Installing {Workload} on {Host}", workloadId, hostId);
+
+            instance = new WorkloadInstance
+            {
+                WorkloadId = workloadId,
+                HostId = hostId,
+                State = WorkloadLifecycleState.Installing,
+                StatusMessage = "Checking prerequisites...",
+                Config = new WorkloadInstanceConfig { Values = configOverrides ?? [] }
+            };
+            _instances[instance.InstanceId] = instance;
+        }
         _progressNotifier?.NotifyStateChangedAsync(workloadId, "installing", "Checking prerequisites...");
 
         void OnProgress(InstallProgress progress)
@@ -90,41 +94,55 @@ public class WorkloadManager : IWorkloadManager
             onProgress?.Invoke(progress);
         }
 
-        var prereqResult = await host.CheckPrerequisitesAsync(definition, ct);
-        if (!prereqResult.AllMet)
+        try
         {
-            instance.State = WorkloadLifecycleState.Error;
-            instance.Error = string.Join("; ", prereqResult.Missing.Select(m =>
-                m.BuiltIn
-                    ? $"{m.BuiltInTool} (run `install-prerequisites` to install)"
-                    : m.Name));
-            instance.StatusMessage = "Missing prerequisites";
-            _progressNotifier?.NotifyStateChangedAsync(workloadId, "error", instance.Error!);
-        }
-        else
-        {
-            if (_credentialProvisioner is not null)
+            var prereqResult = await host.CheckPrerequisitesAsync(definition, ct);
+            if (!prereqResult.AllMet)
             {
-                try
-                {
-                    await _credentialProvisioner.EnsureProvisionedAsync(
-                        instance.InstanceId, definition.Id, hostId,
-                        IdentityFilePath(definition.Id), ct);
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogError(ex, "[Workloads] Credential provisioning failed for {Workload} — workload handshake will fail", workloadId);
-                }
+                instance.State = WorkloadLifecycleState.Error;
+                instance.Error = string.Join("; ", prereqResult.Missing.Select(m =>
+                    m.BuiltIn
+                        ? $"{m.BuiltInTool} (run `install-prerequisites` to install)"
+                        : m.Name));
+                instance.StatusMessage = "Missing prerequisites";
+                _progressNotifier?.NotifyStateChangedAsync(workloadId, "error", instance.Error!);
             }
+            else
+            {
+                if (_credentialProvisioner is not null)
+                {
+                    try
+                    {
+                        await _credentialProvisioner.EnsureProvisionedAsync(
+                            instance.InstanceId, definition.Id, hostId,
+                            IdentityFilePath(definition.Id), ct);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "[Workloads] Credential provisioning failed for {Workload} — workload handshake will fail", workloadId);
+                    }
+                }
 
-            var result = await host.InstallAsync(definition, instance.Config, installStages, OnProgress, ct);
-            instance.State = result.Success ? WorkloadLifecycleState.Installed : WorkloadLifecycleState.Error;
-            instance.StatusMessage = result.Success ? "Installed" : "Installation failed";
-            instance.Error = result.Error;
-            _progressNotifier?.NotifyStateChangedAsync(
-                workloadId,
-                result.Success ? "installed" : "error",
-                result.Success ? "Installed" : result.Error ?? "Installation failed");
+                var result = await host.InstallAsync(definition, instance.Config, installStages, OnProgress, ct);
+                instance.State = result.Success ? WorkloadLifecycleState.Installed : WorkloadLifecycleState.Error;
+                instance.StatusMessage = result.Success ? "Installed" : "Installation failed";
+                instance.Error = result.Error;
+                _progressNotifier?.NotifyStateChangedAsync(
+                    workloadId,
+                    result.Success ? "installed" : "error",
+                    result.Success ? "Installed" : result.Error ?? "Installation failed");
+            }
+        }
+        catch (Exception ex)
+        {
+            // An install that threw or was cancelled ends in Error, not Installing, so it can be tried again.
+            instance.State = WorkloadLifecycleState.Error;
+            instance.Error = ex is OperationCanceledException ? "Install cancelled" : ex.Message;
+            instance.StatusMessage = "Installation failed";
+            instance.UpdatedAt = DateTime.UtcNow;
+            await PersistAsync(instance);
+            _progressNotifier?.NotifyStateChangedAsync(workloadId, "error", instance.Error);
+            throw;
         }
 
         instance.UpdatedAt = DateTime.UtcNow;
@@ -293,7 +311,20 @@ public class WorkloadManager : IWorkloadManager
 
         _logger.LogInformation("[Workloads] Stopping {Workload} (PID={Pid})", instance.WorkloadId, instance.ProcessId);
 
-        await host.StopAsync(instance.ProcessId.Value, ct);
+        try
+        {
+            await host.StopAsync(instance.ProcessId.Value, ct);
+        }
+        catch
+        {
+            // The stop did not complete and the process may still be up: keep it stoppable, not Stopping.
+            instance.State = WorkloadLifecycleState.Running;
+            instance.StatusMessage = "Running";
+            instance.UpdatedAt = DateTime.UtcNow;
+            await PersistAsync(instance);
+            _progressNotifier?.NotifyStateChangedAsync(instance.WorkloadId, "running", "Running");
+            throw;
+        }
         instance.State = WorkloadLifecycleState.Stopped;
         instance.StatusMessage = "Stopped";
         instance.ProcessId = null;

@@ -92,6 +92,34 @@ public class WorkloadManagerTests : WorkloadTestKit
     }
 
     [Fact]
+    public async Task CancelledInstallEndsInErrorAndTheWorkloadCanBeInstalledAgain()
+    {
+        var config = SandboxConfig(TestSupport.FreePort());
+        var manager = Build().Resolve<IWorkloadManager>();
+        var stages = new List<InstallStageSpec> { new() { Id = "wait", Name = "Wait", Type = "process", Command = "sleep", Arguments = "30" } };
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.InstallAsync("ai-sandbox", "local", config, stages, ct: cts.Token));
+
+        Assert.Equal(WorkloadLifecycleState.Error, Assert.Single(manager.GetInstances("ai-sandbox")).State);
+        Assert.Equal(WorkloadLifecycleState.Installed, (await manager.InstallAsync("ai-sandbox", "local", config)).State);
+    }
+
+    [Fact]
+    public async Task CancelledStopLeavesTheInstanceStoppable()
+    {
+        var manager = Build().Resolve<IWorkloadManager>();
+        var instance = await manager.InstallAsync("ai-sandbox", "local", SandboxConfig(TestSupport.FreePort()));
+        await manager.StartAsync(instance.InstanceId);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.StopAsync(instance.InstanceId, new CancellationToken(true)));
+        Assert.Equal(WorkloadLifecycleState.Running, instance.State);
+
+        await manager.StopAsync(instance.InstanceId);
+        Assert.Equal(WorkloadLifecycleState.Stopped, instance.State);
+    }
+
+    [Fact]
     public async Task SandboxThatCannotBindItsPortFailsTheHealthGate()
     {
         var taken = new TcpListener(IPAddress.Loopback, 0);
