@@ -35,9 +35,9 @@ public sealed class DownloadProgressAggregator
         _knownTotalBytes = knownTotalBytes is > 0 ? knownTotalBytes : null;
     }
 
-    // Speed tokens like "567 KB/s", "1 MiB/s", "42.5KB/s".
+    // Speed tokens like "567 KB/s", "1 MiB/s", "42.5KB/s", "567 K/s".
     private static readonly Regex SpeedRegex =
-        new(@"([\d.]+)\s*([KMGT]?)i?B/s", RegexOptions.Compiled);
+        new(@"([\d.]+)\s*([KMGT]?)(?:i?B)?/s", RegexOptions.Compiled);
 
     /// <summary>
     /// Observe a per-file progress signal. When the signal carries a byte
@@ -74,8 +74,9 @@ public sealed class DownloadProgressAggregator
 
         long total = _knownTotalBytes ?? SumKnownFileTotals();
         // If more bytes were downloaded than the known total, trust the
-        // downloaded count — but don't let percent overflow.
-        if (total < downloaded) total = downloaded;
+        // downloaded count — but don't let percent overflow. An unknown
+        // total (0) stays unknown rather than reading as 100%.
+        if (total > 0 && total < downloaded) total = downloaded;
 
         var pct = total > 0 ? (int)Math.Min(100, downloaded * 100 / total) : 0;
 

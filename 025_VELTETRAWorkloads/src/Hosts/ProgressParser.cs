@@ -23,10 +23,10 @@ namespace VELTETRA.Workloads.Hosts
             new(@"([\d.]+)\s*([KMGT])(?:i?B)?\s*/\s*([\d.]+)\s*([KMGT])(?:i?B)?", RegexOptions.Compiled);
 
         private static readonly Regex SpeedRegex =
-            new(@"([\d.]+)\s*([KMGT]i?B)/s", RegexOptions.Compiled);
+            new(@"([\d.]+)\s*([KMGT](?:i?B)?)/s", RegexOptions.Compiled);
 
         private static readonly Regex TimeRemainingRegex =
-            new(@"<(\d+:\d+(?::\d+)?)", RegexOptions.Compiled);
+            new(@"(?:<|eta\s+)(\d+:\d+(?::\d+)?)", RegexOptions.Compiled);
 
         // Leading label before the percent: "llama-server-b1.zip: 6%|██..." → "llama-server-b1.zip".
         private static readonly Regex LabelRegex =

@@ -85,6 +85,8 @@ public static class ServiceUserContext
                 return;
             }
 
+            // Drain stderr while chown runs, so a long run of error lines cannot fill the pipe and block it.
+            var stderrRead = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(5000))
             {
                 logger?.LogWarning(
@@ -96,7 +98,7 @@ public static class ServiceUserContext
 
             if (process.ExitCode != 0)
             {
-                var stderr = process.StandardError.ReadToEnd();
+                var stderr = stderrRead.GetAwaiter().GetResult();
                 logger?.LogWarning(
                     "chown -R {User}:{User} {Path} failed (exit={Exit}): {Err}",
                     ServiceUserName, ServiceUserName, path, process.ExitCode, stderr);
