@@ -1,8 +1,8 @@
 // Sandboxed file I/O for the agent. Confines every read and write to the
-// agent's workspace directory using Path.GetFullPath + StartsWith checks. This
-// is read/write file I/O — distinct from raw shell exec — so the absolute-path
-// approach is safe. See ISandboxExecutor.cs for the containment model, which
-// applies specifically to raw `bash` (symlinks, sudo, etc.).
+// agent's workspace directory using Path.GetFullPath + StartsWith checks on the
+// path with its symbolic links followed. This is read/write file I/O — distinct
+// from raw shell exec. See ISandboxExecutor.cs for the containment model, which
+// applies specifically to raw `bash` (sudo, etc.).
 
 using System.Text;
 
@@ -27,7 +27,7 @@ public sealed class WorkspaceRunner
     /// <summary>
     /// Resolves a workspace-relative path to an absolute path inside the
     /// workspace. Returns null if the path escapes the workspace (e.g. via
-    /// ".." segments or an absolute path).
+    /// ".." segments, an absolute path or a symbolic link).
     /// </summary>
     public string? Resolve(string relative)
     {
@@ -37,14 +37,39 @@ public sealed class WorkspaceRunner
         if (Path.IsPathRooted(relative)) return null;
 
         var combined = Path.GetFullPath(Path.Combine(_workspaceDir, relative));
-        // GetFullPath normalises; comparing with separator-suffix avoids
-        // matching "/workspace-evil" against "/workspace".
-        if (!combined.StartsWith(_workspaceDir + Path.DirectorySeparatorChar, StringComparison.Ordinal)
-            && combined != _workspaceDir)
+        // GetFullPath normalises, RealPath follows links; comparing with
+        // separator-suffix avoids matching "/workspace-evil" against "/workspace".
+        var real = RealPath(combined);
+        var root = RealPath(_workspaceDir);
+        if (real is null || root is null
+            || (!real.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && real != root))
         {
             return null;
         }
         return combined;
+    }
+
+    /// <summary>
+    /// The path as the system resolves it: each symbolic link along it is
+    /// followed and the "." / ".." segments of its target are applied after
+    /// it. Parts that do not exist yet are kept as they are. Null when the
+    /// links go round in a loop.
+    /// </summary>
+    private static string? RealPath(string path)
+    {
+        var real = Path.GetPathRoot(path)!;
+        var rest = new Stack<string>(path.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).Reverse());
+        for (var links = 0; rest.TryPop(out var name);)
+        {
+            if (name == ".") continue;
+            if (name == "..") { real = Path.GetDirectoryName(real) ?? real; continue; }
+            var target = new FileInfo(Path.Combine(real, name)).LinkTarget;
+            if (target is null) { real = Path.Combine(real, name); continue; }
+            if (++links > 40) return null;
+            if (Path.IsPathRooted(target)) real = Path.GetPathRoot(target)!;
+            foreach (var part in target.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).Reverse()) rest.Push(part);
+        }
+        return real;
     }
 
     public async Task<WorkspaceReadResult> ReadAsync(string relative)

@@ -128,12 +128,22 @@ public sealed class SandboxProgramTests(SandboxProcess sandbox) : IClassFixture<
         Assert.False((await sandbox.CallAsync(HttpMethod.Delete, WorkspaceUrl("notes"))).GetProperty("deleted").GetBoolean());
     }
 
-    [Fact]
-    public async Task Workspace_RefusesAPathOutsideTheWorkspace()
+    [Theory]
+    [InlineData(null, null)]
+    [InlineData("to-file", "../../../../outside.txt")]
+    [InlineData("via-state", "state/../outside.txt")] // "state" leads to ~/.veltetra; ".." applies after it
+    public async Task Workspace_RefusesAPathOutsideTheWorkspace(string? link, string? target)
     {
         var outside = Path.Combine(sandbox.Home, "outside.txt");
         File.WriteAllText(outside, "secret");
         var url = "/workspace/" + outside; // "//home/..." reaches the runner as an absolute path
+        if (link is not null)
+        {
+            var state = Path.Combine(sandbox.Workspace, "state");
+            if (!Directory.Exists(state)) Directory.CreateSymbolicLink(state, "../../..");
+            File.CreateSymbolicLink(Path.Combine(sandbox.Workspace, link), target!);
+            url = WorkspaceUrl(link);
+        }
 
         Assert.Equal("invalid_path", (await sandbox.CallAsync(HttpMethod.Get, url)).GetProperty("error").GetString());
         Assert.Equal("invalid_path", (await sandbox.CallAsync(HttpMethod.Put, url, new { content = "x", append = false })).GetProperty("error").GetString());
