@@ -31,8 +31,9 @@ public static class SandboxTools
                     new ToolParameter("timeoutSec", "number", "Default 30, max 60.", Required: false),
                 ]),
             (a, ct) => sandbox.HttpRequestAsync(Str(a, "method"), Str(a, "url"),
-                a.TryGetProperty("headers", out var h) && h.ValueKind == JsonValueKind.Object ? h.Deserialize<Dictionary<string, string>>() : null,
-                a.TryGetProperty("body", out var b) ? b.GetString() : null, Int(a, "timeoutSec"), ct));
+                a.TryGetProperty("headers", out var h) && h.ValueKind == JsonValueKind.Object
+                    ? h.Deserialize<Dictionary<string, JsonElement>>()!.ToDictionary(kv => kv.Key, kv => Text(kv.Value) ?? "") : null,
+                a.TryGetProperty("body", out var b) ? Text(b) : null, Int(a, "timeoutSec"), ct));
 
         yield return new SandboxTool(ToolCategory.Read,
             new ToolSchema("read_file", "Read a text file from the workspace.",
@@ -66,7 +67,11 @@ public static class SandboxTools
             : throw new KeyNotFoundException(name);
 
     private static int? Int(JsonElement args, string name) =>
-        args.TryGetProperty(name, out var v) && v.TryGetInt32(out var i) ? i : null;
+        args.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : null;
+
+    // A string as it is, any other JSON value as its JSON text.
+    private static string? Text(JsonElement v) =>
+        v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Null ? null : v.GetRawText();
 
     private sealed class SandboxTool(ToolCategory category, ToolSchema schema, Func<JsonElement, CancellationToken, Task<string>> call) : IAgentTool
     {

@@ -97,6 +97,21 @@ public class AIApiPartsTests
         Assert.StartsWith(error, result.Error);
     }
 
+    [Theory]
+    [InlineData("sandbox_exec", "{\"command\":\"ls\",\"timeoutSec\":\"10\"}", "POST /exec||{\"command\":\"ls\",\"timeoutSec\":null}")]
+    [InlineData("http_request", "{\"method\":\"POST\",\"url\":\"http://h/\",\"body\":{\"a\":1}}",
+        "POST /http||{\"method\":\"POST\",\"url\":\"http://h/\",\"headers\":null,\"body\":\"{\\u0022a\\u0022:1}\",\"timeoutSec\":null}")]
+    public async Task SandboxToolsTakeArgumentsOfAnotherJsonKind(string tool, string args, string expectedRequest)
+    {
+        using var sandbox = new LocalServer((_, _) => (200, "{}"));
+        var tools = new ToolRegistry(SandboxTools.All(new SandboxClient(sandbox.Url)));
+
+        var result = await tools.FindByName(tool)!.ExecuteAsync(JsonDocument.Parse(args).RootElement, null, CancellationToken.None);
+
+        Assert.True(result.Ok);
+        Assert.Equal(expectedRequest, Assert.Single(sandbox.Seen));
+    }
+
     [Fact]
     public void ConversationStoreKeepsLiveMessagesSummariesAndClears()
     {
