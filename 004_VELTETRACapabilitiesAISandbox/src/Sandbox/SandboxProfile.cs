@@ -58,14 +58,18 @@ public sealed class SandboxProfile
 
         ;; ── Writes ──────────────────────────────────────────────────────────────
         ;; Block writes outside the workspace and scratch dirs. The agent can write
-        ;; freely inside its own workspace and use system tmp for shell scratch
-        ;; (mktemp etc.) but cannot modify any other file on the system.
+        ;; freely inside its own workspace, use system tmp for shell scratch
+        ;; (mktemp etc.) and redirect to the null device, the terminal and its
+        ;; own descriptors, but cannot modify any other file on the system.
 
         (deny file-write*)
         (allow file-write*
             (subpath "WORKSPACE_PLACEHOLDER")
             (subpath "/private/tmp")
-            (subpath "/private/var/folders"))
+            (subpath "/private/var/folders")
+            (literal "/dev/null")
+            (literal "/dev/tty")
+            (subpath "/dev/fd"))
 
         ;; ── Sensitive reads ────────────────────────────────────────────────────
         ;; Deny reads of credentials, secrets, and private state. The rest of the
@@ -96,6 +100,9 @@ public sealed class SandboxProfile
             ;; Mail and Messages stores
             (subpath "HOME_PLACEHOLDER/Library/Mail")
             (subpath "HOME_PLACEHOLDER/Library/Messages"))
+
+        ;; The workspace itself lies under ~/.veltetra; keep it readable.
+        (allow file-read* (subpath "WORKSPACE_PLACEHOLDER"))
 
         ;; ── Network ─────────────────────────────────────────────────────────────
         ;; Network egress is permitted — http_request is the explicit use case.
