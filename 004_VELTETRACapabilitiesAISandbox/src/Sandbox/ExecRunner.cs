@@ -111,8 +111,9 @@ public sealed class ExecRunner
         var truncated = false;
         var combinedBytesRef = new[] { 0 };
 
-        proc.OutputDataReceived += (_, e) => Append(e.Data, stdoutBuf, combinedBytesRef, ref truncated);
-        proc.ErrorDataReceived += (_, e) => Append(e.Data, stderrBuf, combinedBytesRef, ref truncated);
+        // Both handlers run on their own threads and share the byte budget.
+        proc.OutputDataReceived += (_, e) => { lock (combinedBytesRef) Append(e.Data, stdoutBuf, combinedBytesRef, ref truncated); };
+        proc.ErrorDataReceived += (_, e) => { lock (combinedBytesRef) Append(e.Data, stderrBuf, combinedBytesRef, ref truncated); };
 
         var sw = Stopwatch.StartNew();
         try

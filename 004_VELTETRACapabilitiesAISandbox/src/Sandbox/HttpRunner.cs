@@ -144,7 +144,7 @@ public sealed class HttpRunner
             return new HttpRunnerResult(0, "", new Dictionary<string, string>(), sw.ElapsedMilliseconds, false,
                 $"Request timed out after {timeoutSec}s.");
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or IOException)
         {
             sw.Stop();
             _logger.LogDebug(ex, "[HttpRunner] {Method} {Url} failed", method, url);

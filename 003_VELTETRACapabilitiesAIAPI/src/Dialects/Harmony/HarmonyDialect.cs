@@ -294,6 +294,14 @@ public sealed class HarmonyDialect : IModelDialect
 
                         if (_currentChannel == HarmonyChannel.Commentary)
                         {
+                            // A tool-call header closed by <|return|> is
+                            // dispatched as <|call|> would, not answered.
+                            if (_commentaryRecipient is not null)
+                            {
+                                foreach (var it in CloseCommentaryWithRecovery()) yield return it;
+                                yield break;
+                            }
+
                             // Pattern D: commentary-channel close. Try the
                             // tool-call recovery shape first, then the
                             // catalogue shape, then fall through to plain
