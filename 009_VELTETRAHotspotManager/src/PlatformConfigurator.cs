@@ -48,6 +48,7 @@ table inet filter {
         iifname ""uap0"" tcp dport 80 accept  # nginx for clients
         iifname ""usb0"" accept  # All usb0
         iifname ""lo"" accept # All local
+        ct state established,related accept  # Replies to the device's own connections
         ip daddr 10.42.0.1 tcp dport 80 accept  # Local access to nginx
         ip daddr 10.42.0.1 tcp dport 5000 accept  # Local access to app
     }

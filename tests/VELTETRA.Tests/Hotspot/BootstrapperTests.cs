@@ -97,6 +97,29 @@ public class BootstrapperTests
     }
 
     [Fact]
+    public async Task StartedFirewallLetsTheDeviceConnectOverItsWifiClient()
+    {
+        Assert.Equal(0, (await Bootstrapper(FakeDevice(), "Start", "webInterfacePort", "5123")).ExitCode);
+
+        // The device: a namespace with the written rules and its Wi-Fi client wlan0; a host of its network in another namespace.
+        string device = "vtd" + Guid.NewGuid().ToString("N")[..8], peer = "vtp" + Guid.NewGuid().ToString("N")[..8];
+        var script = $"""
+            ip netns add {device}; ip netns add {peer}
+            ip -n {device} link add wlan0 type veth peer name eth0 netns {peer}
+            ip -n {device} address add 10.77.0.2/24 dev wlan0; ip -n {device} link set wlan0 up
+            ip -n {peer} address add 10.77.0.1/24 dev eth0; ip -n {peer} link set eth0 up
+            ip netns exec {device} nft -f /etc/nftables.conf
+            ip netns exec {peer} python3 -c 'import os, socket; s = socket.create_server(("10.77.0.1", 80)); os.fork() and os._exit(0); s.settimeout(10); s.accept()'
+            ip netns exec {device} python3 -c 'import socket; socket.create_connection(("10.77.0.1", 80), timeout=3)'
+            code=$?; ip netns del {device}; ip netns del {peer}; exit $code
+            """;
+        using var shell = Process.Start(new ProcessStartInfo("/bin/sh", ["-c", script]) { Environment = { ["PATH"] = "/usr/sbin:/usr/bin:/sbin:/bin" } })!;
+        await shell.WaitForExitAsync();
+
+        Assert.Equal(0, shell.ExitCode);
+    }
+
+    [Fact]
     public async Task StopRemovesTheAccessPointAndSucceedsWithoutOne()
     {
         var device = FakeDevice();
