@@ -24,7 +24,7 @@ namespace VELTETRA.Knowledge.Networking.Linux
             var command = @"iw list | grep 'valid interface combinations' -A 10";
             var Response = await _virtualCli.ProcessCommandWithAPipe(command).ConfigureAwait(false);
             string input = Response.StandardOutput;
-            Regex regex = new(@"#\{\s*managed\s*\}\s*<=\s*1.*?#\{\s*([^}]+?)\s*\}\s*<=\s*1", RegexOptions.Singleline);
+            Regex regex = new(@"#\{\s*managed\s*\}\s*<=\s*1[^*]*?#\{\s*([^}]+?)\s*\}\s*<=\s*1", RegexOptions.Singleline);
             foreach (Match match in regex.Matches(input))
             {
                 if (match.Success)

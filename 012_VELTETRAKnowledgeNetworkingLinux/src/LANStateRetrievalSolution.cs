@@ -77,7 +77,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
         var result = await _virtualCli.ExecuteCommand(
             $"nmcli device show {interfaceName}",
             String.Empty, useShell: true);
-        return result.StandardOutput.Contains("IP4.ADDRESS[1]:") && !result.StandardOutput.Contains("method:static");
+        return result.StandardOutput.Contains("IP4.ADDRESS[1]:") && result.StandardOutput.Contains("DHCP4.OPTION");
     }
 
     private async Task<string> GetIPVersion(string interfaceName)
@@ -108,7 +108,7 @@ public class LANStateRetrievalSolution : ComplexStateRetrievalSolution<LANState>
             return String.Empty;
 
         var cidr = Int32.Parse(match.Groups[1].Value);
-        var mask = 0xffffffff << (32 - cidr);
+        var mask = cidr == 0 ? 0u : 0xffffffff << (32 - cidr);
         return $"{(mask >> 24) & 0xff}.{(mask >> 16) & 0xff}.{(mask >> 8) & 0xff}.{mask & 0xff}";
     }
 

@@ -99,7 +99,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
         var command     = $"nmcli device show {interfaceName}";
         var result      = await _virtualCli.ExecuteCommand(command, "", useShell: true, requiresSudo: true);
 
-        return result.StandardOutput.Contains("IP4.ADDRESS[1]:") && !result.StandardOutput.Contains("method:static");
+        return result.StandardOutput.Contains("IP4.ADDRESS[1]:") && result.StandardOutput.Contains("DHCP4.OPTION");
     }
 
     private async Task<string> GetIPVersion(string interfaceName)
@@ -129,7 +129,7 @@ public class WLANStateRetrievalSolution : ComplexStateRetrievalSolution<WLANStat
             return string.Empty;
 
         var mask     = int.Parse(match.Groups[1].Value);
-        var maskBits = uint.MaxValue << (32 - mask);
+        var maskBits = mask == 0 ? 0u : uint.MaxValue << (32 - mask);
         return $"{(maskBits >> 24) & 0xFF}.{(maskBits >> 16) & 0xFF}.{(maskBits >> 8) & 0xFF}.{maskBits & 0xFF}";
     }
 

@@ -50,6 +50,19 @@ public class NetworkKnowledgeTests(NetworkContainer network) : IClassFixture<Net
         Assert.True(lan.InternetAvailable);
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task DhcpIsReportedOnlyForLeasedAddresses(bool dhcp)
+    {
+        _device.Description["wifi"]!["dhcp"] = dhcp;
+        _device.Description["ethernet"]!["dhcp"] = dhcp;
+        _device.Save();
+
+        Assert.Equal(dhcp, (await _container.Resolve<IWLANStateRetrievalSolution>().Apply()).Result.IsDHCPAvailabe);
+        Assert.Equal(dhcp, (await _container.Resolve<ILANStateRetrievalSolution>().Apply()).Result.IsDHCPAvailabe);
+    }
+
     [Fact]
     public async Task WlanStateIsNotConnectedWhenTheInterfaceHasNoLink()
     {
@@ -100,11 +113,13 @@ public class NetworkKnowledgeTests(NetworkContainer network) : IClassFixture<Net
     [InlineData(true, false, false, false, false)]
     [InlineData(true, false, true, false, true)]
     [InlineData(false, true, true, false, false)]
+    [InlineData(true, false, false, false, false, false)]
     public async Task AccessPointAnswersFollowTheWifiPhy(bool ap, bool apClient, bool addApInterface,
-        bool apAndClientInOneInterface, bool apAndClientOnTwoInterfaces)
+        bool apAndClientInOneInterface, bool apAndClientOnTwoInterfaces, bool p2p = true)
     {
         _device.Description["wifi"]!["ap"] = ap;
         _device.Description["wifi"]!["ap_client"] = apClient;
+        _device.Description["wifi"]!["p2p"] = p2p;
         _device.Save();
         if (addApInterface)
         {
