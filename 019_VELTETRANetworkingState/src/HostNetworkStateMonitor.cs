@@ -98,6 +98,7 @@ public class HostNetworkStateMonitor(IHostNetworkStateService networkStateServic
                 if (!stoppingToken.IsCancellationRequested)
                 {
                     _logger.LogError(ex, "[" + LogAlias + "] An error occurred while updating network state.");
+                    await Task.Delay(_pollInterval, stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 }
                 else
                 {

@@ -14,16 +14,9 @@ public class NetworkMonitorTests(NetworkContainer network) : IClassFixture<Netwo
     {
         using var device = new StubDevice();
         var log = new ListLogger();
-        await using var scope = network.Container.BeginLifetimeScope(b =>
-        {
-            b.RegisterModule(new MonitoringModule { PollInterval = TimeSpan.FromMilliseconds(100) });
-            b.RegisterInstance<ILogger<HostNetworkStateMonitor>>(log);
-        });
-        var monitor = scope.Resolve<HostNetworkStateMonitor>();
         var reports = new BlockingCollection<bool>();
-        monitor.SetInternetStateChangedCallback(reports.Add);
-
-        await monitor.StartAsync(CancellationToken.None);
+        await using var scope = await StartMonitor(TimeSpan.FromMilliseconds(100), log, reports);
+        var monitor = scope.Resolve<HostNetworkStateMonitor>();
         try
         {
             Assert.True(reports.TryTake(out var first, TimeSpan.FromSeconds(60)) && first);
@@ -45,6 +38,46 @@ public class NetworkMonitorTests(NetworkContainer network) : IClassFixture<Netwo
         {
             await monitor.StopAsync(CancellationToken.None);
         }
+    }
+
+    [Fact]
+    public async Task MonitorWaitsThePollIntervalAfterAFailedPoll()
+    {
+        using var device = new StubDevice();
+        var log = new ListLogger();
+        var reports = new BlockingCollection<bool>();
+        await using var scope = await StartMonitor(TimeSpan.FromSeconds(4), log, reports);
+        var monitor = scope.Resolve<HostNetworkStateMonitor>();
+        try
+        {
+            Assert.True(reports.TryTake(out _, TimeSpan.FromSeconds(60)));
+            device.Description["units"]!["NetworkManager.service"]!["active"] = "inactive";
+            device.Save();
+            int Errors() => log.Lines.Count(l => l.Contains("An error occurred while updating network state"));
+
+            Assert.True(SpinWait.SpinUntil(() => Errors() > 0, TimeSpan.FromSeconds(60)));
+            await Task.Delay(TimeSpan.FromSeconds(3));
+
+            Assert.Equal(1, Errors());
+        }
+        finally
+        {
+            await monitor.StopAsync(CancellationToken.None);
+        }
+    }
+
+    /// <summary>A scope with the monitor (polling at the given interval, logging to the given log, reporting internet changes to reports), started.</summary>
+    private async Task<ILifetimeScope> StartMonitor(TimeSpan pollInterval, ListLogger log, BlockingCollection<bool> reports)
+    {
+        var scope = network.Container.BeginLifetimeScope(b =>
+        {
+            b.RegisterModule(new MonitoringModule { PollInterval = pollInterval });
+            b.RegisterInstance<ILogger<HostNetworkStateMonitor>>(log);
+        });
+        var monitor = scope.Resolve<HostNetworkStateMonitor>();
+        monitor.SetInternetStateChangedCallback(reports.Add);
+        await monitor.StartAsync(CancellationToken.None);
+        return scope;
     }
 
     private sealed class ListLogger : ILogger<HostNetworkStateMonitor>
