@@ -47,7 +47,7 @@ public class InstallPackageExecutor : IInstallPackageExecutor
         var platformInfo = await _extendedPlatformInfoResolver.ResolveAsync(ct);
         if (await _isPackageInstalledAnswerProvider.IsTrueAsync(packageToInstall, ct))
         {
-            return result;
+            return new(OperationResultStatus.Success, null);
         }
         if (!skipKnowledgeSolutions)
         {

@@ -47,6 +47,14 @@ public class UtilsTests(PreparedConsole console)
     }
 
     [Fact]
+    public async Task InstallingAPackageThatIsInstalledSucceeds()
+    {
+        var result = await console.Container.Resolve<IInstallPackageExecutor>().Execute("bash");
+
+        Assert.Equal(OperationResultStatus.Success, result.Status);
+    }
+
+    [Fact]
     public async Task ClosestAvailablePortSkipsATakenPort()
     {
         var listener = new TcpListener(IPAddress.Any, 0);
