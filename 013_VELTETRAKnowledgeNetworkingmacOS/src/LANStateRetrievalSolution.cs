@@ -48,7 +48,7 @@ public class LANStateRetrievalSolution(
                 throw new NotSupportedException("Ethernet isn't supported on this device.");
             }
 
-            // 2. Discover Ethernet / Thunderbolt interface
+            // 2. Discover the active Ethernet / Thunderbolt interface
             var ethernetInterface = await GetEthernetInterfaceName();
             if (string.IsNullOrEmpty(ethernetInterface))
             {
@@ -72,7 +72,7 @@ public class LANStateRetrievalSolution(
             state.SubnetMask = await GetSubnetMask(ethernetInterface);
             state.IsDHCPAvailabe = await IsDHCPEnabled(ethernetInterface);
             state.IPVersion = await GetIPVersion(ethernetInterface);
-            state.Gateway = await GetGateway();
+            state.Gateway = await GetGateway(ethernetInterface);
             state.NameServer = await GetNameServer();
 
             // 5. Connectivity checks
@@ -122,7 +122,7 @@ public class LANStateRetrievalSolution(
             return string.Empty;
         }
 
-        // Parse output looking for Ethernet or Thunderbolt Bridge followed by Device line
+        // Parse output looking for Ethernet or Thunderbolt ports followed by Device line; the first active one is taken
         var lines = result.StandardOutput.Split('\n');
         var inEthernetSection = false;
 
@@ -139,7 +139,11 @@ public class LANStateRetrievalSolution(
             else if (inEthernetSection &&
                      line.StartsWith("Device:", StringComparison.OrdinalIgnoreCase))
             {
-                return line.Substring("Device:".Length).Trim();
+                var device = line.Substring("Device:".Length).Trim();
+                if (await IsInterfaceActive(device))
+                {
+                    return device;
+                }
             }
         }
 
@@ -237,10 +241,10 @@ public class LANStateRetrievalSolution(
         return string.Empty;
     }
 
-    private async Task<string> GetGateway()
+    private async Task<string> GetGateway(string iface)
     {
-        // route -n get default → look for "gateway: x.x.x.x"
-        var result = await _virtualCli.ExecuteCommand("route", "-n get default");
+        // route -n get -ifscope <iface> default → look for "gateway: x.x.x.x"
+        var result = await _virtualCli.ExecuteCommand("route", $"-n get -ifscope {iface} default");
 
         if (result.ExitCode != 0)
         {

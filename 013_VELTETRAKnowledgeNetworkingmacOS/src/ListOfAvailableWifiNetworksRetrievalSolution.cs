@@ -43,7 +43,7 @@ func securityString(_ network: CWNetwork) -> String {
     if network.supportsSecurity(.wpa3Personal) { return "WPA3" }
     if network.supportsSecurity(.wpa2Personal) { return "WPA2" }
     if network.supportsSecurity(.wpaPersonal) { return "WPA" }
-    if network.supportsSecurity(.dynamicWEP) { return "WEP" }
+    if network.supportsSecurity(.WEP) || network.supportsSecurity(.dynamicWEP) { return "WEP" }
     if network.supportsSecurity(.none) { return "Open" }
     return "Unknown"
 }

@@ -58,7 +58,7 @@ public class WLANStateRetrievalSolution(
         state.SubnetMask = HexMaskToDotted(Regex.Match(ifconfigOutput, @"netmask\s+0x([0-9a-fA-F]{8})").Groups[1].Value);
         state.IsDHCPAvailabe = await IsDHCPEnabled(wifiInterface);
         state.IPVersion = ifconfigOutput.Contains("inet ") ? "IPv4" : ifconfigOutput.Contains("inet6 ") ? "IPv6" : string.Empty;
-        state.Gateway = await GetGateway();
+        state.Gateway = await GetGateway(wifiInterface);
         state.NameServer = await GetNameServer();
 
         // 4. Connectivity checks
@@ -161,10 +161,10 @@ public class WLANStateRetrievalSolution(
         return result.ExitCode == 0 && !string.IsNullOrEmpty(result.StandardOutput);
     }
 
-    private async Task<string> GetGateway()
+    private async Task<string> GetGateway(string iface)
     {
-        // route -n get default → look for "gateway: x.x.x.x"
-        var result = await _virtualCli.ExecuteCommand("route", "-n get default");
+        // route -n get -ifscope <iface> default → look for "gateway: x.x.x.x"
+        var result = await _virtualCli.ExecuteCommand("route", $"-n get -ifscope {iface} default");
         var match = Regex.Match(result.StandardOutput, @"^\s*gateway:\s*(\S+)", RegexOptions.Multiline);
 
         return result.ExitCode == 0 && match.Success ? match.Groups[1].Value : string.Empty;
