@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using CliWrap;
 using CliWrap.Buffered;
+using CliWrap.Exceptions;
 using Microsoft.Extensions.Logging;
 using VELTETRA.Logging.Operations;
 using VELTETRA.Common;
@@ -101,7 +102,8 @@ namespace VELTETRA.Utils.Cli
                 return sudoResult;
             }
 
-            var commands = command.Split('|', StringSplitOptions.RemoveEmptyEntries);
+            // Each part becomes "program arguments " so the program name ends at its first space, arguments or not.
+            var commands = command.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(part => part.TrimStart(' ') + " ").ToArray();
             if (commands.Length > 2)
             {
                 throw new NotImplementedException(
@@ -202,7 +204,7 @@ namespace VELTETRA.Utils.Cli
                     _logger.LogDebug($@"Exit code: {bufferedResult.ExitCode}");
                 }
 
-                var commandResult = new CliOperationResult(OperationResultStatus.FailedUnexpectedly, string.Empty, errMessage, 0);
+                var commandResult = new CliOperationResult(OperationResultStatus.FailedUnexpectedly, string.Empty, errMessage, (exception as CommandExecutionException)?.ExitCode ?? 0);
                 return commandResult;
             }
         }
@@ -385,7 +387,9 @@ namespace VELTETRA.Utils.Cli
             {
                 case PlatformID.Unix:
                     var osType = await ExecuteCommand("uname", "-a");
-                    contextRelevantPlatform = osType.StandardOutput.Contains("FreeBSD") ? "freebsd" : "linux";
+                    // Modern .NET reports macOS as Unix too.
+                    contextRelevantPlatform = RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "macos"
+                        : osType.StandardOutput.Contains("FreeBSD") ? "freebsd" : "linux";
                     break;
                 case PlatformID.MacOSX:
                     contextRelevantPlatform = "macos";
@@ -436,7 +440,7 @@ namespace VELTETRA.Utils.Cli
                     var opPrefix = !string.IsNullOrEmpty(opId) ? $"[Op:{opId}] " : "";
                     _logger.LogDebug($"{opPrefix}[Cmd:{commandId}] Script failed: {exception.Message}");
                 }
-                return new CliOperationResult(OperationResultStatus.FailedUnexpectedly, string.Empty, exception.Message, 0);
+                return new CliOperationResult(OperationResultStatus.FailedUnexpectedly, string.Empty, exception.Message, (exception as CommandExecutionException)?.ExitCode ?? 0);
             }
         }
 

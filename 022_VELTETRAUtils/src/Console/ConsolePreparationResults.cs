@@ -17,7 +17,7 @@ public class ConsolePreparationResults(
 
     public CancellationTokenSource TaskCancellationTokenSource { get; } = taskCancellationTokenSource;
 
-    public async void AwaitGlobalTasks(Task[] tasks)
+    public async Task AwaitGlobalTasks(Task[] tasks)
     {
         try
         {

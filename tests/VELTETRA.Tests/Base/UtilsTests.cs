@@ -4,6 +4,9 @@ using System.Runtime.InteropServices;
 using Autofac;
 using VELTETRA.Common;
 using VELTETRA.Meta;
+using VELTETRA.Utils.Cli;
+using VELTETRA.Utils.Console;
+using VELTETRA.Utils.FileSystem.AnswerProviders;
 using VELTETRA.Utils.Network.AnswerProviders;
 using VELTETRA.Utils.OperatingSystems.Common;
 using VELTETRA.Utils.Platform.DataObjects;
@@ -64,5 +67,35 @@ public class UtilsTests(PreparedConsole console)
         {
             listener.Stop();
         }
+    }
+
+    [Theory]
+    [InlineData("echo hi | tr h j", false, 0, "ji")]
+    [InlineData("echo hi | cat", false, 0, "hi")]
+    [InlineData("echo hi | grep nothing", true, 1, "")]
+    public async Task PipedCommandReportsTheLastProgramsOutcome(string command, bool wrapShell, int exitCode, string output)
+    {
+        var result = await console.Container.Resolve<VirtualCli>().ProcessCommandWithAPipe(command, wrapShell);
+
+        Assert.Equal((exitCode, output), (result.ExitCode, result.StandardOutput));
+    }
+
+    [Theory]
+    [InlineData("", "Directory")]
+    [InlineData(".hidden", "RegularFile")]
+    public async Task FileExistsAnswerKnowsTheFilesType(string name, string type)
+    {
+        var directory = Directory.CreateTempSubdirectory("veltetra-exists-").FullName;
+        File.WriteAllText(Path.Combine(directory, ".hidden"), "");
+
+        Assert.True(await console.Container.Resolve<DoesFileExistAnswerProvider>().IsTrueAsync([Path.Combine(directory, name), type]));
+    }
+
+    [Fact]
+    public async Task AFailedGlobalTaskReachesTheCaller()
+    {
+        var results = new ConsolePreparationResults(console.Container.Resolve<IChatSimulator>(), () => { }, console.Container, new CancellationTokenSource());
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => results.AwaitGlobalTasks([Task.FromException(new InvalidOperationException("failed"))]));
     }
 }

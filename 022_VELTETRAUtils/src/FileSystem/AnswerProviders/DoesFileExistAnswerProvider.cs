@@ -24,7 +24,7 @@ public class DoesFileExistAnswerProvider : IIsTrueAnswerProvider
 
         if (parameters.Length > 1)
         {
-            Enum.TryParse<FileType>(parameters[1], true, out type);
+            type = Enum.TryParse<FileType>(parameters[1], true, out var parsedType) ? parsedType : FileType.Any;
         }
 
         return Task.FromResult(CheckIfFileExists(path, type));
@@ -37,7 +37,7 @@ public class DoesFileExistAnswerProvider : IIsTrueAnswerProvider
 
     private bool CheckIfFileExists(string pathToTheFileToCheck, FileType fileType = FileType.RegularFile)
     {
-        if (!File.Exists(pathToTheFileToCheck))
+        if (!File.Exists(pathToTheFileToCheck) && !Directory.Exists(pathToTheFileToCheck))
         {
             return false;
         }
@@ -59,7 +59,8 @@ public class DoesFileExistAnswerProvider : IIsTrueAnswerProvider
                     }
                     break;
                 case FileType.RegularFile:
-                    if (!attributes.HasFlag(FileAttributes.Normal))
+                    // Not Normal: that flag is missing whenever another one, such as ReadOnly or Hidden, is set.
+                    if (attributes.HasFlag(FileAttributes.Directory))
                     {
                         return false;
                     }
