@@ -45,14 +45,16 @@ public class Identity
         }
     }
 
-    public void PersistUniqueId()
+    public bool PersistUniqueId()
     {
         try
         {
             File.WriteAllText("identity", $"{InstanceType};{Version};{UniqueId}");
+            return true;
         }
         catch (IOException)
         {
+            return false;
         }
     }
 }

@@ -21,6 +21,8 @@ public class DomainManagerStateMonitor
     private bool _isRunning;
     private bool _firstPollComplete;
     private readonly object _lock = new();
+    // One poll at a time: Stop then Start, or a slow service, must not let two polls update the state together.
+    private readonly SemaphoreSlim _pollGate = new(1, 1);
 
     // Previous-state tracking for change logging
     private string? _prevExternalIp;
@@ -92,6 +94,7 @@ public class DomainManagerStateMonitor
             return;
         }
 
+        await _pollGate.WaitAsync();
         try
         {
             string instanceIdentity = _getInstanceIdentity();
@@ -200,6 +203,10 @@ public class DomainManagerStateMonitor
 
             _stateService.CurrentState.LastError = ex.Message;
             _prevServiceAvailable = false;
+        }
+        finally
+        {
+            _pollGate.Release();
         }
     }
 

@@ -22,7 +22,7 @@ namespace VELTETRA.Logging.Database {
             Directory.CreateDirectory(DataDir);
         }
 
-        public string PathForDate(DateTime utcDate) => Path.Combine(DataDir, $"{DatedFilePrefix}{utcDate:yyyy-MM-dd}{DatedFileSuffix}");
+        public string PathForDate(DateTime utcDate) => Path.Combine(DataDir, $"{DatedFilePrefix}{utcDate.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture)}{DatedFileSuffix}");
 
         public string TodayPath() => PathForDate(DateTime.UtcNow.Date);
 

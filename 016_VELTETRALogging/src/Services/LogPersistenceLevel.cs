@@ -50,7 +50,8 @@ public sealed class LogPersistenceLevel : ILogPersistenceLevel, IDisposable
                 Timer? self = null;
                 self = new Timer(_ =>
                 {
-                    try { Reset(); }
+                    // A callback already queued when Set replaced this timer must not revert the newer level.
+                    try { lock (_lock) { if (_revertTimer == self) Reset(); } }
                     finally { self?.Dispose(); }
                 }, state: null, dueTime: delay, period: Timeout.InfiniteTimeSpan);
                 _revertTimer = self;

@@ -68,16 +68,16 @@ public class ChatSimulator : IChatSimulator, ILogger
             return;
         }
 
-        UpdateConsoleWidth();
-
-        // Ensure we don't exceed the available writable width; reserve space for an ellipsis if needed
-        if (message.Length > _writableCount)
-        {
-            message = message[..Math.Max(0, _writableCount - 1)] + "…";
-        }
-
         lock (_messageLock)
         {
+            UpdateConsoleWidth();
+
+            // Ensure we don't exceed the available writable width; reserve space for an ellipsis if needed
+            if (message.Length > _writableCount)
+            {
+                message = message[..Math.Max(0, _writableCount - 1)] + "…";
+            }
+
             lock (colorLock)
             {
                 // Return cursor to the beginning of the line
@@ -525,10 +525,13 @@ public class ChatSimulator : IChatSimulator, ILogger
 
     private int PrintPartWithIntro(string message, ConsoleColor color, int spaceToPrintLeft, Mood mood, string intro)
     {
+        // _writableCount leaves room for SYSTEM_INTRO; a longer intro leaves less.
+        var writableCount = _maxCharsPerLine - intro.Length;
         var spaceLeft = spaceToPrintLeft;
         if (spaceLeft == _writableCount)
         {
             Write(intro, ConsoleColor.White);
+            spaceLeft = writableCount;
         }
 
         for (var i = 0; i <= message.Length - 1; i++)
@@ -540,7 +543,7 @@ public class ChatSimulator : IChatSimulator, ILogger
                 var nextSpace = message.IndexOf(' ', i + 1);
                 var nextWord = nextSpace == -1 ? message[i..] : message[i..nextSpace];
 
-                if (nextWord.Length <= _writableCount)
+                if (nextWord.Length <= writableCount)
                 {
                     if (nextWord.Length < spaceLeft)
                     {
@@ -551,7 +554,7 @@ public class ChatSimulator : IChatSimulator, ILogger
                     {
                         SkipLine();
                         Write(intro, ConsoleColor.White);
-                        spaceLeft = _writableCount;
+                        spaceLeft = writableCount;
                     }
                 }
             }
@@ -561,7 +564,7 @@ public class ChatSimulator : IChatSimulator, ILogger
                 {
                     SkipLine();
                     Write(intro, ConsoleColor.White);
-                    spaceLeft = _writableCount;
+                    spaceLeft = writableCount;
                 }
                 Write(character, color);
                 spaceLeft--;
@@ -580,10 +583,10 @@ public class ChatSimulator : IChatSimulator, ILogger
 
         var message = formatter(state, exception);
 
-        UpdateConsoleWidth();
-
         lock (_messageLock)
         {
+            UpdateConsoleWidth();
+
             // Finalize any active progress line before printing logs
             FinalizeProgressLineIfActive();
 

@@ -28,7 +28,7 @@ public class RandomIntegerGenerator : IRandomIntegerGenerator
             }
             if(max == 0)
             {
-                max = 65535;
+                max = 65536; // Next excludes its upper bound; 65535 is a port too
             }
         }
         else

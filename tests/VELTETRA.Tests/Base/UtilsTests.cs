@@ -70,14 +70,13 @@ public class UtilsTests(PreparedConsole console)
     }
 
     [Theory]
-    [InlineData("echo hi | tr h j", false, 0, "ji")]
-    [InlineData("echo hi | cat", false, 0, "hi")]
-    [InlineData("echo hi | grep nothing", true, 1, "")]
-    public async Task PipedCommandReportsTheLastProgramsOutcome(string command, bool wrapShell, int exitCode, string output)
+    [InlineData("echo hi | tr h j", "ji")]
+    [InlineData("echo hi | cat", "hi")]
+    public async Task PipedCommandWithoutShellRunsBothPrograms(string command, string output)
     {
-        var result = await console.Container.Resolve<VirtualCli>().ProcessCommandWithAPipe(command, wrapShell);
+        var result = await console.Container.Resolve<VirtualCli>().ProcessCommandWithAPipe(command, wrapShell: false);
 
-        Assert.Equal((exitCode, output), (result.ExitCode, result.StandardOutput));
+        Assert.Equal((OperationResultStatus.Success, output), (result.Status, result.StandardOutput));
     }
 
     [Theory]

@@ -24,6 +24,7 @@ public class RunsIndefinitely
             eArgs.Cancel = true;
             cancellationTokenSource?.Cancel();
         };
+        cancellationTokenSource?.Token.Register(() => _quitEvent.Set());
         
         return () =>
         {

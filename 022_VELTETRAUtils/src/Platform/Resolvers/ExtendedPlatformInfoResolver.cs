@@ -5,6 +5,7 @@ using VELTETRA.Utils.FileSystem.AnswerProviders;
 using VELTETRA.Utils.OperatingSystems.Windows;
 using VELTETRA.Utils.SoftwarePackages.AnswerProviders;
 using DotNetEnv;
+using DotNetEnv.Extensions;
 using CliWrap;
 
 namespace VELTETRA.Utils.Platform.Resolvers;
@@ -61,9 +62,9 @@ public class ExtendedPlatformInfoResolver : IArtifactResolver<ExtendedPlatformIn
             
             if(await _doesFileExistAnswerProvider.IsTrueAsync(osRelease))
             {
-                Env.Load(osRelease);
-                result.ExtendedAttributes.OperatingSystemSelfIdentifiedName = Env.GetString("NAME");
-                result.ExtendedAttributes.OperatingSystemSelfIdentifiedVersion = Env.GetString("VERSION_ID");
+                var osReleaseValues = Env.NoEnvVars().Load(osRelease).ToDotEnvDictionary();
+                result.ExtendedAttributes.OperatingSystemSelfIdentifiedName = osReleaseValues.GetValueOrDefault("NAME");
+                result.ExtendedAttributes.OperatingSystemSelfIdentifiedVersion = osReleaseValues.GetValueOrDefault("VERSION_ID");
                 result.ExtendedAttributes.OperatingSystemSelfIdentifiedArchitecture = await GetArchViewUname();
             }
             else
@@ -77,9 +78,9 @@ public class ExtendedPlatformInfoResolver : IArtifactResolver<ExtendedPlatformIn
                 }
                 else if (await _doesFileExistAnswerProvider.IsTrueAsync(lsbReleaseFile))
                 {
-                    Env.Load(lsbReleaseFile);
-                    result.ExtendedAttributes.OperatingSystemSelfIdentifiedName = Env.GetString("DISTRIB_ID");
-                    result.ExtendedAttributes.OperatingSystemSelfIdentifiedVersion = Env.GetString("DISTRIB_RELEASE");
+                    var lsbReleaseValues = Env.NoEnvVars().Load(lsbReleaseFile).ToDotEnvDictionary();
+                    result.ExtendedAttributes.OperatingSystemSelfIdentifiedName = lsbReleaseValues.GetValueOrDefault("DISTRIB_ID");
+                    result.ExtendedAttributes.OperatingSystemSelfIdentifiedVersion = lsbReleaseValues.GetValueOrDefault("DISTRIB_RELEASE");
                     result.ExtendedAttributes.OperatingSystemSelfIdentifiedArchitecture = await GetArchViewUname();
                 }
                 else if (await _doesFileExistAnswerProvider.IsTrueAsync(debianVersion))
