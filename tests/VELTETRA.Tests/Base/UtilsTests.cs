@@ -4,6 +4,9 @@ using System.Runtime.InteropServices;
 using Autofac;
 using VELTETRA.Common;
 using VELTETRA.Meta;
+using VELTETRA.Utils.Cli;
+using VELTETRA.Utils.Console;
+using VELTETRA.Utils.FileSystem.AnswerProviders;
 using VELTETRA.Utils.Network.AnswerProviders;
 using VELTETRA.Utils.OperatingSystems.Common;
 using VELTETRA.Utils.Platform.DataObjects;
@@ -72,5 +75,34 @@ public class UtilsTests(PreparedConsole console)
         {
             listener.Stop();
         }
+    }
+
+    [Theory]
+    [InlineData("echo hi | tr h j", "ji")]
+    [InlineData("echo hi | cat", "hi")]
+    public async Task PipedCommandWithoutShellRunsBothPrograms(string command, string output)
+    {
+        var result = await console.Container.Resolve<VirtualCli>().ProcessCommandWithAPipe(command, wrapShell: false);
+
+        Assert.Equal((OperationResultStatus.Success, output), (result.Status, result.StandardOutput));
+    }
+
+    [Theory]
+    [InlineData("", "Directory")]
+    [InlineData(".hidden", "RegularFile")]
+    public async Task FileExistsAnswerKnowsTheFilesType(string name, string type)
+    {
+        var directory = Directory.CreateTempSubdirectory("veltetra-exists-").FullName;
+        File.WriteAllText(Path.Combine(directory, ".hidden"), "");
+
+        Assert.True(await console.Container.Resolve<DoesFileExistAnswerProvider>().IsTrueAsync([Path.Combine(directory, name), type]));
+    }
+
+    [Fact]
+    public async Task AFailedGlobalTaskReachesTheCaller()
+    {
+        var results = new ConsolePreparationResults(console.Container.Resolve<IChatSimulator>(), () => { }, console.Container, new CancellationTokenSource());
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => results.AwaitGlobalTasks([Task.FromException(new InvalidOperationException("failed"))]));
     }
 }
