@@ -37,7 +37,7 @@ public class DoesFileExistAnswerProvider : IIsTrueAnswerProvider
 
     private bool CheckIfFileExists(string pathToTheFileToCheck, FileType fileType = FileType.RegularFile)
     {
-        if (!File.Exists(pathToTheFileToCheck) && !Directory.Exists(pathToTheFileToCheck))
+        if (!Path.Exists(pathToTheFileToCheck))
         {
             return false;
         }
