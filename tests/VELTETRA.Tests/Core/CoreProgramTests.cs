@@ -87,7 +87,7 @@ public sealed class CoreFixture : IDisposable
         get
         {
             var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-            return Path.Combine(Root, "026_VELTETRACore", "bin", output.Parent!.Name, output.Name);
+            return Path.Combine(Root, "VELTETRA.Core", "bin", output.Parent!.Name, output.Name);
         }
     }
 
