@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using VELTETRA.Persistence.Encrypted.Exceptions;
+using VELTETRA.Persistence.Encrypted.Host.Schemas;
 using VELTETRA.Persistence.Encrypted.Schemas;
 using SQLite;
 
@@ -319,10 +320,9 @@ public class EncryptedDatabaseConnectionManagerFactory
     /// <summary>Convenience: the local host DB at ~/.veltetra/hosts/local/host.db.</summary>
     public EncryptedDatabaseConnectionManager CreateForLocalHostDb()
     {
-        string[] hostParts = { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".veltetra", "hosts", "local", "host.db" };
         return Create(
-            VELTETRA.Persistence.Encrypted.Host.Schemas.HostDbSchema.CreateTables,
+            HostDbSchema.CreateTables,
             "local-host",
-            Path.Combine(hostParts));
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".veltetra", "hosts", "local", "host.db"));
     }
 }

@@ -33,12 +33,7 @@ public class EncryptedPersistenceModule : Autofac.Module {
             .AsSelf()
             .SingleInstance();
 
-        builder.Register(c =>
-            {
-                var connectionManagerFactory = c.Resolve<EncryptedDatabaseConnectionManagerFactory>();
-                var connectionManager = connectionManagerFactory.CreateForConfigDb();
-                return connectionManager;
-            })
+        builder.Register(c => c.Resolve<EncryptedDatabaseConnectionManagerFactory>().CreateForConfigDb())
             .AsSelf()
             .SingleInstance();
 
