@@ -672,7 +672,7 @@ public class ChatSimulator : IChatSimulator, ILogger
     public bool IsEnabled(LogLevel logLevel)
     {
         // Always show warnings and above
-        if ((int)logLevel >= (int)LogLevel.Warning)
+        if (logLevel >= LogLevel.Warning)
         {
             return true;
         }

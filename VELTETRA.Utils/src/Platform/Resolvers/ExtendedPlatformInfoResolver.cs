@@ -117,7 +117,7 @@ public class ExtendedPlatformInfoResolver : IArtifactResolver<ExtendedPlatformIn
         }
         else if(platformInfo.OperatingSystem == OS.Windows)
         {
-            result.ExtendedAttributes.OperatingSystemSelfIdentifiedName = OSVersion.GetOperatingSystem().ToString();
+            result.ExtendedAttributes.OperatingSystemSelfIdentifiedName = OSVersion.GetOperatingSystem();
             result.ExtendedAttributes.OperatingSystemSelfIdentifiedVersion = OSVersion.BuildNumber.ToString();
             result.ExtendedAttributes.OperatingSystemSelfIdentifiedArchitecture = OSVersion.Is64BitOperatingSystem ? "x64" : "x86";
         }
