@@ -98,9 +98,7 @@ public class InstallPackageExecutor : IInstallPackageExecutor
         }
 
         await UpdateAptPackageStore();
-        var commandPart1 = "apt-get";
-        var commandPart2 = $"install {packageToInstall} -y";
-        await _virtualCli.ExecuteCommandScriptWrapped($"{commandPart1} {commandPart2}", true);
+        await _virtualCli.ExecuteCommandScriptWrapped($"apt-get install {packageToInstall} -y", true);
         var isPackageInstalled = await _isPackageInstalledAnswerProvider.IsTrueAsync(packageToInstall);
         return isPackageInstalled
             ? new(OperationResultStatus.Success, null)
@@ -108,9 +106,7 @@ public class InstallPackageExecutor : IInstallPackageExecutor
     }
     private async Task UpdateAptPackageStore()
     {
-        var commandPart1 = "apt-get";
-        var commandPart2 = "update -y";
-        var resultIfIndicationOfInsufficientPrivileges = await _virtualCli.ExecuteCommandScriptWrapped($"{commandPart1} {commandPart2}", true);
+        var resultIfIndicationOfInsufficientPrivileges = await _virtualCli.ExecuteCommandScriptWrapped("apt-get update -y", true);
         var failedCallIndication = "(13: Permission denied)";
         if (resultIfIndicationOfInsufficientPrivileges.StandardOutput.Contains(failedCallIndication))
         {

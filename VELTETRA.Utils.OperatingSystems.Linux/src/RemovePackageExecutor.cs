@@ -69,9 +69,7 @@ public class RemovePackageExecutor : IRemovePackageExecutor
             return new(OperationResultStatus.Failure, null);
         }
 
-        var commandPart1 = "apt-get";
-        var commandPart2 = $"remove {packageToRemove} -y";
-        await _virtualCli.ExecuteCommandScriptWrapped($"{commandPart1} {commandPart2}", true);
+        await _virtualCli.ExecuteCommandScriptWrapped($"apt-get remove {packageToRemove} -y", true);
         var isPackageRemoved = !await _isPackageInstalledAnswerProvider.IsTrueAsync(packageToRemove);
         return isPackageRemoved
             ? new(OperationResultStatus.Success, null)
