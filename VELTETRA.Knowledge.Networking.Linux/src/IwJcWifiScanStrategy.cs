@@ -150,16 +150,16 @@ public class IwJcWifiScanStrategy : IWifiNetworkScanStrategy
             var signal = obj.GetProperty("signal_dbm").GetDouble();
             int signalLevel1to5 = Signal1to5(signal);
 
-            // Determine if this is a hidden network
-            var isHiddenNetwork = false;
+            // Determine if this is a secured network
+            var isSecuredNetwork = false;
             var encryption = string.Empty;
 
             if (obj.TryGetProperty("authentication_suites", out JsonElement authSuites))
             {
                 var authString = authSuites.GetString();
-                isHiddenNetwork = !string.IsNullOrEmpty(authString);
+                isSecuredNetwork = !string.IsNullOrEmpty(authString);
                 // Extract encryption type from authentication suites
-                if (isHiddenNetwork && authString != null)
+                if (isSecuredNetwork && authString != null)
                 {
                     encryption = NormalizeEncryptionType(authString);
                 }
@@ -168,7 +168,7 @@ public class IwJcWifiScanStrategy : IWifiNetworkScanStrategy
             var networkInfo = new WifiNetworkInformation(
                 bssid,
                 ssid,
-                !isHiddenNetwork,
+                !isSecuredNetwork,
                 signalLevel1to5,
                 encryption);
             networkInfo.RawSSID = rawSsid;
@@ -176,7 +176,7 @@ public class IwJcWifiScanStrategy : IWifiNetworkScanStrategy
             if (!string.IsNullOrEmpty(ssid))
             {
                 // For non-hidden networks, group by SSID and keep strongest signal
-                var groupKey = $"{ssid}|{!isHiddenNetwork}";
+                var groupKey = $"{ssid}|{!isSecuredNetwork}";
                 if (networkMap.ContainsKey(groupKey))
                 {
                     if (networkInfo.SignalStrength1to5 > networkMap[groupKey].SignalStrength1to5)
@@ -200,7 +200,7 @@ public class IwJcWifiScanStrategy : IWifiNetworkScanStrategy
         networkList.AddRange(networkMap.Values);
 
         // Drop networks without SSID, sort by signal strength descending, then by SSID
-        return networkList.Where(n => !string.IsNullOrEmpty(n.SSID)).ToList().OrderByDescending(n => n.SignalStrength1to5).ThenBy(n => n.SSID ?? string.Empty).ToList();
+        return networkList.Where(n => !string.IsNullOrEmpty(n.SSID)).OrderByDescending(n => n.SignalStrength1to5).ThenBy(n => n.SSID ?? string.Empty).ToList();
     }
 
     private bool IsNullByteSSID(string ssid)

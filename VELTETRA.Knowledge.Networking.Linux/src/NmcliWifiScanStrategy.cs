@@ -143,18 +143,18 @@ public class NmcliWifiScanStrategy : IWifiNetworkScanStrategy
             // Convert percentage to 1-5 scale using mapping algorithm
             int signalStrength1to5 = PercentToSignal1to5(signalPercent);
 
-            // Networks without security information (empty or '--') are flagged as hidden
-            bool isHidden = string.IsNullOrEmpty(security) || security == "--";
+            // Networks without security information (empty or '--') are flagged as open
+            bool isOpen = string.IsNullOrEmpty(security) || security == "--";
 
             // Normalize encryption type: extract WPA2, WPA3, or Open from security field
             // Networks without security information get no encryption type
-            string encryptionType = isHidden ? string.Empty : NormalizeEncryptionType(security);
+            string encryptionType = isOpen ? string.Empty : NormalizeEncryptionType(security);
 
             // Create WiFi network information
             var wifiNetwork = new WifiNetworkInformation(
                 bssid: bssid,
                 ssid: ssid,
-                isOpen: isHidden,
+                isOpen: isOpen,
                 signalStrength1to5: signalStrength1to5,
                 encryptionType: encryptionType
             )
@@ -162,12 +162,12 @@ public class NmcliWifiScanStrategy : IWifiNetworkScanStrategy
                 RawSSID = ssid
             };
             
-            // Deduplicate: keep entry with strongest signal for each unique (SSID, isHidden) combination
+            // Deduplicate: keep entry with strongest signal for each unique (SSID, isOpen) combination
             // This prevents same network appearing multiple times (multiple APs)
             // Entries without SSID are skipped
             if (!string.IsNullOrEmpty(ssid))
             {
-                string key = $"{ssid}|{isHidden}";
+                string key = $"{ssid}|{isOpen}";
                 if (uniqueNetworks.ContainsKey(key))
                 {
                     // Keep the one with stronger signal
