@@ -30,10 +30,10 @@ public sealed class ExecRunner
 
     private readonly string _workspaceDir;
     private readonly SandboxProfile _profile;
-    private readonly Microsoft.Extensions.Logging.ILogger<ExecRunner> _logger;
+    private readonly ILogger<ExecRunner> _logger;
 
     public ExecRunner(string workspaceDir, SandboxProfile profile,
-        Microsoft.Extensions.Logging.ILogger<ExecRunner> logger)
+        ILogger<ExecRunner> logger)
     {
         _workspaceDir = workspaceDir;
         _profile = profile;
@@ -200,7 +200,7 @@ public sealed class ExecRunner
             // We cap on CHARACTERS (not bytes) when cutting into the line because
             // the line itself is a .NET string; a mid-multibyte cut is a known
             // minor artifact and not worth UTF-8-aware code on every output byte.
-            int charsAvailable = System.Math.Min(line.Length, remainingBudget);
+            int charsAvailable = Math.Min(line.Length, remainingBudget);
             buf.Append(line, 0, charsAvailable);
             buf.AppendLine();
             counterRef[0] = MaxOutputBytes;

@@ -40,7 +40,7 @@ public sealed class SandboxProfile
     // The rendered profile substitutes WORKSPACE_PLACEHOLDER and HOME_PLACEHOLDER.
     private const string ProfileTemplate = """
 
-        ;;; VELTETRA ai-sandbox Seatbelt profile (Phase E v1)
+        ;;; VELTETRA ai-sandbox Seatbelt profile
         ;;;
         ;;; Confines bash subprocesses spawned by /exec. Blacklist-based:
         ;;; (allow default) catch-all, then explicit denies for writes outside the

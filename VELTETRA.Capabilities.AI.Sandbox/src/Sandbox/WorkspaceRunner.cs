@@ -1,7 +1,7 @@
 // Sandboxed file I/O for the agent. Confines every read and write to the
 // agent's workspace directory using Path.GetFullPath + StartsWith checks on the
 // path with its symbolic links followed. This is read/write file I/O — distinct
-// from raw shell exec. See ISandboxExecutor.cs for the containment model, which
+// from raw shell exec. See ExecRunner.cs for the containment model, which
 // applies specifically to raw `bash` (sudo, etc.).
 
 using System.Text;
