@@ -69,7 +69,7 @@ public interface IDomainManagerApiClient
     /// </summary>
     /// <param name="instanceId">The full instance identifier.</param>
     /// <param name="subdomain">The subdomain label to register or update.</param>
-    /// <param name="externalIp">The client's current external ExternalIP to point to.</param>
+    /// <param name="externalIp">The client's current external IP to point to.</param>
     /// <param name="ct">A token used to cancel the request.</param>
     Task<SubdomainRegistrationResult> RegisterSubdomainAsync(
         string instanceId,
