@@ -11,7 +11,7 @@ namespace VELTETRA.Capabilities.AI.API.Persistence;
 ///
 /// Used by <see cref="SummaryManager"/> to pick a 40% fold of
 /// the oldest live messages once the live state crosses a
-/// configured token threshold — see plan §4.
+/// configured token threshold.
 /// </summary>
 public interface ITokenCounter
 {
