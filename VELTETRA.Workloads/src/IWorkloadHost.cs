@@ -46,7 +46,7 @@ public interface IWorkloadHost
     /// <summary>
     /// Install a workload to this host.
     /// If specStages is supplied, those typed stages are used instead of the
-    /// stages hardcoded in the definition (#205 Step 3 — KnowledgeSpec stages
+    /// stages hardcoded in the definition (KnowledgeSpec stages
     /// take precedence when the caller has loaded a spec).
     /// </summary>
     Task<InstallResult> InstallAsync(IWorkloadDefinition definition, WorkloadInstanceConfig config, List<InstallStageSpec>? specStages = null, Action<InstallProgress>? onProgress = null, CancellationToken ct = default);

@@ -39,7 +39,7 @@ public interface IWorkloadManager
     /// <summary>
     /// Install a workload to a host.
     /// If installStages is supplied, those stages are used for the install plan
-    /// instead of any hardcoded stages in the definition (#205 Step 3 — KnowledgeSpec
+    /// instead of any hardcoded stages in the definition (KnowledgeSpec
     /// stages are the canonical source when a spec is loaded).
     /// </summary>
     Task<WorkloadInstance> InstallAsync(string workloadId, string hostId, Dictionary<string, string>? configOverrides = null, List<InstallStageSpec>? installStages = null, Action<InstallProgress>? onProgress = null, CancellationToken ct = default);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace VELTETRA.Workloads.Capabilities;
 
 /// <summary>
-/// A single stage in a capability's installation plan (#205 Step 3).
+/// A single stage in a capability's installation plan.
 ///
 /// Each stage runs without elevation. Stages whose command requires a UAC prompt
 /// prefix themselves with "uac:" — the UAC daemon detects the prefix and pauses
