@@ -57,7 +57,7 @@ namespace VELTETRA.Logging.Database {
         public IReadOnlyList<LogFile> ListDatedFiles() {
             // Each `?` matches a single character; the filter below keeps only files that
             // actually parse as a valid yyyy-MM-dd date.
-            const string wildcard = "operations." + "????-??-??" + ".db";
+            const string wildcard = DatedFilePrefix + "????-??-??" + DatedFileSuffix;
             return Directory.EnumerateFiles(DataDir, wildcard)
                 .Select(p => new LogFile(TryParseDate(Path.GetFileName(p)), p))
                 .Where(f => f.Date != null)
