@@ -28,7 +28,7 @@ public class MacChangerInstallationSolution : ComplexPackageInstallSolution
     public override async Task<KnowledgeSolutionApplicationResult> Apply(string[] parameters,
         CancellationToken ct = default)
     {
-        var iptablesPersistentPackageName = "macchanger";
+        var macChangerPackageName = "macchanger";
 
         var debconfSetSelection1 = """
                                    echo macchanger macchanger/automatically_run boolean true | debconf-set-selections
@@ -45,11 +45,11 @@ public class MacChangerInstallationSolution : ComplexPackageInstallSolution
                 "debconf-set-selection pipe didn't return an empty response which was expected. Execution of the knowledge solution can't proceed.");
         }
 
-        await _installPackageExecutor.Execute([iptablesPersistentPackageName, bool.TrueString], ct);
+        await _installPackageExecutor.Execute([macChangerPackageName, bool.TrueString], ct);
 
         await _virtualCli.ProcessCommandWithAPipe(debconfUnregisterSelection1, true, false);
 
-        var isPackageInstalled = await _isPackageInstalledAnswerProvider.IsTrueAsync(iptablesPersistentPackageName);
+        var isPackageInstalled = await _isPackageInstalledAnswerProvider.IsTrueAsync(macChangerPackageName);
 
         return isPackageInstalled
             ? new KnowledgeSolutionApplicationResult(OperationResultStatus.Success)
