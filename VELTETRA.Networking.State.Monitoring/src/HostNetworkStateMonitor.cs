@@ -239,16 +239,11 @@ public class HostNetworkStateMonitor(IHostNetworkStateService networkStateServic
 
     private async Task<KnowledgeSolutionApplicationResult<WLANState>> GetWLANState(CancellationToken cancellationToken)
     {
-        var result = await _WLANStateRetrievalSolution.Apply(cancellationToken);
-
-        return result;
+        return await _WLANStateRetrievalSolution.Apply(cancellationToken);
     }
 
     private async Task<KnowledgeSolutionApplicationResult<LANState>> GetLANState(CancellationToken cancellationToken)
     {
-        var result = await _LANStateRetrievalSolution.Apply(cancellationToken);
-
-        return result;
-
+        return await _LANStateRetrievalSolution.Apply(cancellationToken);
     }
 }
